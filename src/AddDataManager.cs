@@ -4,7 +4,6 @@ using System.Linq;
 using Autodesk.Gis.Map.Platform.SyncService;
 using Autodesk.Gis.Map.Platform.DataExchange;
 using Autodesk.Map.IM.Data;
-using Autodesk.Map.IM.Exchange.AddData.Exceptions;
 using Autodesk.Map.IM.Exchange.AddData.Framework;
 using Autodesk.Map.IM.Exchange.AddData.Properties;
 using Autodesk.Map.IM.Exchange.AddData.Utils;
@@ -353,7 +352,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                         {
                             Copy(source, currentCopyType);
                         }
-                        catch (Exception e)
+                        catch (System.Exception e)
                         {
                             result = false;
                             Logger.LogError(string.Format(
@@ -425,7 +424,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                     }
 
                 }
-                catch (Exception e)
+                catch (System.Exception e)
                 {
                     Logger.LogError(e.Message);
                     result = false;

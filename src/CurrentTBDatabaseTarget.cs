@@ -25,7 +25,6 @@ using JetBrains.Annotations;
 using Autodesk.Map.IM.Utilities;
 using OSGeo.MapGuide;
 using Autodesk.Map.IM.Exchange.AddData.Utils;
-using Autodesk.Map.IM.Graphic.Geometry;
 using OSGeo.FDO.Geometry;
 using Autodesk.Map.IM.CIP;
 using Autodesk.Map.IM.CIP.Waypoints;
@@ -97,7 +96,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
 
                     throw;
                 }
-                catch (Exception e)
+                catch (System.Exception e)
                 {
                     if (this.Manager != null)
                     {
@@ -172,13 +171,13 @@ namespace Autodesk.Map.IM.Exchange.AddData
                     AcMapFeatureService acMapSv = AcMapServiceFactory.GetService(Autodesk.Gis.Map.Platform.ServiceType.FeatureService) as AcMapFeatureService;
                     var conn = acMapSv.GetFdoConnection(msResIdentifier);
 
-                    this._internalMsConnection = ModelingService.ClassFactory.GetModelingServiceInstance().FindConnection(conn);
+                    this._internalMsConnection = ClassFactory.GetModelingServiceInstance().FindConnection(conn);
 
                     if (this._internalMsConnection == null)
                     {
                         var modelEnabler = new ModelEnabler(this.TBConnection, conn);
                         modelEnabler.InitializeModelingService();
-                        this._internalMsConnection = ModelingService.ClassFactory.GetModelingServiceInstance().FindConnection(conn);
+                        this._internalMsConnection = ClassFactory.GetModelingServiceInstance().FindConnection(conn);
                     }
                 }
                 return this._internalMsConnection;

@@ -135,7 +135,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
             }
             else
             {
-                Exception ex = null;
+                System.Exception ex = null;
                 // Types are probed in list order and the first non-null result wins, so the order
                 // of registration decides ties.
                 foreach (Type dsType in _dsTypes)
@@ -162,7 +162,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                             // is kept for rethrowing.
                             ds = null;
                         }
-                        catch (Exception e)
+                        catch (System.Exception e)
                         {
                             ex = e;
                             ds = null;

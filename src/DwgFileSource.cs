@@ -159,7 +159,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
             {
                 newSource.InitializeCoordinateSystems();
             }
-            catch (Exception)
+            catch (System.Exception)
             {
             }
             CoordSysUtil.CopyCoordinateSystem(this, newSource);

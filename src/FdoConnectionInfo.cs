@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Autodesk.Map.IM.Collections.Generic;
-using Autodesk.Map.IM.Exchange.AddData.Exceptions;
 using OSGeo.FDO.Commands.Schema;
 using OSGeo.FDO.Connections;
 using OSGeo.FDO.Schema;
@@ -143,7 +142,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                         // exception from the retry reaches the caller and nothing is cached.
                         fdoSchemas = command.Execute();
                     }
-                    catch (Exception)
+                    catch (System.Exception)
                     {
                         using (IDescribeSchema tmpCmd = connection.CreateCommand(OSGeo.FDO.Commands.CommandType.DescribeSchema) as IDescribeSchema)
                         {
@@ -248,7 +247,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                     // if disposal throws.
                     CachedInfo = null;
                 }
-                catch (Exception)
+                catch (System.Exception)
                 {
                 }
             }
@@ -300,7 +299,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                                 }
                             }
                         }
-                        catch (Exception)
+                        catch (System.Exception)
                         {
                             //if query fails for any reason it may mean that this class still contains some
                             //unwanted metadata in the attribute definitions. For example question marks appended to geometry

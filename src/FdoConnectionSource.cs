@@ -22,7 +22,6 @@ using OSGeo.MapGuide;
 using OSGeo.FDO.Expression;
 using JetBrains.Annotations;
 using OSGeo.FDO.Geometry;
-using Autodesk.Map.IM.Graphic.Geometry;
 
 namespace Autodesk.Map.IM.Exchange.AddData
 {
@@ -90,7 +89,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
             {
                 result.InitializeCoordinateSystems();
             }
-            catch (Exception)
+            catch (System.Exception)
             {
                 // it's acceptable if coordinate system cannot be initialized, just a normal clone is required
             }

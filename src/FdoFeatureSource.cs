@@ -12,6 +12,7 @@ using Autodesk.Map.IM.Exchange.AddData;
 using Autodesk.Map.IM.Exchange.AddData.Framework;
 using Autodesk.Map.IM.Exchange.AddData.Context;
 using Autodesk.Map.IM.Exchange.AddData.Properties;
+using Autodesk.Map.IM.Exchange.AddData.Utils;
 using Autodesk.Map.IM.ModelEnabling;
 
 using OSGeo.MapGuide;

@@ -165,7 +165,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
             {
                 result.InitializeCoordinateSystems();
             }
-            catch (Exception)
+            catch (System.Exception)
             {
                 // it's acceptable if coordinate system cannot be initialized, just a normal clone is required
             }

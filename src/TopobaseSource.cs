@@ -538,7 +538,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
             {
                 this.InitializeCoordinateSystems();
             }
-            catch (Exception)
+            catch (System.Exception)
             {
                 // ignore error
             }

@@ -614,11 +614,11 @@ namespace Autodesk.Map.IM.Exchange.AddData
                             errorsFound = areaTopologyData.FindErrors() && areaTopologyData.HasFeatures;
                             break;
                         case TopologyType.Logical:
-                            DocumentPlugIn plugIn;
+                            TopologyExplorer.Logical.DocumentPlugIn plugIn;
                             // The logical checker is reached through the document plug-in. If that
                             // plug-in cannot be resolved for TBDocument, logicalTopologyData stays
                             // null for this topology.
-                            if (DocumentPlugIn.TryGetPlugIn(TBDocument, out plugIn))
+                            if (TopologyExplorer.Logical.DocumentPlugIn.TryGetPlugIn(TBDocument, out plugIn))
                             {
                                 //perimeter is not relevant for reporting the errors here
                                 logicalTopologyData = plugIn.FindErrorsForLogicalTopology((Autodesk.Map.IM.Data.Doc.Topologies.LogicalTopology)topology, (JobPerimeter)null, (IStatusDisplay)null);

@@ -159,12 +159,12 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
             {
                 // A missing source or target is treated as a hard error here, whereas the instance
                 // methods return null for it.
-                throw new Exception(Resources.NoDataSourceSpecified);
+                throw new System.Exception(Resources.NoDataSourceSpecified);
             }
 
             if (dataTarget == null)
             {
-                throw new Exception(Resources.NoDataTargetSpecified);
+                throw new System.Exception(Resources.NoDataTargetSpecified);
             }
 
             syncService = new SyncService();
@@ -176,7 +176,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
             // for extract and merge back together.
             if (extractSchema == null || extractSchema.MappingClasses.Count == 0)
             {
-                throw new Exception(Resources.UndefinedInputMappingRules);
+                throw new System.Exception(Resources.UndefinedInputMappingRules);
             }
 
             // This changes the caller's source mapping objects, because the schema names are set
@@ -185,7 +185,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
             MappingSchema mergeBackSchema = dataSource.ReverseSchemaMapping;
             if (mergeBackSchema == null || mergeBackSchema.MappingClasses.Count == 0)
             {
-                throw new Exception(Resources.UndefinedInputMappingRules);
+                throw new System.Exception(Resources.UndefinedInputMappingRules);
             }
             mergeBackSchema.SourceSchemaName = "IndustryModelSchema";
 
@@ -597,7 +597,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                 featureReader = syncService.ModifiedFeatures;
                 while (featureReader.ReadNext())
                 {
-                    Exception exception = featureReader.ErrorState;
+                    System.Exception exception = featureReader.ErrorState;
                     if (exception != null)
                     {
                         ManagedInternal.ErrorStackWrapper.ErrorStack.Push(Resources.MergeFeatureError);

@@ -9,6 +9,7 @@ using OSGeo.FDO.Schema;
 using Attribute = Autodesk.Map.IM.Data.Attribute;
 using DataType = Autodesk.Map.IM.Data.DataType;
 using FdoDataType = OSGeo.FDO.Schema.DataType;
+using FeatureClass = Autodesk.Map.IM.Data.FeatureClass;
 
 namespace Autodesk.Map.IM.Exchange.AddData.Utils
 {
