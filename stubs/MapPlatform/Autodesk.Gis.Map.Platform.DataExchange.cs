@@ -11,6 +11,10 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
 {
     public class DataExchangeService : IDisposable
     {
+        // Raised by Execute for each copied feature: source class, source identity, target class,
+        // target identity (the sync engine records extracted features through it).
+        internal event Action<string, long, string, long> FeatureCopied;
+
         public DataExchangeService()
         {
         }

@@ -34,6 +34,13 @@ namespace Autodesk.Gis.Map.SpatialReferenceMgd
 
     public static class CoordinateSystemUtility
     {
+        // Reprojects a WKB geometry; each system is given as a code or as WKT. The exchange engine
+        // calls it when the source's and the target's systems differ.
+        internal static byte[] TransformGeometry(byte[] wkb, string fromCs, string toCs)
+        {
+            throw new NotSupportedException();
+        }
+
         public static string AdskIdToWkt(string adskId)
         {
             throw new NotSupportedException();

@@ -40,11 +40,28 @@ namespace OSGeo.MapGuide
 
     public class MgResourceIdentifier
     {
+        private readonly string resource;
+
         public MgResourceIdentifier(string resource)
         {
+            this.resource = resource;
         }
 
-        public string Name { get { throw new NotSupportedException(); } }
+        // Library://Folder/Name.FeatureSource names Name.
+        public string Name
+        {
+            get
+            {
+                string name = this.resource.Substring(this.resource.LastIndexOf('/') + 1);
+                int dot = name.LastIndexOf('.');
+                return dot > 0 ? name.Substring(0, dot) : name;
+            }
+        }
+
+        public override string ToString()
+        {
+            return this.resource;
+        }
     }
 
     public class MgResourceService : MgService
