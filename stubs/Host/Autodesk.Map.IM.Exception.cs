@@ -15,14 +15,17 @@ namespace Autodesk.Map.IM.Exception
         }
 
         public IndustryModelException(string message)
+            : base(message)
         {
         }
 
         public IndustryModelException(string message, System.Exception innerException)
+            : base(message, innerException)
         {
         }
 
-        protected virtual Response? FixedResponse { get { throw new NotSupportedException(); } }
+        // The response the host takes without asking the user; none unless a subclass fixes one.
+        protected virtual Response? FixedResponse { get { return null; } }
     }
 
     public enum Response
