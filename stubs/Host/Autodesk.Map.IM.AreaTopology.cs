@@ -13,7 +13,7 @@ namespace Autodesk.Map.IM.AreaTopology
 
         public void InitializeTopology(Autodesk.Map.IM.Data.Doc.Topologies.AreaTopology topology, IStatusDisplay statusDisplay)
         {
-            throw new NotSupportedException();
+            topology.IsInitialized = true;
         }
 
         public void Dispose()

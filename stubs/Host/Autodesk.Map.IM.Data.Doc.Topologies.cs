@@ -6,20 +6,52 @@ namespace Autodesk.Map.IM.Data.Doc.Topologies
 {
     public class AreaTopology : Topology
     {
-
+        internal AreaTopology(TBConnection connection, string name, IList<Autodesk.Map.IM.Data.FeatureClass> definingFeatureClasses)
+            : base(connection, name, TopologyType.Area, definingFeatureClasses)
+        {
+        }
     }
 
     public class LogicalTopology : Topology
     {
-
+        internal LogicalTopology(TBConnection connection, string name, IList<Autodesk.Map.IM.Data.FeatureClass> definingFeatureClasses)
+            : base(connection, name, TopologyType.Logical, definingFeatureClasses)
+        {
+        }
     }
 
+    // A topology of the model file (a row group of TB_TOPOLOGY). Nothing in the model file names
+    // support classes (the helper classes a topology keeps for itself), so there are none.
     public class Topology
     {
-        public IEnumerable<Autodesk.Map.IM.Data.FeatureClass> DefiningFeatureClasses { get { throw new NotSupportedException(); } }
+        private readonly IList<Autodesk.Map.IM.Data.FeatureClass> definingFeatureClasses;
 
-        public IEnumerable<Autodesk.Map.IM.Data.FeatureClass> SupportFeatureClasses { get { throw new NotSupportedException(); } }
+        internal Topology(TBConnection connection, string name, TopologyType type, IList<Autodesk.Map.IM.Data.FeatureClass> definingFeatureClasses)
+        {
+            this.Connection = connection;
+            this.Name = name;
+            this.Type = type;
+            this.definingFeatureClasses = definingFeatureClasses;
+        }
 
-        public TopologyType Type { get { throw new NotSupportedException(); } }
+        // The model database the topology belongs to.
+        internal TBConnection Connection { get; }
+
+        internal string Name { get; }
+
+        // Set by the maintenance's InitializeTopology.
+        internal bool IsInitialized { get; set; }
+
+        public IEnumerable<Autodesk.Map.IM.Data.FeatureClass> DefiningFeatureClasses
+        {
+            get { return new System.Collections.ObjectModel.ReadOnlyCollection<Autodesk.Map.IM.Data.FeatureClass>(this.definingFeatureClasses); }
+        }
+
+        public IEnumerable<Autodesk.Map.IM.Data.FeatureClass> SupportFeatureClasses
+        {
+            get { return Array.Empty<Autodesk.Map.IM.Data.FeatureClass>(); }
+        }
+
+        public TopologyType Type { get; }
     }
 }

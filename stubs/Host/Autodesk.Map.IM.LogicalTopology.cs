@@ -12,9 +12,10 @@ namespace Autodesk.Map.IM.LogicalTopology
         {
         }
 
+        // The logic (sources and targets of the network) may be null: none is registered here.
         public void InitializeTopology(Autodesk.Map.IM.Data.Doc.Topologies.LogicalTopology topology, ITopologyInitializationLogic logic, IStatusDisplay statusDisplay)
         {
-            throw new NotSupportedException();
+            topology.IsInitialized = true;
         }
 
         public void Dispose()

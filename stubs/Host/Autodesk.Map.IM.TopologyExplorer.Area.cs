@@ -1,21 +1,49 @@
 // Stand-in for the outside namespace Autodesk.Map.IM.TopologyExplorer.Area.
 using System;
 using System.Collections.Generic;
+using Autodesk.Map.IM.Data;
+using Autodesk.Map.IM.Data.Doc.Topologies;
 
 namespace Autodesk.Map.IM.TopologyExplorer.Area
 {
     public class AreaTopologyCheckerData
     {
-        public bool HasFeatures { get { throw new NotSupportedException(); } }
+        private TopologyCheck check;
+
+        private AreaTopologyCheckerData(Autodesk.Map.IM.Data.Doc.Topologies.AreaTopology topology)
+        {
+            this.Topology = topology;
+        }
+
+        internal Autodesk.Map.IM.Data.Doc.Topologies.AreaTopology Topology { get; }
+
+        // The features without geometry, by defining class, once FindErrors has run.
+        internal IDictionary<Autodesk.Map.IM.Data.FeatureClass, List<Dictionary<string, object>>> Errors
+        {
+            get { return this.check == null ? null : this.check.Errors; }
+        }
+
+        public bool HasFeatures
+        {
+            get
+            {
+                if (this.check == null)
+                {
+                    this.check = TopologyStore.Check(this.Topology);
+                }
+                return this.check.FeatureCount != 0;
+            }
+        }
 
         public bool FindErrors()
         {
-            throw new NotSupportedException();
+            this.check = TopologyStore.Check(this.Topology);
+            return this.check.Errors.Count != 0;
         }
 
         public static AreaTopologyCheckerData GetAreaTopologyExplorerData(Autodesk.Map.IM.Data.Doc.Topologies.AreaTopology topology)
         {
-            throw new NotSupportedException();
+            return new AreaTopologyCheckerData(topology);
         }
     }
 }

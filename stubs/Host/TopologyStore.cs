@@ -1,0 +1,143 @@
+// Stand-in support for the host's topologies: reads them from a model file's TB_TOPOLOGY table and checks their features.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Autodesk.Gis.Map.Platform;
+using Microsoft.Data.Sqlite;
+using OSGeo.FDO.Commands.Schema;
+using OSGeo.FDO.Connections;
+using OSGeo.FDO.Schema;
+
+namespace Autodesk.Map.IM.Data.Doc.Topologies
+{
+    internal static class TopologyStore
+    {
+        private const string TableName = "TB_TOPOLOGY";
+
+        private static readonly ConditionalWeakTable<TBConnection, List<Topology>> topologies = new ConditionalWeakTable<TBConnection, List<Topology>>();
+
+        // The topologies of the connection's model file, read once per connection so that their
+        // state (initialized) lasts as long as the connection.
+        internal static IEnumerable<Topology> Get(TBConnection connection)
+        {
+            return topologies.GetValue(connection, Read);
+        }
+
+        // TB_TOPOLOGY(NAME, TYPE, FEATURE_CLASS) holds a row per defining feature class; the
+        // topologies come in the order of their first row. No table: no topologies.
+        private static List<Topology> Read(TBConnection connection)
+        {
+            List<Topology> result = new List<Topology>();
+            IConnectionImp fdo = GetFdoConnection(connection);
+            if (!HasTable(fdo, TableName))
+            {
+                return result;
+            }
+
+            List<string> names = new List<string>();
+            Dictionary<string, TopologyType> types = new Dictionary<string, TopologyType>();
+            Dictionary<string, List<Autodesk.Map.IM.Data.FeatureClass>> classes = new Dictionary<string, List<Autodesk.Map.IM.Data.FeatureClass>>();
+            foreach (Dictionary<string, object> row in fdo.ReadRows(TableName, null))
+            {
+                string name = Convert.ToString(row["NAME"]);
+                if (!classes.ContainsKey(name))
+                {
+                    names.Add(name);
+                    types.Add(name, (TopologyType)Enum.Parse(typeof(TopologyType), Convert.ToString(row["TYPE"]), true));
+                    classes.Add(name, new List<Autodesk.Map.IM.Data.FeatureClass>());
+                }
+
+                Autodesk.Map.IM.Data.FeatureClass featureClass = connection.FeatureClasses.Get(Convert.ToString(row["FEATURE_CLASS"]));
+                if (featureClass != null && !classes[name].Contains(featureClass))
+                {
+                    classes[name].Add(featureClass);
+                }
+            }
+
+            foreach (string name in names)
+            {
+                switch (types[name])
+                {
+                    case TopologyType.Area:
+                        result.Add(new AreaTopology(connection, name, classes[name]));
+                        break;
+                    case TopologyType.Logical:
+                        result.Add(new LogicalTopology(connection, name, classes[name]));
+                        break;
+                    default:
+                        result.Add(new Topology(connection, name, types[name], classes[name]));
+                        break;
+                }
+            }
+            return result;
+        }
+
+        // Reads the features of the topology's defining classes: a feature of a class with a
+        // geometry property whose geometry is null is an error.
+        internal static TopologyCheck Check(Topology topology)
+        {
+            IConnectionImp fdo = GetFdoConnection(topology.Connection);
+            TopologyCheck check = new TopologyCheck();
+            foreach (Autodesk.Map.IM.Data.FeatureClass featureClass in topology.DefiningFeatureClasses)
+            {
+                string geometryName = GetGeometryPropertyName(fdo, featureClass.Name);
+                List<Dictionary<string, object>> rows = fdo.ReadRows(featureClass.Name, null);
+                check.FeatureCount += rows.Count;
+                if (geometryName == null)
+                {
+                    continue;
+                }
+
+                List<Dictionary<string, object>> withoutGeometry = rows.FindAll(row => !row.TryGetValue(geometryName, out object value) || value == null);
+                if (withoutGeometry.Count != 0)
+                {
+                    check.Errors.Add(featureClass, withoutGeometry);
+                }
+            }
+            return check;
+        }
+
+        // The document's database as the map's feature source.
+        private static IConnectionImp GetFdoConnection(TBConnection connection)
+        {
+            AcMapFeatureService service = (AcMapFeatureService)AcMapServiceFactory.GetService(ServiceType.FeatureService);
+            return (IConnectionImp)service.GetFdoConnection(connection.FeatureSource);
+        }
+
+        private static bool HasTable(IConnectionImp fdo, string tableName)
+        {
+            using (SqliteCommand command = fdo.Sqlite.CreateCommand())
+            {
+                command.Transaction = fdo.Transaction;
+                command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = $name COLLATE NOCASE";
+                command.Parameters.AddWithValue("$name", tableName);
+                return Convert.ToInt64(command.ExecuteScalar()) != 0;
+            }
+        }
+
+        private static string GetGeometryPropertyName(IConnectionImp fdo, string className)
+        {
+            using (IDescribeSchema describe = (IDescribeSchema)fdo.CreateCommand(OSGeo.FDO.Commands.CommandType.DescribeSchema))
+            {
+                foreach (FeatureSchema schema in describe.Execute())
+                {
+                    if (schema.Classes.Contains(className))
+                    {
+                        OSGeo.FDO.Schema.FeatureClass featureClass = schema.Classes[className] as OSGeo.FDO.Schema.FeatureClass;
+                        return featureClass == null || featureClass.GeometryProperty == null ? null : featureClass.GeometryProperty.Name;
+                    }
+                }
+            }
+            return null;
+        }
+    }
+
+    // What a checker found in a topology's defining classes.
+    internal class TopologyCheck
+    {
+        internal int FeatureCount { get; set; }
+
+        // The features without geometry, by class; a class without such features is left out.
+        internal Dictionary<Autodesk.Map.IM.Data.FeatureClass, List<Dictionary<string, object>>> Errors { get; } = new Dictionary<Autodesk.Map.IM.Data.FeatureClass, List<Dictionary<string, object>>>();
+    }
+}
