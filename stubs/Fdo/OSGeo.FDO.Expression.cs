@@ -330,6 +330,10 @@ namespace OSGeo.FDO.Expression
 
     public class GeometryValue : ValueExpression, IDisposable
     {
+        internal GeometryValue()
+        {
+        }
+
         internal GeometryValue(byte[] geometry)
         {
             this.Geometry = geometry;
