@@ -11,8 +11,8 @@ namespace OSGeo.FDO.Commands
         CommandType_GetSpatialContexts,
         CommandType_Select,
         CommandType_SelectAggregates,
-        DescribeSchema,
-        Select,
+        DescribeSchema = CommandType_DescribeSchema,
+        Select = CommandType_Select,
     }
 
     public interface ICommand : IDisposable
@@ -22,15 +22,25 @@ namespace OSGeo.FDO.Commands
 
     public class IdentifierCollection
     {
+        internal readonly List<Identifier> Items = new List<Identifier>();
+
         public void Add(Identifier value)
         {
-            throw new NotSupportedException();
+            this.Items.Add(value);
         }
     }
 
     public class PropertyValue : IDisposable
     {
-        public ValueExpression Value { get { throw new NotSupportedException(); } }
+        internal PropertyValue(string name, ValueExpression value)
+        {
+            this.Name = name;
+            this.Value = value;
+        }
+
+        internal string Name { get; private set; }
+
+        public ValueExpression Value { get; private set; }
 
         public void Dispose()
         {
@@ -39,9 +49,12 @@ namespace OSGeo.FDO.Commands
 
     public class PropertyValueCollection : IDisposable
     {
+        internal readonly List<PropertyValue> Items = new List<PropertyValue>();
+
+        // The value of the property with that name (without case), or null when there is none.
         public PropertyValue FindItem(string name)
         {
-            throw new NotSupportedException();
+            return this.Items.Find(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         public void Dispose()

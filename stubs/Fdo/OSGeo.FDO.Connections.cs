@@ -1,7 +1,13 @@
 // Stand-in for the outside namespace OSGeo.FDO.Connections.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.Data.Sqlite;
 using OSGeo.FDO.Commands;
+using OSGeo.FDO.Commands.Feature;
+using OSGeo.FDO.Commands.Schema;
+using OSGeo.FDO.Commands.SpatialContext;
 using OSGeo.FDO.Connections.Capabilities;
 
 namespace OSGeo.FDO.Connections
@@ -31,65 +37,306 @@ namespace OSGeo.FDO.Connections
         void Open();
     }
 
+    // A connection to a SQLite file named by the connection string's File property.
     public class IConnectionImp : OSGeo.FDO.Connections.IConnection
     {
+        internal const string Provider = "OSGeo.SQLite";
+        internal const string Version = "1.0";
+
+        private SqliteConnection sqlite;
+
+        public IConnectionImp()
+        {
+        }
+
+        // The drawing enabler hands over a native handle; here the drawing is served through this
+        // same SQLite store, so the handle names nothing to hold.
+        public IConnectionImp(IntPtr handle, bool autoDelete)
+        {
+        }
+
         // The stand-in's own access to the store, for the other stand-ins (host database, exchange
         // and sync engines). Rows are keyed by column name without case; geometry values are WKB.
-        internal Microsoft.Data.Sqlite.SqliteConnection Sqlite { get { throw new NotSupportedException(); } }
+        internal Microsoft.Data.Sqlite.SqliteConnection Sqlite
+        {
+            get
+            {
+                if (this.sqlite == null)
+                {
+                    throw new InvalidOperationException("The connection is not open.");
+                }
+                return this.sqlite;
+            }
+        }
 
         // The transaction that every command of this connection joins while it is set.
         internal Microsoft.Data.Sqlite.SqliteTransaction Transaction { get; set; }
 
-        internal List<Dictionary<string, object>> ReadRows(string className, OSGeo.FDO.Filter.Filter filter)
+        // A command on the SQLite connection that joins the transaction while it is open.
+        internal SqliteCommand NewCommand(string sql)
         {
-            throw new NotSupportedException();
+            SqliteCommand command = this.Sqlite.CreateCommand();
+            command.CommandText = sql;
+            if (this.Transaction != null && this.Transaction.Connection != null)
+            {
+                command.Transaction = this.Transaction;
+            }
+            return command;
         }
 
+        internal List<Dictionary<string, object>> ReadRows(string className, OSGeo.FDO.Filter.Filter filter)
+        {
+            return ReadRowIds(SqliteStore.TableName(className), filter).Select(r => r.Value).ToList();
+        }
+
+        // The rows of a table (or just the given columns), each with its row id, that pass the filter.
+        internal List<KeyValuePair<long, Dictionary<string, object>>> ReadRowIds(string table, OSGeo.FDO.Filter.Filter filter, IList<string> columnNames = null, bool distinct = false)
+        {
+            List<SqliteColumn> columns = SqliteStore.Columns(this, table);
+            List<SqliteColumn> selected = columns;
+            if (columnNames != null && columnNames.Count > 0)
+            {
+                selected = columnNames.Select(n => columns.Find(c => string.Equals(c.Name, n, StringComparison.OrdinalIgnoreCase))
+                    ?? throw new InvalidOperationException(string.Format("There is no property {0} in {1}.", n, table))).ToList();
+            }
+            string list = string.Join(", ", selected.Select(c => SqliteStore.Quote(c.Name)));
+            string sql = distinct
+                ? string.Format("SELECT DISTINCT 0, {0} FROM {1}", list, SqliteStore.Quote(table))
+                : string.Format("SELECT rowid, {0} FROM {1}", list, SqliteStore.Quote(table));
+            List<KeyValuePair<long, Dictionary<string, object>>> rows = new List<KeyValuePair<long, Dictionary<string, object>>>();
+            using (SqliteCommand command = NewCommand(sql))
+            using (SqliteDataReader reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    Dictionary<string, object> row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                    for (int i = 0; i < selected.Count; i++)
+                    {
+                        row[selected[i].Name] = SqliteStore.FromStore(reader.GetValue(i + 1), selected[i]);
+                    }
+                    if (filter == null || OSGeo.FDO.Expression.ExpressionEngine.Matches(filter, row))
+                    {
+                        rows.Add(new KeyValuePair<long, Dictionary<string, object>>(reader.GetInt64(0), row));
+                    }
+                }
+            }
+            return rows;
+        }
+
+        // Inserts a row and gives its row id, which is the identity of an INTEGER PRIMARY KEY.
         internal long Insert(string className, IDictionary<string, object> values)
         {
-            throw new NotSupportedException();
+            string table = SqliteStore.Quote(SqliteStore.TableName(className));
+            string sql = values.Count == 0
+                ? string.Format("INSERT INTO {0} DEFAULT VALUES", table)
+                : string.Format("INSERT INTO {0} ({1}) VALUES ({2})", table,
+                    string.Join(", ", values.Keys.Select(SqliteStore.Quote)),
+                    string.Join(", ", Enumerable.Range(0, values.Count).Select(i => "$p" + i)));
+            using (SqliteCommand command = NewCommand(sql))
+            {
+                AddParameters(command, values.Values);
+                command.ExecuteNonQuery();
+            }
+            using (SqliteCommand command = NewCommand("SELECT last_insert_rowid()"))
+            {
+                return (long)command.ExecuteScalar();
+            }
         }
 
         internal int Update(string className, IDictionary<string, object> values, OSGeo.FDO.Filter.Filter filter)
         {
-            throw new NotSupportedException();
+            if (values.Count == 0)
+            {
+                return 0;
+            }
+            string sql = string.Format("UPDATE {0} SET {1} WHERE rowid = $rowid", SqliteStore.Quote(SqliteStore.TableName(className)),
+                string.Join(", ", values.Keys.Select((k, i) => SqliteStore.Quote(k) + " = $p" + i)));
+            return ForEachRow(className, filter, sql, values.Values);
         }
 
         internal int Delete(string className, OSGeo.FDO.Filter.Filter filter)
         {
-            throw new NotSupportedException();
+            string sql = string.Format("DELETE FROM {0} WHERE rowid = $rowid", SqliteStore.Quote(SqliteStore.TableName(className)));
+            return ForEachRow(className, filter, sql, new object[0]);
+        }
+
+        // Runs the statement once for each row that passes the filter (every row when it is null).
+        private int ForEachRow(string className, OSGeo.FDO.Filter.Filter filter, string sql, ICollection<object> values)
+        {
+            List<KeyValuePair<long, Dictionary<string, object>>> rows = ReadRowIds(SqliteStore.TableName(className), filter);
+            int count = 0;
+            using (SqliteCommand command = NewCommand(sql))
+            {
+                AddParameters(command, values);
+                SqliteParameter rowId = command.Parameters.Add("$rowid", SqliteType.Integer);
+                foreach (KeyValuePair<long, Dictionary<string, object>> row in rows)
+                {
+                    rowId.Value = row.Key;
+                    count += command.ExecuteNonQuery();
+                }
+            }
+            return count;
+        }
+
+        private static void AddParameters(SqliteCommand command, IEnumerable<object> values)
+        {
+            int i = 0;
+            foreach (object value in values)
+            {
+                command.Parameters.AddWithValue("$p" + i++, SqliteStore.ToStore(value));
+            }
         }
 
         public string ConnectionString { get; set; }
 
-        public void Open()
+        // The connection string's keys in its order, with their values.
+        internal List<KeyValuePair<string, string>> Properties
         {
-            throw new NotSupportedException();
+            get
+            {
+                List<KeyValuePair<string, string>> properties = new List<KeyValuePair<string, string>>();
+                foreach (string part in (this.ConnectionString ?? string.Empty).Split(';'))
+                {
+                    int equals = part.IndexOf('=');
+                    if (equals > 0)
+                    {
+                        properties.Add(new KeyValuePair<string, string>(part.Substring(0, equals).Trim(), part.Substring(equals + 1).Trim()));
+                    }
+                }
+                return properties;
+            }
         }
 
-        public ICommandCapabilities CommandCapabilities { get { throw new NotSupportedException(); } }
+        internal string GetProperty(string name)
+        {
+            return this.Properties.Where(p => string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase)).Select(p => p.Value).FirstOrDefault();
+        }
 
-        public IConnectionInfo ConnectionInfo { get { throw new NotSupportedException(); } }
+        // Opens the file named by File (read-only with ReadOnly=TRUE); a missing file, or one that
+        // is no SQLite database, fails here.
+        public void Open()
+        {
+            if (this.sqlite != null)
+            {
+                throw new InvalidOperationException("The connection is already open.");
+            }
+            string file = GetProperty("File");
+            if (string.IsNullOrEmpty(file))
+            {
+                throw new ArgumentException("The connection string names no File.");
+            }
+            if (!File.Exists(file))
+            {
+                throw new FileNotFoundException("The file does not exist.", file);
+            }
+            SqliteConnectionStringBuilder builder = new SqliteConnectionStringBuilder();
+            builder.DataSource = file;
+            builder.Mode = string.Equals(GetProperty("ReadOnly"), "TRUE", StringComparison.OrdinalIgnoreCase)
+                ? SqliteOpenMode.ReadOnly
+                : SqliteOpenMode.ReadWrite;
+            builder.Pooling = false;
+            SqliteConnection connection = new SqliteConnection(builder.ToString());
+            try
+            {
+                connection.Open();
+                using (SqliteCommand command = connection.CreateCommand())
+                {
+                    command.CommandText = "SELECT count(*) FROM sqlite_master";
+                    command.ExecuteScalar();
+                }
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
+            }
+            this.sqlite = connection;
+        }
 
-        public OSGeo.FDO.Connections.ConnectionState ConnectionState { get { throw new NotSupportedException(); } }
+        public ICommandCapabilities CommandCapabilities { get { return new Capabilities(); } }
+
+        public IConnectionInfo ConnectionInfo { get { return new Info(this); } }
+
+        public OSGeo.FDO.Connections.ConnectionState ConnectionState
+        {
+            get { return this.sqlite == null ? ConnectionState.ConnectionState_Closed : ConnectionState.ConnectionState_Open; }
+        }
 
         public void Close()
         {
-            throw new NotSupportedException();
+            if (this.sqlite != null)
+            {
+                this.sqlite.Dispose();
+                this.sqlite = null;
+                this.Transaction = null;
+            }
         }
 
         public ICommand CreateCommand(CommandType commandType)
         {
-            throw new NotSupportedException();
+            switch (commandType)
+            {
+                case CommandType.CommandType_Select:
+                    return new SelectCommand(this);
+                case CommandType.CommandType_SelectAggregates:
+                    return new SelectAggregatesCommand(this);
+                case CommandType.CommandType_DescribeSchema:
+                    return new DescribeSchemaCommand(this);
+                case CommandType.CommandType_GetSpatialContexts:
+                    return new GetSpatialContextsCommand(this);
+                default:
+                    throw new NotSupportedException(string.Format("The command {0} is not supported.", commandType));
+            }
         }
 
+        // SQLite writes each statement through (or with the open transaction's commit): nothing waits.
         public void Flush()
         {
-            throw new NotSupportedException();
         }
 
         public void Dispose()
         {
+            Close();
+        }
+
+        private sealed class Capabilities : ICommandCapabilities
+        {
+            public bool SupportsSelectDistinct()
+            {
+                return true;
+            }
+        }
+
+        private sealed class Info : IConnectionInfo, IConnectionPropertyDictionary
+        {
+            private readonly IConnectionImp connection;
+
+            internal Info(IConnectionImp connection)
+            {
+                this.connection = connection;
+            }
+
+            public IConnectionPropertyDictionary ConnectionProperties { get { return this; } }
+
+            public string ProviderName { get { return Provider + "." + Version; } }
+
+            public string ProviderVersion { get { return Version; } }
+
+            public string[] PropertyNames
+            {
+                get { return this.connection.Properties.Select(p => p.Key).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(); }
+            }
+
+            public string GetProperty(string name)
+            {
+                return this.connection.GetProperty(name);
+            }
+
+            // A password is protected: it is kept out of strings that are shown or saved.
+            public bool IsPropertyProtected(string name)
+            {
+                return string.Equals(name, "Password", StringComparison.OrdinalIgnoreCase);
+            }
         }
     }
 

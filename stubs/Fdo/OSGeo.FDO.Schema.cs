@@ -6,40 +6,65 @@ namespace OSGeo.FDO.Schema
 {
     public class AssociationPropertyDefinition : PropertyDefinition
     {
-        public bool IsReadOnly { get { throw new NotSupportedException(); } }
+        internal AssociationPropertyDefinition(string name, string description)
+            : base(name, description, PropertyType.PropertyType_AssociationProperty)
+        {
+        }
+
+        public bool IsReadOnly { get; internal set; }
     }
 
     public class ClassCollection : IEnumerable<ClassDefinition>
     {
-        public int Count { get { throw new NotSupportedException(); } }
+        private readonly List<ClassDefinition> items = new List<ClassDefinition>();
+        private readonly FeatureSchema owner;
 
-        public ClassDefinition this[string name] { get { throw new NotSupportedException(); } }
+        internal ClassCollection(FeatureSchema owner)
+        {
+            this.owner = owner;
+        }
 
-        public ClassDefinition this[int index] { get { throw new NotSupportedException(); } }
+        public int Count { get { return this.items.Count; } }
+
+        public ClassDefinition this[string name]
+        {
+            get
+            {
+                ClassDefinition found = this.items.Find(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (found == null)
+                {
+                    throw new KeyNotFoundException(string.Format("Class '{0}' not found.", name));
+                }
+                return found;
+            }
+        }
+
+        public ClassDefinition this[int index] { get { return this.items[index]; } }
 
         public void Add(ClassDefinition value)
         {
-            throw new NotSupportedException();
+            value.Schema = this.owner;
+            this.items.Add(value);
         }
 
         public bool Contains(string name)
         {
-            throw new NotSupportedException();
+            return this.items.Exists(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         public IEnumerator<ClassDefinition> GetEnumerator()
         {
-            throw new NotSupportedException();
+            return this.items.GetEnumerator();
         }
 
         public void Remove(ClassDefinition value)
         {
-            throw new NotSupportedException();
+            this.items.Remove(value);
         }
 
         public void RemoveAt(int index)
         {
-            throw new NotSupportedException();
+            this.items.RemoveAt(index);
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -50,17 +75,36 @@ namespace OSGeo.FDO.Schema
 
     public abstract class ClassDefinition : IDisposable
     {
+        internal ClassDefinition(string name, string description)
+        {
+            this.Name = name;
+            this.Description = description;
+            this.Properties = new PropertyDefinitionCollection();
+            this.IdentityProperties = new List<DataPropertyDefinition>();
+        }
+
         public bool IsAbstract { get; set; }
 
-        public string Name { get { throw new NotSupportedException(); } }
+        public string Name { get; private set; }
 
-        public PropertyDefinitionCollection Properties { get { throw new NotSupportedException(); } }
+        internal string Description { get; private set; }
 
-        public string QualifiedName { get { throw new NotSupportedException(); } }
+        public PropertyDefinitionCollection Properties { get; private set; }
 
+        // The properties that identify a feature (the table's primary key), also held in Properties.
+        internal List<DataPropertyDefinition> IdentityProperties { get; private set; }
+
+        internal FeatureSchema Schema { get; set; }
+
+        public string QualifiedName
+        {
+            get { return this.Schema == null ? this.Name : this.Schema.Name + ":" + this.Name; }
+        }
+
+        // Classes here derive from no other class, so there are no inherited properties.
         public ReadOnlyPropertyDefinitionCollection GetBaseProperties()
         {
-            throw new NotSupportedException();
+            return new ReadOnlyPropertyDefinitionCollection(new List<PropertyDefinition>());
         }
 
         public void Dispose()
@@ -68,10 +112,21 @@ namespace OSGeo.FDO.Schema
         }
     }
 
+    // A class without geometry (a plain table).
+    internal class Class : ClassDefinition
+    {
+        internal Class(string name, string description)
+            : base(name, description)
+        {
+        }
+    }
+
     public class DataPropertyDefinition : PropertyDefinition
     {
         public DataPropertyDefinition(string name, string description)
+            : base(name, description, PropertyType.PropertyType_DataProperty)
         {
+            this.Nullable = true;
         }
 
         public OSGeo.FDO.Schema.DataType DataType { get; set; }
@@ -82,11 +137,11 @@ namespace OSGeo.FDO.Schema
 
         public int Length { get; set; }
 
-        public bool Nullable { set { throw new NotSupportedException(); } }
+        public bool Nullable { internal get; set; }
 
         public int Precision { get; set; }
 
-        public bool ReadOnly { get { throw new NotSupportedException(); } }
+        public bool ReadOnly { get; internal set; }
 
         public int Scale { get; set; }
     }
@@ -110,6 +165,7 @@ namespace OSGeo.FDO.Schema
     public class FeatureClass : ClassDefinition
     {
         public FeatureClass(string name, string description)
+            : base(name, description)
         {
         }
 
@@ -120,33 +176,56 @@ namespace OSGeo.FDO.Schema
     {
         public FeatureSchema(string name, string description)
         {
+            this.Name = name;
+            this.Description = description;
+            this.Classes = new ClassCollection(this);
         }
 
-        public ClassCollection Classes { get { throw new NotSupportedException(); } }
+        public ClassCollection Classes { get; private set; }
 
-        public string Name { get { throw new NotSupportedException(); } }
+        public string Name { get; private set; }
 
+        internal string Description { get; private set; }
+
+        // Schema objects keep no pending state: every change is already in effect.
         public void AcceptChanges()
         {
-            throw new NotSupportedException();
         }
     }
 
     public class FeatureSchemaCollection : IEnumerable<FeatureSchema>
     {
+        private readonly List<FeatureSchema> items = new List<FeatureSchema>();
+
         public FeatureSchemaCollection(object parent)
         {
         }
 
-        public int Count { get { throw new NotSupportedException(); } }
+        public int Count { get { return this.items.Count; } }
 
-        public FeatureSchema this[string name] { get { throw new NotSupportedException(); } }
+        public FeatureSchema this[string name]
+        {
+            get
+            {
+                FeatureSchema found = this.items.Find(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (found == null)
+                {
+                    throw new KeyNotFoundException(string.Format("Schema '{0}' not found.", name));
+                }
+                return found;
+            }
+        }
 
-        public FeatureSchema this[int index] { get { throw new NotSupportedException(); } }
+        public FeatureSchema this[int index] { get { return this.items[index]; } }
+
+        internal void Add(FeatureSchema value)
+        {
+            this.items.Add(value);
+        }
 
         public bool Contains(string name)
         {
-            throw new NotSupportedException();
+            return this.items.Exists(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         public void Dispose()
@@ -155,7 +234,7 @@ namespace OSGeo.FDO.Schema
 
         public IEnumerator<FeatureSchema> GetEnumerator()
         {
-            throw new NotSupportedException();
+            return this.items.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -167,6 +246,7 @@ namespace OSGeo.FDO.Schema
     public class GeometricPropertyDefinition : PropertyDefinition, IDisposable
     {
         public GeometricPropertyDefinition(string name, string description)
+            : base(name, description, PropertyType.PropertyType_GeometricProperty)
         {
         }
 
@@ -178,7 +258,8 @@ namespace OSGeo.FDO.Schema
 
         public bool ReadOnly { get; set; }
 
-        public string SpatialContextAssociation { get { throw new NotSupportedException(); } }
+        // The name of the spatial context the geometry is in, or null when none is tied to it.
+        public string SpatialContextAssociation { get; internal set; }
 
         public OSGeo.FDO.Common.GeometryType[] SpecificGeometryTypes { get; set; }
 
@@ -189,36 +270,60 @@ namespace OSGeo.FDO.Schema
 
     public abstract class PropertyDefinition
     {
-        public string Description { get { throw new NotSupportedException(); } }
+        internal PropertyDefinition(string name, string description, PropertyType propertyType)
+        {
+            this.Name = name;
+            this.Description = description;
+            this.PropertyType = propertyType;
+        }
+
+        public string Description { get; private set; }
 
         public bool IsSystem { get; set; }
 
-        public string Name { get { throw new NotSupportedException(); } }
+        public string Name { get; private set; }
 
-        public PropertyType PropertyType { get { throw new NotSupportedException(); } }
+        public PropertyType PropertyType { get; private set; }
     }
 
     public class PropertyDefinitionCollection : IEnumerable<PropertyDefinition>
     {
-        public int Count { get { throw new NotSupportedException(); } }
+        private readonly List<PropertyDefinition> items = new List<PropertyDefinition>();
 
-        public PropertyDefinition this[int index] { get { throw new NotSupportedException(); } }
+        internal PropertyDefinitionCollection()
+        {
+        }
 
-        public PropertyDefinition this[string name] { get { throw new NotSupportedException(); } }
+        public int Count { get { return this.items.Count; } }
+
+        public PropertyDefinition this[int index] { get { return this.items[index]; } }
+
+        public PropertyDefinition this[string name]
+        {
+            get
+            {
+                PropertyDefinition found = this.items.Find(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (found == null)
+                {
+                    throw new KeyNotFoundException(string.Format("Property '{0}' not found.", name));
+                }
+                return found;
+            }
+        }
 
         public void Add(PropertyDefinition value)
         {
-            throw new NotSupportedException();
+            this.items.Add(value);
         }
 
         public bool Contains(string name)
         {
-            throw new NotSupportedException();
+            return this.items.Exists(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         public IEnumerator<PropertyDefinition> GetEnumerator()
         {
-            throw new NotSupportedException();
+            return this.items.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -237,9 +342,16 @@ namespace OSGeo.FDO.Schema
 
     public class ReadOnlyPropertyDefinitionCollection : IEnumerable<PropertyDefinition>
     {
+        private readonly List<PropertyDefinition> items;
+
+        internal ReadOnlyPropertyDefinitionCollection(List<PropertyDefinition> items)
+        {
+            this.items = items;
+        }
+
         public IEnumerator<PropertyDefinition> GetEnumerator()
         {
-            throw new NotSupportedException();
+            return this.items.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
