@@ -30,7 +30,17 @@ namespace OSGeo.FDO.Commands
 
     public class PropertyValue : IDisposable
     {
-        public ValueExpression Value { get { throw new NotSupportedException(); } }
+        private readonly ValueExpression value;
+
+        internal PropertyValue(string name, ValueExpression value)
+        {
+            this.Name = name;
+            this.value = value;
+        }
+
+        internal string Name { get; private set; }
+
+        public ValueExpression Value { get { return this.value; } }
 
         public void Dispose()
         {
@@ -39,9 +49,17 @@ namespace OSGeo.FDO.Commands
 
     public class PropertyValueCollection : IDisposable
     {
+        private readonly List<PropertyValue> items = new List<PropertyValue>();
+
+        internal void Add(PropertyValue value)
+        {
+            this.items.Add(value);
+        }
+
+        // The value of the named property (without case), or null.
         public PropertyValue FindItem(string name)
         {
-            throw new NotSupportedException();
+            return this.items.Find(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         public void Dispose()

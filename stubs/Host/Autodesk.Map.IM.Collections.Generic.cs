@@ -8,7 +8,6 @@ namespace Autodesk.Map.IM.Collections.Generic
     {
         public HashMap()
         {
-            throw new NotSupportedException();
         }
     }
 }

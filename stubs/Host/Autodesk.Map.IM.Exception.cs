@@ -6,6 +6,7 @@ namespace Autodesk.Map.IM.Exception
 {
     public enum CanHandleExceptionResult
     {
+        NotHandled,
     }
 
     public class IndustryModelException : System.Exception
@@ -15,14 +16,19 @@ namespace Autodesk.Map.IM.Exception
         }
 
         public IndustryModelException(string message)
+            : base(message)
         {
         }
 
         public IndustryModelException(string message, System.Exception innerException)
+            : base(message, innerException)
         {
         }
 
-        protected virtual Response? FixedResponse { get { throw new NotSupportedException(); } }
+        // The response the handling must give this exception, if it is fixed.
+        protected virtual Response? FixedResponse { get { return null; } }
+
+        internal Response? Response { get { return this.FixedResponse; } }
     }
 
     public enum Response

@@ -6,7 +6,14 @@ namespace Autodesk.Map.IM.FeatureRules
 {
     public class FeatureRulePlugInHandler
     {
-        public RuleEngine Engine { get { throw new NotSupportedException(); } }
+        private readonly RuleEngine engine;
+
+        internal FeatureRulePlugInHandler(RuleEngine engine)
+        {
+            this.engine = engine;
+        }
+
+        public RuleEngine Engine { get { return this.engine; } }
     }
 
     public interface IRuleEntity
@@ -14,21 +21,28 @@ namespace Autodesk.Map.IM.FeatureRules
 
     }
 
+    // The rules attached to one document.
     public class RuleEngine
     {
+        private readonly List<IRuleEntity> rules = new List<IRuleEntity>();
+
         public void AttachRule(IRuleEntity rule)
         {
-            throw new NotSupportedException();
+            if (!this.rules.Contains(rule))
+            {
+                this.rules.Add(rule);
+            }
         }
 
         public void DetachRules()
         {
-            throw new NotSupportedException();
+            this.rules.Clear();
         }
 
+        // A copy: detaching the rules leaves the returned collection as it was.
         public ICollection<IRuleEntity> GetRules()
         {
-            throw new NotSupportedException();
+            return new List<IRuleEntity>(this.rules);
         }
     }
 }

@@ -6,9 +6,13 @@ namespace Autodesk.Map.IM.Tools.Extensions
 {
     public static class CollectionExtensions
     {
+        // Adds the item unless the collection holds it already.
         public static void Put<T>(this ICollection<T> collection, T item)
         {
-            throw new NotSupportedException();
+            if (!collection.Contains(item))
+            {
+                collection.Add(item);
+            }
         }
     }
 }

@@ -4,20 +4,23 @@ using System.Collections.Generic;
 
 namespace Autodesk.Map.IM.Tools.Logging
 {
+    // Keeps the logged messages of every level in order, each as written.
     public class DefaultLogger
     {
+        private readonly List<string> messages = new List<string>();
+
         public DefaultLogger()
         {
         }
 
         public IEnumerable<string> GetAllMessages()
         {
-            throw new NotSupportedException();
+            return this.messages.ToArray();
         }
 
         public void Log(LogLevel level, string message)
         {
-            throw new NotSupportedException();
+            this.messages.Add(message);
         }
     }
 

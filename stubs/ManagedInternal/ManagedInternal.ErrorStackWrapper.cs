@@ -6,9 +6,15 @@ namespace ManagedInternal.ErrorStackWrapper
 {
     public static class ErrorStack
     {
+        // The pushed messages, the latest last.
+        internal static readonly List<string> Messages = new List<string>();
+
         public static void Push(string message)
         {
-            throw new NotSupportedException();
+            lock (Messages)
+            {
+                Messages.Add(message);
+            }
         }
     }
 }

@@ -1,16 +1,40 @@
 // Stand-in for the outside namespace Autodesk.Gis.Map.Platform.DataExchange.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Autodesk.Gis.Map.Platform.ModelingService;
+using Autodesk.Gis.Map.SpatialReferenceMgd;
 using OSGeo.FDO.Commands;
+using OSGeo.FDO.Commands.Schema;
 using OSGeo.FDO.Commands.SpatialContext;
+using OSGeo.FDO.Connections;
 using OSGeo.FDO.Expression;
 using OSGeo.FDO.Filter;
 using OSGeo.FDO.Schema;
 
 namespace Autodesk.Gis.Map.Platform.DataExchange
 {
+    // Copies features from the source connection into the target connection as the mapping
+    // schemas say.
     public class DataExchangeService : IDisposable
     {
+        private static readonly object GlobalLock = new object();
+
+        private static bool globalThreadLocking;
+
+        private readonly MappingSchemaCollection mappingSchemas = new MappingSchemaCollection();
+
+        private OSGeo.FDO.Connections.IConnection sourceConnection;
+
+        private OSGeo.FDO.Connections.IConnection targetConnection;
+
+        private ISpatialContextReader sourceSpatialContexts;
+
+        private string logFile;
+
         // Raised by Execute for each copied feature: source class, source identity, target class,
         // target identity (the sync engine records extracted features through it).
         internal event Action<string, long, string, long> FeatureCopied;
@@ -19,36 +43,59 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
         {
         }
 
-        public string LogFile { set { throw new NotSupportedException(); } }
+        public string LogFile { set { this.logFile = value; } }
 
-        public MappingSchemaCollection MappingSchemas { get { throw new NotSupportedException(); } }
+        public MappingSchemaCollection MappingSchemas { get { return this.mappingSchemas; } }
 
         public int Options { get; set; }
 
-        public OSGeo.FDO.Connections.IConnection SourceConnection { set { throw new NotSupportedException(); } }
+        public OSGeo.FDO.Connections.IConnection SourceConnection { set { this.sourceConnection = value; } }
 
-        public ISpatialContextReader SourceSpatialContexts { set { throw new NotSupportedException(); } }
+        // Replaces the spatial contexts that the source connection reports.
+        public ISpatialContextReader SourceSpatialContexts { set { this.sourceSpatialContexts = value; } }
 
-        public OSGeo.FDO.Connections.IConnection TargetConnection { set { throw new NotSupportedException(); } }
+        public OSGeo.FDO.Connections.IConnection TargetConnection { set { this.targetConnection = value; } }
 
+        // While on, one exchange runs at a time in the process.
         public static void EnableGlobalThreadLocking(bool enable)
         {
-            throw new NotSupportedException();
+            globalThreadLocking = enable;
         }
 
         public void Execute(int updateType)
         {
-            throw new NotSupportedException();
+            bool locked = false;
+            try
+            {
+                if (globalThreadLocking)
+                {
+                    Monitor.Enter(GlobalLock, ref locked);
+                }
+
+                this.Copy();
+            }
+            finally
+            {
+                if (locked)
+                {
+                    Monitor.Exit(GlobalLock);
+                }
+            }
         }
 
+        // Checks that both ends are set.
         public void Prepare()
         {
-            throw new NotSupportedException();
+            if (this.sourceConnection == null || this.targetConnection == null)
+            {
+                throw new InvalidOperationException("The exchange needs a source and a target connection.");
+            }
         }
 
+        // Utility feature classes (attribute and geometry halves of one class) are copied as their
+        // classes; the stand-in's databases have none.
         public void SetUtilityFeatureClassNames(IEnumerable<string> sourceAttributeFcNames, IEnumerable<string> sourceGeometryFcNames, IEnumerable<string> targetAttributeFcNames, IEnumerable<string> targetGeometryFcNames)
         {
-            throw new NotSupportedException();
         }
 
         public event Action<IFeatureEventArgs> FeatureInsertedEvent;
@@ -60,13 +107,298 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
         public void Dispose()
         {
         }
+
+        // The SQLite store behind a connection: the connection itself, or the feature-source
+        // connection a modeling connection was made over.
+        internal static IConnectionImp StoreOf(OSGeo.FDO.Connections.IConnection connection)
+        {
+            IConnectionImp store = connection as IConnectionImp;
+            Autodesk.Gis.Map.Platform.ModelingService.IConnection modeling = connection as Autodesk.Gis.Map.Platform.ModelingService.IConnection;
+            if (store == null && modeling != null)
+            {
+                IModelingService service = ClassFactory.GetModelingServiceInstance();
+                store = AcMapFeatureService.OpenConnections.OfType<IConnectionImp>().FirstOrDefault(c => service.FindConnection(c) == modeling);
+            }
+
+            if (store == null)
+            {
+                throw new InvalidOperationException("The connection reaches no data store.");
+            }
+
+            return store;
+        }
+
+        private void Copy()
+        {
+            this.Prepare();
+            IConnectionImp sourceStore = StoreOf(this.sourceConnection);
+            IConnectionImp targetStore = StoreOf(this.targetConnection);
+            FeatureSchemaCollection sourceSchemas = Describe(this.sourceConnection);
+            FeatureSchemaCollection targetSchemas = Describe(this.targetConnection);
+            Dictionary<string, string> sourceSystems = this.sourceSpatialContexts != null
+                ? ReadSystems(this.sourceSpatialContexts)
+                : ReadSystems(sourceStore);
+            Dictionary<string, string> targetSystems = ReadSystems(targetStore);
+
+            foreach (MappingSchema schema in this.mappingSchemas.Items)
+            {
+                foreach (MappingClass mappingClass in schema.MappingClasses)
+                {
+                    ClassDefinition sourceClass = FindClass(sourceSchemas, schema.SourceSchemaName, mappingClass.SourceClassName);
+                    ClassDefinition targetClass = FindClass(targetSchemas, schema.TargetSchemaName, mappingClass.TargetClassName);
+                    try
+                    {
+                        long count = this.CopyClass(schema, mappingClass, sourceStore, sourceClass, sourceSystems, targetStore, targetClass, targetSystems);
+                        this.Log("{0} -> {1}: {2} features copied.", sourceClass.Name, targetClass.Name, count);
+                    }
+                    catch (System.Exception e)
+                    {
+                        this.Log("{0} -> {1}: {2}", sourceClass.Name, targetClass.Name, e.Message);
+                        throw;
+                    }
+                }
+            }
+        }
+
+        private long CopyClass(
+            MappingSchema schema,
+            MappingClass mappingClass,
+            IConnectionImp sourceStore,
+            ClassDefinition sourceClass,
+            Dictionary<string, string> sourceSystems,
+            IConnectionImp targetStore,
+            ClassDefinition targetClass,
+            Dictionary<string, string> targetSystems)
+        {
+            GeometricPropertyDefinition sourceGeometry = GeometryOf(sourceClass);
+            GeometricPropertyDefinition targetGeometry = GeometryOf(targetClass);
+            string fromSystem = SystemOf(sourceGeometry, sourceSystems);
+            string toSystem = SystemOf(targetGeometry, targetSystems);
+            bool reproject = !string.IsNullOrEmpty(fromSystem) && !string.IsNullOrEmpty(toSystem) && fromSystem != toSystem;
+            DataPropertyDefinition sourceIdentity = sourceClass.Properties.OfType<DataPropertyDefinition>().FirstOrDefault(p => p.IsAutoGenerated);
+            OSGeo.FDO.Filter.Filter spatialFilter = SpatialFilterOf(schema, sourceGeometry);
+
+            long count = 0;
+            foreach (Dictionary<string, object> row in sourceStore.ReadRows(sourceClass.Name, mappingClass.Filter))
+            {
+                if (spatialFilter != null && !ExpressionEngine.Matches(spatialFilter, row))
+                {
+                    continue;
+                }
+
+                var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                foreach (MappingProperty mappingProperty in mappingClass.MappingProperties)
+                {
+                    object value = ValueOf(mappingProperty, row, sourceClass);
+                    bool isGeometry = targetGeometry != null && string.Equals(mappingProperty.TargetPropertyName, targetGeometry.Name, StringComparison.OrdinalIgnoreCase);
+                    if (isGeometry && reproject && value is byte[])
+                    {
+                        value = CoordinateSystemUtility.TransformGeometry((byte[])value, fromSystem, toSystem);
+                    }
+
+                    values[mappingProperty.TargetPropertyName] = value;
+                }
+
+                var args = new FeatureEventArgs(new Feature(targetClass, values, targetGeometry == null ? null : targetGeometry.Name));
+                if (this.FeatureToBeInsertedEvent != null)
+                {
+                    this.FeatureToBeInsertedEvent(args);
+                }
+
+                if (args.GetCancelled(null))
+                {
+                    continue;
+                }
+
+                long targetId = targetStore.Insert(targetClass.Name, values);
+                count++;
+                if (this.FeatureInsertedEvent != null)
+                {
+                    this.FeatureInsertedEvent(args);
+                }
+
+                if (this.ProgressEvent != null)
+                {
+                    this.ProgressEvent(new ProgressArgs(targetClass.Name, count));
+                }
+
+                if (this.FeatureCopied != null)
+                {
+                    object sourceId = sourceIdentity == null ? null : row[sourceIdentity.Name];
+                    this.FeatureCopied(sourceClass.Name, sourceId == null ? 0 : Convert.ToInt64(sourceId, CultureInfo.InvariantCulture), targetClass.Name, targetId);
+                }
+            }
+
+            return count;
+        }
+
+        // A target value comes from the source property, the expression on the source row, or the
+        // default value, in that order.
+        private static object ValueOf(MappingProperty mappingProperty, IDictionary<string, object> row, ClassDefinition sourceClass)
+        {
+            if (!string.IsNullOrEmpty(mappingProperty.SourcePropertyName))
+            {
+                object value;
+                if (!row.TryGetValue(mappingProperty.SourcePropertyName, out value))
+                {
+                    throw new InvalidOperationException(string.Format("The class {0} has no property {1}.", sourceClass.Name, mappingProperty.SourcePropertyName));
+                }
+
+                return value;
+            }
+
+            if (mappingProperty.Expression != null)
+            {
+                return ExpressionEngine.Evaluate(mappingProperty.Expression, row);
+            }
+
+            ValueExpression defaultValue = mappingProperty.DefaultValue as ValueExpression;
+            return defaultValue != null ? ExpressionEngine.FromValue(defaultValue) : mappingProperty.DefaultValue;
+        }
+
+        private static FeatureSchemaCollection Describe(OSGeo.FDO.Connections.IConnection connection)
+        {
+            using (IDescribeSchema command = (IDescribeSchema)connection.CreateCommand(CommandType.CommandType_DescribeSchema))
+            {
+                return command.Execute();
+            }
+        }
+
+        // The class by name ("Schema:Class" or "Class"), in the named schema when there is one.
+        private static ClassDefinition FindClass(FeatureSchemaCollection schemas, string schemaName, string className)
+        {
+            string name = className ?? string.Empty;
+            int colon = name.IndexOf(':');
+            if (colon >= 0)
+            {
+                schemaName = name.Substring(0, colon);
+                name = name.Substring(colon + 1);
+            }
+
+            foreach (FeatureSchema schema in schemas)
+            {
+                if ((string.IsNullOrEmpty(schemaName) || schema.Name == schemaName || schemas.Count == 1) && schema.Classes.Contains(name))
+                {
+                    return schema.Classes[name];
+                }
+            }
+
+            throw new InvalidOperationException(string.Format("There is no class {0} to exchange.", className));
+        }
+
+        private static GeometricPropertyDefinition GeometryOf(ClassDefinition classDefinition)
+        {
+            OSGeo.FDO.Schema.FeatureClass featureClass = classDefinition as OSGeo.FDO.Schema.FeatureClass;
+            return featureClass == null ? null : featureClass.GeometryProperty;
+        }
+
+        // Spatial context name to coordinate system (WKT when given, else its code).
+        private static Dictionary<string, string> ReadSystems(IConnectionImp store)
+        {
+            using (IGetSpatialContexts command = (IGetSpatialContexts)store.CreateCommand(CommandType.CommandType_GetSpatialContexts))
+            {
+                command.ActiveOnly = false;
+                using (ISpatialContextReader reader = command.Execute())
+                {
+                    return ReadSystems(reader);
+                }
+            }
+        }
+
+        private static Dictionary<string, string> ReadSystems(ISpatialContextReader reader)
+        {
+            var systems = new Dictionary<string, string>();
+            while (reader.ReadNext())
+            {
+                string system = reader.GetCoordinateSystemWkt();
+                systems[reader.GetName() ?? string.Empty] = string.IsNullOrEmpty(system) ? reader.GetCoordinateSystem() : system;
+            }
+
+            return systems;
+        }
+
+        // The system of a geometry property's spatial context, or of the only context there is.
+        private static string SystemOf(GeometricPropertyDefinition geometry, Dictionary<string, string> systems)
+        {
+            string system;
+            if (geometry == null)
+            {
+                return null;
+            }
+
+            if (geometry.SpatialContextAssociation != null && systems.TryGetValue(geometry.SpatialContextAssociation, out system))
+            {
+                return system;
+            }
+
+            return systems.Count == 1 ? systems.Values.First() : null;
+        }
+
+        // The schema's spatial filter (a geometry as WKT, or GeomFromText(...)) on the source's
+        // geometry property.
+        private static OSGeo.FDO.Filter.Filter SpatialFilterOf(MappingSchema schema, GeometricPropertyDefinition geometry)
+        {
+            SpatialOperations operation;
+            string text = schema.GetSpatialFilter(out operation);
+            if (string.IsNullOrEmpty(text) || geometry == null)
+            {
+                return null;
+            }
+
+            string shape = text.TrimStart().StartsWith("GeomFromText", StringComparison.OrdinalIgnoreCase)
+                ? text
+                : "GeomFromText('" + text + "')";
+            string keyword = operation.ToString().Substring("SpatialOperations_".Length).ToUpperInvariant();
+            return OSGeo.FDO.Filter.Filter.Parse(geometry.Name + " " + keyword + " " + shape);
+        }
+
+        private void Log(string format, params object[] args)
+        {
+            if (!string.IsNullOrEmpty(this.logFile))
+            {
+                File.AppendAllText(this.logFile, string.Format(CultureInfo.InvariantCulture, format, args) + Environment.NewLine);
+            }
+        }
     }
 
+    // A feature about to be inserted into, or inserted into, the target: the target class and the
+    // target values.
     public class Feature : IDisposable
     {
-        public ClassDefinition ClassDefinition { get { throw new NotSupportedException(); } }
+        private readonly ClassDefinition classDefinition;
 
-        public PropertyValueCollection PropertyValues { get { throw new NotSupportedException(); } }
+        private readonly IDictionary<string, object> values;
+
+        private readonly string geometryName;
+
+        internal Feature(ClassDefinition classDefinition, IDictionary<string, object> values, string geometryName)
+        {
+            this.classDefinition = classDefinition;
+            this.values = values;
+            this.geometryName = geometryName;
+        }
+
+        public ClassDefinition ClassDefinition { get { return this.classDefinition; } }
+
+        // The values as FDO values; the geometry property's value is a GeometryValue (WKB).
+        public PropertyValueCollection PropertyValues
+        {
+            get
+            {
+                var collection = new PropertyValueCollection();
+                foreach (KeyValuePair<string, object> value in this.values)
+                {
+                    ValueExpression expression = string.Equals(value.Key, this.geometryName, StringComparison.OrdinalIgnoreCase)
+                        ? new GeometryValue { Geometry = value.Value as byte[] }
+                        : ExpressionEngine.ToValue(value.Value);
+                    collection.Add(new PropertyValue(value.Key, expression));
+                }
+
+                return collection;
+            }
+        }
+
+        internal IDictionary<string, object> Values { get { return this.values; } }
 
         public void Dispose()
         {
@@ -90,17 +422,53 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
 
     }
 
+    // The arguments of FeatureToBeInsertedEvent and FeatureInsertedEvent: a handler of the first
+    // may cancel the feature, which is then not inserted.
+    internal class FeatureEventArgs : IFeatureToBeEventArgs, IFeatureEventArgs
+    {
+        internal FeatureEventArgs(Feature feature)
+        {
+            this.Feature = feature;
+        }
+
+        public Feature Feature { get; private set; }
+
+        internal bool Cancelled { get; set; }
+
+        public bool GetCancelled(OSGeo.FDO.Common.Exception feedbackException)
+        {
+            return this.Cancelled;
+        }
+    }
+
+    // Progress of the class being copied: the features inserted so far.
+    internal class ProgressArgs : IProgressArgs
+    {
+        internal ProgressArgs(string className, long count)
+        {
+            this.ClassName = className;
+            this.Count = count;
+        }
+
+        internal string ClassName { get; private set; }
+
+        internal long Count { get; private set; }
+    }
+
     public class MappingClass
     {
+        private readonly MappingPropertyCollection mappingProperties = new MappingPropertyCollection();
+
         public MappingClass()
         {
         }
 
         public OSGeo.FDO.Filter.Filter Filter { get; set; }
 
-        public MappingPropertyCollection MappingProperties { get { throw new NotSupportedException(); } }
+        public MappingPropertyCollection MappingProperties { get { return this.mappingProperties; } }
 
-        public OSGeo.FDO.Filter.Filter ReverseFilter { get { throw new NotSupportedException(); } }
+        // The filter of the way back; none is set here.
+        public OSGeo.FDO.Filter.Filter ReverseFilter { get { return null; } }
 
         public string SourceClassName { get; set; }
 
@@ -109,21 +477,23 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
 
     public class MappingClassCollection : IEnumerable<MappingClass>
     {
-        public int Count { get { throw new NotSupportedException(); } }
+        private readonly List<MappingClass> items = new List<MappingClass>();
+
+        public int Count { get { return this.items.Count; } }
 
         public void Add(MappingClass value)
         {
-            throw new NotSupportedException();
+            this.items.Add(value);
         }
 
         public IEnumerator<MappingClass> GetEnumerator()
         {
-            throw new NotSupportedException();
+            return this.items.GetEnumerator();
         }
 
         public void Remove(MappingClass value)
         {
-            throw new NotSupportedException();
+            this.items.Remove(value);
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -132,17 +502,24 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
         }
     }
 
+    // One direction of a synchronization: its mapping schemas and options.
     public class MappingConfiguration
     {
+        private readonly MappingSchemaCollection mappingSchemas = new MappingSchemaCollection();
+
         public MappingConfiguration()
         {
         }
 
-        public string LogFile { set { throw new NotSupportedException(); } }
+        public string LogFile { set { this.LogFilePath = value; } }
 
-        public MappingSchemaCollection MappingSchemas { get { throw new NotSupportedException(); } }
+        public MappingSchemaCollection MappingSchemas { get { return this.mappingSchemas; } }
 
-        public int Options { set { throw new NotSupportedException(); } }
+        public int Options { set { this.OptionValue = value; } }
+
+        internal string LogFilePath { get; private set; }
+
+        internal int OptionValue { get; private set; }
     }
 
     public class MappingProperty
@@ -159,7 +536,8 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
 
         public string SourceUnits { get; set; }
 
-        public OSGeo.FDO.Expression.Expression TargetExpression { get { throw new NotSupportedException(); } }
+        // The expression of the way back; none is set here.
+        public OSGeo.FDO.Expression.Expression TargetExpression { get { return null; } }
 
         public string TargetPropertyName { get; set; }
 
@@ -168,18 +546,20 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
 
     public class MappingPropertyCollection : IEnumerable<MappingProperty>
     {
-        public int Count { get { throw new NotSupportedException(); } }
+        private readonly List<MappingProperty> items = new List<MappingProperty>();
 
-        public MappingProperty this[int index] { get { throw new NotSupportedException(); } }
+        public int Count { get { return this.items.Count; } }
+
+        public MappingProperty this[int index] { get { return this.items[index]; } }
 
         public void Add(MappingProperty value)
         {
-            throw new NotSupportedException();
+            this.items.Add(value);
         }
 
         public IEnumerator<MappingProperty> GetEnumerator()
         {
-            throw new NotSupportedException();
+            return this.items.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -190,11 +570,17 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
 
     public class MappingSchema
     {
+        private readonly MappingClassCollection mappingClasses = new MappingClassCollection();
+
+        private SpatialOperations spatialOperation = SpatialOperations.SpatialOperations_EnvelopeIntersects;
+
+        private string spatialFilter;
+
         public MappingSchema()
         {
         }
 
-        public MappingClassCollection MappingClasses { get { throw new NotSupportedException(); } }
+        public MappingClassCollection MappingClasses { get { return this.mappingClasses; } }
 
         public string SourceSchemaName { get; set; }
 
@@ -202,25 +588,33 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
 
         public string GetSpatialFilter(out SpatialOperations spatialOperation)
         {
-            throw new NotSupportedException();
+            spatialOperation = this.spatialOperation;
+            return this.spatialFilter;
         }
 
+        // Only the source's features whose geometry meets the filter geometry (WKT) this way are
+        // copied.
         public void SetSpatialFilter(SpatialOperations spatialOperation, string filter)
         {
-            throw new NotSupportedException();
+            this.spatialOperation = spatialOperation;
+            this.spatialFilter = filter;
         }
     }
 
     public class MappingSchemaCollection
     {
+        private readonly List<MappingSchema> items = new List<MappingSchema>();
+
         public void Add(MappingSchema value)
         {
-            throw new NotSupportedException();
+            this.items.Add(value);
         }
 
         public void Clear()
         {
-            throw new NotSupportedException();
+            this.items.Clear();
         }
+
+        internal IEnumerable<MappingSchema> Items { get { return this.items; } }
     }
 }

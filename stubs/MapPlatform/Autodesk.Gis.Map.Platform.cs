@@ -1,30 +1,87 @@
 // Stand-in for the outside namespace Autodesk.Gis.Map.Platform.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using OSGeo.FDO.ClientServices;
 using OSGeo.MapGuide;
 
 namespace Autodesk.Gis.Map.Platform
 {
+    // The map's feature service: the feature sources the host registered, each opened once.
     public class AcMapFeatureService : MgFeatureService
     {
         // The map's feature sources, in the order the host registered them.
         internal static readonly List<FeatureSourceRegistration> Registrations = new List<FeatureSourceRegistration>();
 
+        // The open connection of each feature source, by resource id.
+        private static readonly Dictionary<string, OSGeo.FDO.Connections.IConnection> Connections = new Dictionary<string, OSGeo.FDO.Connections.IConnection>();
+
+        internal AcMapFeatureService()
+        {
+        }
+
         // The host registers a feature source (a document's database, a source the user added).
+        // A source registered again under the same id replaces the earlier one.
         internal static MgResourceIdentifier RegisterFeatureSource(string resourceId, string providerName, string connectionString)
         {
-            throw new NotSupportedException();
+            UnregisterFeatureSource(resourceId);
+            Registrations.Add(new FeatureSourceRegistration
+            {
+                ResourceId = resourceId,
+                ProviderName = providerName,
+                ConnectionString = connectionString
+            });
+            return new MgResourceIdentifier(resourceId);
         }
 
         // Removes the source and closes its cached connection.
         internal static void UnregisterFeatureSource(string resourceId)
         {
-            throw new NotSupportedException();
+            Registrations.RemoveAll(r => r.ResourceId == resourceId);
+            OSGeo.FDO.Connections.IConnection connection;
+            if (Connections.TryGetValue(resourceId, out connection))
+            {
+                Connections.Remove(resourceId);
+                connection.Close();
+            }
         }
 
+        // The open connections of the registered sources.
+        internal static IEnumerable<OSGeo.FDO.Connections.IConnection> OpenConnections
+        {
+            get { return Connections.Values.ToList(); }
+        }
+
+        // Opens the source's connection on first use and hands out that same connection after.
         public OSGeo.FDO.Connections.IConnection GetFdoConnection(MgResourceIdentifier featureSourceId)
         {
-            throw new NotSupportedException();
+            string resourceId = featureSourceId.ToString();
+            OSGeo.FDO.Connections.IConnection connection;
+            if (Connections.TryGetValue(resourceId, out connection))
+            {
+                return connection;
+            }
+
+            FeatureSourceRegistration registration = Registrations.FirstOrDefault(r => r.ResourceId == resourceId);
+            if (registration == null)
+            {
+                throw new MgUnclassifiedException(string.Format("The feature source {0} is not in the map.", resourceId));
+            }
+
+            using (var manager = FeatureAccessManager.GetConnectionManager())
+            {
+                connection = manager.CreateConnection(registration.ProviderName);
+            }
+
+            if (connection == null)
+            {
+                throw new MgUnclassifiedException(string.Format("The provider {0} of the feature source {1} is not installed.", registration.ProviderName, resourceId));
+            }
+
+            connection.ConnectionString = registration.ConnectionString;
+            connection.Open();
+            Connections.Add(resourceId, connection);
+            return connection;
         }
     }
 
@@ -39,9 +96,25 @@ namespace Autodesk.Gis.Map.Platform
 
     public static class AcMapServiceFactory
     {
+        private static readonly MgResourceService ResourceService = new MgResourceService();
+
+        private static readonly AcMapFeatureService FeatureService = new AcMapFeatureService();
+
+        // One resource service and one feature service, whichever family of constants names them.
         public static MgService GetService(int serviceType)
         {
-            throw new NotSupportedException();
+            switch (serviceType)
+            {
+                case MgServiceType.FeatureService:
+                case Autodesk.Gis.Map.Platform.ServiceType.FeatureService:
+                case ServiceTypes.eFeature:
+                    return FeatureService;
+                case MgServiceType.ResourceService:
+                case ServiceTypes.eResource:
+                    return ResourceService;
+                default:
+                    throw new ArgumentOutOfRangeException("serviceType", serviceType, "No such service.");
+            }
         }
     }
 

@@ -91,6 +91,13 @@ namespace OSGeo.MapGuide
 
     public class MgUnclassifiedException : System.Exception
     {
+        public MgUnclassifiedException()
+        {
+        }
 
+        internal MgUnclassifiedException(string message)
+            : base(message)
+        {
+        }
     }
 }
