@@ -144,6 +144,12 @@ namespace OSGeo.FDO.Schema
 
         public FeatureSchema this[int index] { get { throw new NotSupportedException(); } }
 
+        // Adds a schema (the modeling service builds its IndustryModelSchema collection with it).
+        internal void Add(FeatureSchema value)
+        {
+            throw new NotSupportedException();
+        }
+
         public bool Contains(string name)
         {
             throw new NotSupportedException();

@@ -7,9 +7,28 @@ namespace Autodesk.Map.IM.Data.Provider.FDO.FeatureServiceWrapper
 {
     public class FeatureServiceManagerFactory
     {
-        public IFeatureService CurrentFeatureService { get { throw new NotSupportedException(); } }
+        private static readonly FeatureServiceManagerFactory instance = new FeatureServiceManagerFactory();
 
-        public static FeatureServiceManagerFactory Instance { get { throw new NotSupportedException(); } }
+        private readonly IFeatureService currentFeatureService = new MapFeatureService();
+
+        public IFeatureService CurrentFeatureService
+        {
+            get { return this.currentFeatureService; }
+        }
+
+        public static FeatureServiceManagerFactory Instance
+        {
+            get { return instance; }
+        }
+
+        // The database registers its file under the map's own resource id, so nothing is translated.
+        private class MapFeatureService : IFeatureService
+        {
+            public MgResourceIdentifier GetTranslatedFeatureSourceIdentifer(MgResourceIdentifier featureSource)
+            {
+                return featureSource;
+            }
+        }
     }
 
     public interface IFeatureService

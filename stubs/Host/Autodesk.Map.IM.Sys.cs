@@ -4,6 +4,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Map.IM.Sys
 {
+    // The host's local system store; the database stand-in keeps nothing in it.
     public class LocalSysConnection
     {
 
@@ -11,8 +12,18 @@ namespace Autodesk.Map.IM.Sys
 
     public class LocalSysConnectionManager
     {
-        public static LocalSysConnectionManager Instance { get { throw new NotSupportedException(); } }
+        private static readonly LocalSysConnectionManager instance = new LocalSysConnectionManager();
 
-        public LocalSysConnection LocalSysConnection { get { throw new NotSupportedException(); } }
+        private readonly LocalSysConnection localSysConnection = new LocalSysConnection();
+
+        public static LocalSysConnectionManager Instance
+        {
+            get { return instance; }
+        }
+
+        public LocalSysConnection LocalSysConnection
+        {
+            get { return this.localSysConnection; }
+        }
     }
 }

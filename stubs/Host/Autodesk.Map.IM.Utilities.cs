@@ -13,11 +13,14 @@ namespace Autodesk.Map.IM.Utilities
         public Autodesk.Map.IM.Data.FeatureClass PointFeatureClass { get { throw new NotSupportedException(); } }
     }
 
+    // The database stand-in has no utilities, so its dictionary stays empty.
     public class UtilityDictionary : IEnumerable<UtilityEntity>
     {
+        private readonly List<UtilityEntity> entities = new List<UtilityEntity>();
+
         public IEnumerator<UtilityEntity> GetEnumerator()
         {
-            throw new NotSupportedException();
+            return this.entities.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -44,16 +47,17 @@ namespace Autodesk.Map.IM.Utilities
         public Autodesk.Map.IM.Data.FeatureClass GeomFeatureClass { get { throw new NotSupportedException(); } }
     }
 
+    // No class of the stand-in database belongs to a utility.
     public static class UtilityFeatureClassFactory
     {
         public static UtilityFeatureClass GetInstance(Autodesk.Map.IM.Data.FeatureClass featureClass)
         {
-            throw new NotSupportedException();
+            return null;
         }
 
         public static UtilityFeatureClass[] GetInstances(Autodesk.Map.IM.Data.FeatureClass featureClass)
         {
-            throw new NotSupportedException();
+            return new UtilityFeatureClass[0];
         }
     }
 }
