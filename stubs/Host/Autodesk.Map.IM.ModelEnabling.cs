@@ -48,6 +48,10 @@ namespace Autodesk.Map.IM.ModelEnabling
 
     public class ModelEnablerInitializationFailedException : System.Exception
     {
+        public ModelEnablerInitializationFailedException()
+        {
+        }
+
         public ModelEnablerInitializationFailedException(string message)
             : base(message)
         {
