@@ -19,14 +19,24 @@ namespace OSGeo.MapGuide
 
     public class MgCoordinate
     {
+        private readonly double x;
+
+        private readonly double y;
+
+        internal MgCoordinate(double x, double y)
+        {
+            this.x = x;
+            this.y = y;
+        }
+
         public double GetX()
         {
-            throw new NotSupportedException();
+            return this.x;
         }
 
         public double GetY()
         {
-            throw new NotSupportedException();
+            return this.y;
         }
     }
 
