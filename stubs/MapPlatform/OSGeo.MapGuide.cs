@@ -1,19 +1,36 @@
 // Stand-in for the outside namespace OSGeo.MapGuide.
 using System;
 using System.Collections.Generic;
+using System.Text;
+using System.Xml.Linq;
+using Autodesk.Gis.Map.Platform;
 
 namespace OSGeo.MapGuide
 {
     public class MgByteReader
     {
-        public long GetLength()
+        private readonly byte[] content;
+
+        private int position;
+
+        internal MgByteReader(byte[] content)
         {
-            throw new NotSupportedException();
+            this.content = content;
         }
 
+        // The number of bytes not read yet.
+        public long GetLength()
+        {
+            return this.content.Length - this.position;
+        }
+
+        // Reads up to length bytes into the buffer and gives how many were read (0 at the end).
         public int Read(byte[] buffer, int length)
         {
-            throw new NotSupportedException();
+            int count = Math.Min(Math.Min(length, buffer.Length), this.content.Length - this.position);
+            Array.Copy(this.content, this.position, buffer, 0, count);
+            this.position += count;
+            return count;
         }
     }
 
@@ -32,9 +49,10 @@ namespace OSGeo.MapGuide
 
     public class MgFeatureService : MgService
     {
+        // A registered feature source's connection is named after its resource; an unknown one has none.
         public string GetConnectionName(MgResourceService resourceService, MgResourceIdentifier resource)
         {
-            throw new NotSupportedException();
+            return resourceService.FindFeatureSource(resource) == null ? null : resource.Name;
         }
     }
 
@@ -66,14 +84,51 @@ namespace OSGeo.MapGuide
 
     public class MgResourceService : MgService
     {
+        // Lists the map's feature sources under the resource (a folder such as Library://) as a
+        // ResourceList document; type, when given, is the resource type the ids end with.
         public MgByteReader EnumerateResources(MgResourceIdentifier resource, int depth, string type, bool computeChildren)
         {
-            throw new NotSupportedException();
+            string folder = resource.ToString();
+            XElement list = new XElement("ResourceList");
+            foreach (FeatureSourceRegistration registration in AcMapFeatureService.Registrations)
+            {
+                if (registration.ResourceId.StartsWith(folder, StringComparison.Ordinal)
+                    && (string.IsNullOrEmpty(type) || registration.ResourceId.EndsWith("." + type, StringComparison.Ordinal)))
+                {
+                    list.Add(new XElement("ResourceDocument", new XElement("ResourceId", registration.ResourceId)));
+                }
+            }
+            return ToReader(list);
         }
 
+        // The FeatureSource document of a registered feature source (its provider), or null for an
+        // unknown resource.
         public MgByteReader GetResourceContent(MgResourceIdentifier resource)
         {
-            throw new NotSupportedException();
+            FeatureSourceRegistration registration = this.FindFeatureSource(resource);
+            if (registration == null)
+            {
+                return null;
+            }
+            return ToReader(new XElement("FeatureSource", new XElement("Provider", registration.ProviderName)));
+        }
+
+        internal FeatureSourceRegistration FindFeatureSource(MgResourceIdentifier resource)
+        {
+            string id = resource.ToString();
+            foreach (FeatureSourceRegistration registration in AcMapFeatureService.Registrations)
+            {
+                if (registration.ResourceId == id)
+                {
+                    return registration;
+                }
+            }
+            return null;
+        }
+
+        private static MgByteReader ToReader(XElement root)
+        {
+            return new MgByteReader(Encoding.UTF8.GetBytes(new XDocument(root).ToString()));
         }
     }
 
