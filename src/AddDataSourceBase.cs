@@ -1080,11 +1080,16 @@ namespace Autodesk.Map.IM.Exchange.AddData
                 RangeTableUtil rangeTable = null;
 
                 string targetPropertyName = null;
-                // A forward property with only a source-side expression is tried as a range table,
-                // and the table's property name becomes the write-back column. If parsing fails
-                // the name stays null, and the property is dropped when no source property is
-                // found for it.
-                if (mappingProperty.Expression != null && mappingProperty.TargetExpression == null)
+                // A forward property with only a source-side expression: a binary expression is
+                // parsed and its identifier becomes the write-back column; any other is tried as a
+                // range table, whose property name becomes it. If parsing fails the name stays
+                // null, and the property is dropped when no source property is found for it.
+                if (mappingProperty.Expression is BinaryExpression && mappingProperty.TargetExpression == null)
+                {
+                    ParseBinaryExpression((BinaryExpression)mappingProperty.Expression, out exprIdent, out exprOperator, out exprValue);
+                    targetPropertyName = exprIdent == null ? null : exprIdent.Text;
+                }
+                else if (mappingProperty.Expression != null && mappingProperty.TargetExpression == null)
                 {
                     rangeTable = ParseRangeTable(mappingProperty.Expression);
                     if (rangeTable != null)
