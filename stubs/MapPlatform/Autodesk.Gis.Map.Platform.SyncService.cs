@@ -3,8 +3,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Autodesk.Gis.Map.Platform.DataExchange;
+using OSGeo.FDO.Commands;
+using OSGeo.FDO.Commands.Schema;
 using OSGeo.FDO.Connections;
 using OSGeo.FDO.Expression;
+using OSGeo.FDO.Schema;
 
 namespace Autodesk.Gis.Map.Platform.SyncService
 {
@@ -80,15 +83,7 @@ namespace Autodesk.Gis.Map.Platform.SyncService
         // The SQLite store under the connection.
         internal IConnectionImp Store
         {
-            get
-            {
-                IConnectionImp store = this.Connection as IConnectionImp;
-                if (store == null)
-                {
-                    throw new NotSupportedException("The connection has no SQLite store.");
-                }
-                return store;
-            }
+            get { return DataExchangeService.StoreOf(this.Connection); }
         }
     }
 
@@ -167,6 +162,7 @@ namespace Autodesk.Gis.Map.Platform.SyncService
         {
             IConnectionImp source = this.sourceProvider.Store;
             List<SyncFeature> written = new List<SyncFeature>();
+            FeatureSchemaCollection schemas = null;
             this.errors.Clear();
             foreach (SyncFeature feature in this.FindModified())
             {
@@ -183,7 +179,7 @@ namespace Autodesk.Gis.Map.Platform.SyncService
                         continue;
                     }
                     Dictionary<string, object> values = Map(mapping, feature.Row);
-                    SyncFeatureArgs args = new SyncFeatureArgs(mapping.TargetClassName, values);
+                    FeatureEventArgs args = new FeatureEventArgs(this.FeatureOf(ref schemas, record.SourceClass, values));
                     Action<IFeatureToBeEventArgs> handler = record.Id == 0 ? this.FeatureToBeInsertedEvent : this.FeatureToBeUpdatedEvent;
                     if (handler != null)
                     {
@@ -283,7 +279,7 @@ namespace Autodesk.Gis.Map.Platform.SyncService
         {
             if (this.reverseConfiguration != null)
             {
-                foreach (MappingSchema schema in this.reverseConfiguration.MappingSchemas)
+                foreach (MappingSchema schema in this.reverseConfiguration.MappingSchemas.Items)
                 {
                     foreach (MappingClass mapping in schema.MappingClasses)
                     {
@@ -296,6 +292,27 @@ namespace Autodesk.Gis.Map.Platform.SyncService
                 }
             }
             throw new InvalidOperationException(string.Format("No merge-back mapping from {0} to {1}.", record.TargetClass, record.SourceClass));
+        }
+
+        // A feature of the source class holding the values to write, for the events.
+        private Feature FeatureOf(ref FeatureSchemaCollection schemas, string className, Dictionary<string, object> values)
+        {
+            if (schemas == null)
+            {
+                using (IDescribeSchema command = (IDescribeSchema)this.sourceProvider.Connection.CreateCommand(CommandType.CommandType_DescribeSchema))
+                {
+                    schemas = command.Execute();
+                }
+            }
+            foreach (FeatureSchema schema in schemas)
+            {
+                if (schema.Classes.Contains(className))
+                {
+                    OSGeo.FDO.Schema.FeatureClass featureClass = schema.Classes[className] as OSGeo.FDO.Schema.FeatureClass;
+                    return new Feature(schema.Classes[className], values, featureClass == null ? null : featureClass.GeometryProperty.Name);
+                }
+            }
+            throw new InvalidOperationException(string.Format("There is no class {0} to merge back into.", className));
         }
 
         // The source values of a target row, each from its source property, expression or default.
@@ -376,27 +393,6 @@ namespace Autodesk.Gis.Map.Platform.SyncService
         public bool ReadNext()
         {
             return ++this.index < this.features.Count;
-        }
-    }
-
-    // A feature about to be written back into the source.
-    internal class SyncFeatureArgs : IFeatureToBeEventArgs
-    {
-        internal SyncFeatureArgs(string className, Dictionary<string, object> values)
-        {
-            this.ClassName = className;
-            this.Values = values;
-        }
-
-        internal string ClassName { get; private set; }
-
-        internal Dictionary<string, object> Values { get; private set; }
-
-        public Feature Feature { get { throw new NotSupportedException(); } }
-
-        public bool GetCancelled(OSGeo.FDO.Common.Exception feedbackException)
-        {
-            return false;
         }
     }
 }
