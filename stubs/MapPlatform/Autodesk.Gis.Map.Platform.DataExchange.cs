@@ -108,18 +108,11 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
         {
         }
 
-        // The SQLite store behind a connection: the connection itself, or the feature-source
-        // connection a modeling connection was made over.
+        // The SQLite store behind a connection: the connection itself, or the one a modeling
+        // connection was made over.
         internal static IConnectionImp StoreOf(OSGeo.FDO.Connections.IConnection connection)
         {
-            IConnectionImp store = connection as IConnectionImp;
-            Autodesk.Gis.Map.Platform.ModelingService.IConnection modeling = connection as Autodesk.Gis.Map.Platform.ModelingService.IConnection;
-            if (store == null && modeling != null)
-            {
-                IModelingService service = ClassFactory.GetModelingServiceInstance();
-                store = AcMapFeatureService.OpenConnections.OfType<IConnectionImp>().FirstOrDefault(c => service.FindConnection(c) == modeling);
-            }
-
+            IConnectionImp store = ModelingConnection.Store(connection);
             if (store == null)
             {
                 throw new InvalidOperationException("The connection reaches no data store.");

@@ -46,12 +46,6 @@ namespace Autodesk.Gis.Map.Platform
             }
         }
 
-        // The open connections of the registered sources.
-        internal static IEnumerable<OSGeo.FDO.Connections.IConnection> OpenConnections
-        {
-            get { return Connections.Values.ToList(); }
-        }
-
         // Opens the source's connection on first use and hands out that same connection after.
         public OSGeo.FDO.Connections.IConnection GetFdoConnection(MgResourceIdentifier featureSourceId)
         {
