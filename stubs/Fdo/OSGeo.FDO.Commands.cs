@@ -51,6 +51,11 @@ namespace OSGeo.FDO.Commands
     {
         internal readonly List<PropertyValue> Items = new List<PropertyValue>();
 
+        internal void Add(PropertyValue value)
+        {
+            this.Items.Add(value);
+        }
+
         // The value of the property with that name (without case), or null when there is none.
         public PropertyValue FindItem(string name)
         {
