@@ -97,7 +97,7 @@ namespace OSGeo.FDO.Connections
             if (columnNames != null && columnNames.Count > 0)
             {
                 selected = columnNames.Select(n => columns.Find(c => string.Equals(c.Name, n, StringComparison.OrdinalIgnoreCase))
-                    ?? throw new InvalidOperationException(string.Format("There is no property {0} in {1}.", n, table))).ToList();
+                    ?? throw new OSGeo.FDO.Common.Exception(string.Format("There is no property {0} in {1}.", n, table))).ToList();
             }
             string list = string.Join(", ", selected.Select(c => SqliteStore.Quote(c.Name)));
             string sql = distinct
@@ -223,11 +223,11 @@ namespace OSGeo.FDO.Connections
             string file = GetProperty("File");
             if (string.IsNullOrEmpty(file))
             {
-                throw new ArgumentException("The connection string names no File.");
+                throw new OSGeo.FDO.Common.Exception("The connection string names no File.");
             }
             if (!File.Exists(file))
             {
-                throw new FileNotFoundException("The file does not exist.", file);
+                throw new OSGeo.FDO.Common.Exception(string.Format("The file {0} does not exist.", file));
             }
             SqliteConnectionStringBuilder builder = new SqliteConnectionStringBuilder();
             builder.DataSource = file;

@@ -96,7 +96,7 @@ namespace OSGeo.FDO.Connections
             }
             if (columns.Count == 0)
             {
-                throw new InvalidOperationException(string.Format("There is no class {0}.", table));
+                throw new OSGeo.FDO.Common.Exception(string.Format("There is no class {0}.", table));
             }
             return columns;
         }
@@ -258,14 +258,15 @@ namespace OSGeo.FDO.Connections
                     break;
                 case "MULTIPOINT":
                     geometry.GeometryTypes = 1;
-                    geometry.SpecificGeometryTypes = new[] { GeometryType.GeometryType_MultiGeometry };
+                    geometry.SpecificGeometryTypes = new[] { GeometryType.GeometryType_MultiPoint };
                     break;
                 default:
                     geometry.GeometryTypes = 1 | 2 | 4;
                     geometry.SpecificGeometryTypes = new[]
                     {
                         GeometryType.GeometryType_Point, GeometryType.GeometryType_LineString, GeometryType.GeometryType_Polygon,
-                        GeometryType.GeometryType_MultiLineString, GeometryType.GeometryType_MultiPolygon, GeometryType.GeometryType_MultiGeometry,
+                        GeometryType.GeometryType_MultiPoint, GeometryType.GeometryType_MultiLineString, GeometryType.GeometryType_MultiPolygon,
+                        GeometryType.GeometryType_MultiGeometry,
                     };
                     break;
             }
