@@ -6,6 +6,7 @@ namespace Autodesk.Map.IM.Exception
 {
     public enum CanHandleExceptionResult
     {
+        NotHandled,
     }
 
     public class IndustryModelException : System.Exception
@@ -24,8 +25,10 @@ namespace Autodesk.Map.IM.Exception
         {
         }
 
-        // The response the host takes without asking the user; none unless a subclass fixes one.
+        // The response the handling must give this exception, if it is fixed.
         protected virtual Response? FixedResponse { get { return null; } }
+
+        internal Response? Response { get { return this.FixedResponse; } }
     }
 
     public enum Response
