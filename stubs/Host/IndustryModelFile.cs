@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Autodesk.Gis.Map.SpatialReferenceMgd;
 using Microsoft.Data.Sqlite;
 using OSGeo.FDO.Connections;
 
@@ -79,7 +80,9 @@ namespace Autodesk.Map.IM.Data
             return classes;
         }
 
-        // The first coordinate system of spatial_ref_sys(srid, srtext), named by its srid.
+        // The first coordinate system of spatial_ref_sys(srid, srtext): named by its code in the
+        // coordinate system dictionary (found by its WKT, else by the srid as EPSG number), else
+        // by its srid.
         internal static CoordinateSystem ReadDefaultCoordinateSystem(IConnectionImp store)
         {
             if (Query(store, "SELECT name FROM sqlite_master WHERE type = 'table' AND name = 'spatial_ref_sys' COLLATE NOCASE", null).Count == 0)
@@ -93,7 +96,15 @@ namespace Autodesk.Map.IM.Data
                 return null;
             }
 
-            return new CoordinateSystem(Convert.ToString(rows[0][0], CultureInfo.InvariantCulture), rows[0][1] as string);
+            string srid = Convert.ToString(rows[0][0], CultureInfo.InvariantCulture);
+            string wkt = rows[0][1] as string;
+            string code = string.IsNullOrEmpty(wkt) ? string.Empty : CoordinateSystemUtility.WktToAdskId(wkt);
+            if (string.IsNullOrEmpty(code))
+            {
+                code = CoordinateSystemUtility.ToAdskId(srid);
+            }
+
+            return new CoordinateSystem(string.IsNullOrEmpty(code) ? srid : code, wkt);
         }
 
         // INTEGER-like: Int64; REAL, DOUBLE, FLOAT, DECIMAL(p,s), NUMERIC: Double; BLOB: Binary;
