@@ -60,7 +60,7 @@ namespace Autodesk.Map.IM.Data
                     FeatureClass parent = classes.Get((string)key[0]);
                     string parentColumn = (key[2] as string) ?? (parent == null ? null : parent.KeyColumn);
                     Domain domain = null;
-                    if (parent != null && parent.Name.EndsWith("_TBL", StringComparison.OrdinalIgnoreCase) && !domains.TryGetValue(parent.Name, out domain))
+                    if (IsDomainTable(parent) && !domains.TryGetValue(parent.Name, out domain))
                     {
                         domain = new Domain(connection, parent.Name);
                         domains.Add(parent.Name, domain);
@@ -105,6 +105,13 @@ namespace Autodesk.Map.IM.Data
             }
 
             return new CoordinateSystem(string.IsNullOrEmpty(code) ? srid : code, wkt);
+        }
+
+        // A domain table is named `*_TBL` and has the ID and VALUE columns.
+        private static bool IsDomainTable(FeatureClass featureClass)
+        {
+            return featureClass != null && featureClass.Name.EndsWith("_TBL", StringComparison.OrdinalIgnoreCase)
+                && featureClass.Attributes.Contains("ID") && featureClass.Attributes.Contains("VALUE");
         }
 
         // INTEGER-like: Int64; REAL, DOUBLE, FLOAT, DECIMAL(p,s), NUMERIC: Double; BLOB: Binary;

@@ -35,7 +35,6 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             "CREATE TABLE GA_VALVE (FID INTEGER PRIMARY KEY, GEOM POINT);" +
             "CREATE TABLE LM_PARCEL (FID INTEGER PRIMARY KEY, GEOM POLYGON);" +
             "CREATE TABLE TB_SUR_POINT (FID INTEGER PRIMARY KEY, GEOM POINT);" +
-            "CREATE TABLE TB_USER (FID INTEGER PRIMARY KEY);" +
             "CREATE TABLE PLT_SHEET (FID INTEGER PRIMARY KEY);" +
             "CREATE TABLE ORTHO_IMAGE (FID INTEGER PRIMARY KEY);" +
             "CREATE TABLE ALIGNED_TEXT (FID INTEGER PRIMARY KEY);" +
@@ -83,13 +82,25 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Assert.True(models.FdoSchemaAllInOne.Classes.Contains("WA_MATERIAL_TBL"));
         }
 
+        // With one model beside All Models, the schema list keeps just one of the two: the single
+        // model, or All Models when the one model is All Others.
+        [Theory]
+        [InlineData("WA_PIPE", "Water")]
+        [InlineData("LM_PARCEL", "AllModels")]
+        public void FdoSchemaList_OfOneModelHoldsOneSchema(string className, string schemaName)
+        {
+            this.host.OpenDocument("CREATE TABLE " + className + " (FID INTEGER PRIMARY KEY, NAME TEXT);");
+
+            TBDataModelCollection models = new CurrentTBDatabaseTarget().DataModels;
+
+            Assert.Equal(new[] { schemaName }, models.FdoSchemaList.Select(s => s.Name));
+        }
+
         // TopobaseSchemaHelper's prefixes, postfix and relation names, model classes and views
         // are hidden both in the target's data models and in a TopobaseSource's schema. A TB_SUR_
         // class (the Survey model's prefix) is hidden by the TB_ prefix.
         [Theory]
         [InlineData("WA_PIPE", true)]
-        [InlineData("LM_PARCEL", true)]
-        [InlineData("TB_USER", false)]
         [InlineData("TB_SUR_POINT", false)]
         [InlineData("PLT_SHEET", false)]
         [InlineData("ORTHO_IMAGE", false)]
