@@ -11,8 +11,8 @@ namespace OSGeo.FDO.Commands
         CommandType_GetSpatialContexts,
         CommandType_Select,
         CommandType_SelectAggregates,
-        DescribeSchema,
-        Select,
+        DescribeSchema = CommandType_DescribeSchema,
+        Select = CommandType_Select,
     }
 
     public interface ICommand : IDisposable
@@ -22,25 +22,25 @@ namespace OSGeo.FDO.Commands
 
     public class IdentifierCollection
     {
+        internal readonly List<Identifier> Items = new List<Identifier>();
+
         public void Add(Identifier value)
         {
-            throw new NotSupportedException();
+            this.Items.Add(value);
         }
     }
 
     public class PropertyValue : IDisposable
     {
-        private readonly ValueExpression value;
-
         internal PropertyValue(string name, ValueExpression value)
         {
             this.Name = name;
-            this.value = value;
+            this.Value = value;
         }
 
         internal string Name { get; private set; }
 
-        public ValueExpression Value { get { return this.value; } }
+        public ValueExpression Value { get; private set; }
 
         public void Dispose()
         {
@@ -49,17 +49,17 @@ namespace OSGeo.FDO.Commands
 
     public class PropertyValueCollection : IDisposable
     {
-        private readonly List<PropertyValue> items = new List<PropertyValue>();
+        internal readonly List<PropertyValue> Items = new List<PropertyValue>();
 
         internal void Add(PropertyValue value)
         {
-            this.items.Add(value);
+            this.Items.Add(value);
         }
 
-        // The value of the named property (without case), or null.
+        // The value of the property with that name (without case), or null when there is none.
         public PropertyValue FindItem(string name)
         {
-            return this.items.Find(item => string.Equals(item.Name, name, StringComparison.OrdinalIgnoreCase));
+            return this.Items.Find(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         public void Dispose()
