@@ -10,7 +10,8 @@ namespace Autodesk.Gis.Map.Platform
     // The map's feature service: the feature sources the host registered, each opened once.
     public class AcMapFeatureService : MgFeatureService
     {
-        // The map's feature sources, in the order the host registered them.
+        // The map's feature sources, in the order the host registered them (also the lock of
+        // the registrations and connections).
         internal static readonly List<FeatureSourceRegistration> Registrations = new List<FeatureSourceRegistration>();
 
         // The open connection of each feature source, by resource id.
@@ -24,25 +25,32 @@ namespace Autodesk.Gis.Map.Platform
         // A source registered again under the same id replaces the earlier one.
         internal static MgResourceIdentifier RegisterFeatureSource(string resourceId, string providerName, string connectionString)
         {
-            UnregisterFeatureSource(resourceId);
-            Registrations.Add(new FeatureSourceRegistration
+            lock (Registrations)
             {
-                ResourceId = resourceId,
-                ProviderName = providerName,
-                ConnectionString = connectionString
-            });
+                UnregisterFeatureSource(resourceId);
+                Registrations.Add(new FeatureSourceRegistration
+                {
+                    ResourceId = resourceId,
+                    ProviderName = providerName,
+                    ConnectionString = connectionString
+                });
+            }
+
             return new MgResourceIdentifier(resourceId);
         }
 
         // Removes the source and closes its cached connection.
         internal static void UnregisterFeatureSource(string resourceId)
         {
-            Registrations.RemoveAll(r => r.ResourceId == resourceId);
-            OSGeo.FDO.Connections.IConnection connection;
-            if (Connections.TryGetValue(resourceId, out connection))
+            lock (Registrations)
             {
-                Connections.Remove(resourceId);
-                connection.Close();
+                Registrations.RemoveAll(r => r.ResourceId == resourceId);
+                OSGeo.FDO.Connections.IConnection connection;
+                if (Connections.TryGetValue(resourceId, out connection))
+                {
+                    Connections.Remove(resourceId);
+                    connection.Close();
+                }
             }
         }
 
@@ -50,32 +58,35 @@ namespace Autodesk.Gis.Map.Platform
         public OSGeo.FDO.Connections.IConnection GetFdoConnection(MgResourceIdentifier featureSourceId)
         {
             string resourceId = featureSourceId.ToString();
-            OSGeo.FDO.Connections.IConnection connection;
-            if (Connections.TryGetValue(resourceId, out connection))
+            lock (Registrations)
             {
+                OSGeo.FDO.Connections.IConnection connection;
+                if (Connections.TryGetValue(resourceId, out connection))
+                {
+                    return connection;
+                }
+
+                FeatureSourceRegistration registration = Registrations.FirstOrDefault(r => r.ResourceId == resourceId);
+                if (registration == null)
+                {
+                    throw new MgUnclassifiedException(string.Format("The feature source {0} is not in the map.", resourceId));
+                }
+
+                using (var manager = FeatureAccessManager.GetConnectionManager())
+                {
+                    connection = manager.CreateConnection(registration.ProviderName);
+                }
+
+                if (connection == null)
+                {
+                    throw new MgUnclassifiedException(string.Format("The provider {0} of the feature source {1} is not installed.", registration.ProviderName, resourceId));
+                }
+
+                connection.ConnectionString = registration.ConnectionString;
+                connection.Open();
+                Connections.Add(resourceId, connection);
                 return connection;
             }
-
-            FeatureSourceRegistration registration = Registrations.FirstOrDefault(r => r.ResourceId == resourceId);
-            if (registration == null)
-            {
-                throw new MgUnclassifiedException(string.Format("The feature source {0} is not in the map.", resourceId));
-            }
-
-            using (var manager = FeatureAccessManager.GetConnectionManager())
-            {
-                connection = manager.CreateConnection(registration.ProviderName);
-            }
-
-            if (connection == null)
-            {
-                throw new MgUnclassifiedException(string.Format("The provider {0} of the feature source {1} is not installed.", registration.ProviderName, resourceId));
-            }
-
-            connection.ConnectionString = registration.ConnectionString;
-            connection.Open();
-            Connections.Add(resourceId, connection);
-            return connection;
         }
     }
 

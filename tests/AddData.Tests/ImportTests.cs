@@ -184,6 +184,38 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Assert.Equal(new[] { Stage.BeforeImport, Stage.ImportData, Stage.StartSource, Stage.BeforeExchangeSource, Stage.Cancelled }, stages);
         }
 
+        [Fact]
+        public void Import_CopiesOnlyTheFeaturesThatMeetTheSchemasSpatialFilter()
+        {
+            Document document = this.host.OpenDocument(ModelSql);
+            IAddDataSource source = this.Source(Map("PIPES", "WA_PIPE", null, P("NAME", "LABEL")));
+            source.SchemaMapping.SetSpatialFilter(SpatialOperations.SpatialOperations_EnvelopeIntersects, "POLYGON ((-1 -1, 5 -1, 5 5, -1 5, -1 -1))");
+
+            Assert.True(this.Manager(source).Exchange());
+
+            Assert.Equal(new object[] { "P1", "P3" }, Rows(document, "SELECT NAME FROM WA_PIPE ORDER BY NAME"));
+        }
+
+        [Fact]
+        public void Import_ReprojectsGeometryWhenTheSourceAndTargetSystemsDiffer()
+        {
+            Document document = this.host.OpenDocument(SystemSql(32632) + "CREATE TABLE WA_VALVE (FID INTEGER PRIMARY KEY, NAME TEXT, GEOM POINT);");
+            string sourceSql = SystemSql(4326) + "CREATE TABLE VALVES (ID INTEGER PRIMARY KEY, GEOM POINT); INSERT INTO VALVES (GEOM) VALUES (" + HostFixture.Wkb("POINT (9 0)") + ");";
+            AddDataManager manager = this.Manager(this.Source(sourceSql, Map("VALVES", "WA_VALVE", null, P("GEOM", "GEOM"))));
+
+            Assert.True(manager.Exchange());
+
+            var point = (NetTopologySuite.Geometries.Point)new NetTopologySuite.IO.WKBReader().Read((byte[])HostFixture.Query(document.Connection.Identifier.SafeConnectionString, "SELECT GEOM FROM WA_VALVE")[0][0]);
+            Assert.Equal(500000.0, point.X, 3);
+            Assert.Equal(0.0, point.Y, 3);
+        }
+
+        private static string SystemSql(int epsg)
+        {
+            return "CREATE TABLE spatial_ref_sys (srid INTEGER PRIMARY KEY, srtext TEXT); INSERT INTO spatial_ref_sys VALUES ("
+                + epsg + ", '" + Autodesk.Gis.Map.SpatialReferenceMgd.CoordinateSystemUtility.EpsgIdToWkt(epsg) + "');";
+        }
+
         private AddDataManager Manager(params IAddDataSource[] sources)
         {
             return this.Manager(new CurrentTBDatabaseTarget(), sources);
@@ -196,11 +228,16 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             return manager;
         }
 
-        // A GIS file source over a new copy of the source file, with the given class mappings.
+        // A GIS file source over a new file made from the script, with the given class mappings.
         private IAddDataSource Source(params MappingClass[] classes)
         {
+            return this.Source(SourceSql, classes);
+        }
+
+        private IAddDataSource Source(string sql, params MappingClass[] classes)
+        {
             var source = new GisFileSource();
-            Assert.True(source.ValidateAndInitialize(this.host.CreateFile(SourceSql)));
+            Assert.True(source.ValidateAndInitialize(this.host.CreateFile(sql)));
             var schema = new MappingSchema { SourceSchemaName = "Default", TargetSchemaName = "IndustryModelSchema" };
             foreach (MappingClass mappingClass in classes)
             {
