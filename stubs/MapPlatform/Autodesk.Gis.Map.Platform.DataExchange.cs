@@ -31,7 +31,7 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
 
         private OSGeo.FDO.Connections.IConnection targetConnection;
 
-        private ISpatialContextReader sourceSpatialContexts;
+        private Dictionary<string, string> sourceSpatialContexts;
 
         private string logFile;
 
@@ -51,8 +51,9 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
 
         public OSGeo.FDO.Connections.IConnection SourceConnection { set { this.sourceConnection = value; } }
 
-        // Replaces the spatial contexts that the source connection reports.
-        public ISpatialContextReader SourceSpatialContexts { set { this.sourceSpatialContexts = value; } }
+        // Replaces the spatial contexts that the source connection reports (read once, for every
+        // Execute after).
+        public ISpatialContextReader SourceSpatialContexts { set { this.sourceSpatialContexts = value == null ? null : ReadSystems(value); } }
 
         public OSGeo.FDO.Connections.IConnection TargetConnection { set { this.targetConnection = value; } }
 
@@ -128,9 +129,7 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
             IConnectionImp targetStore = StoreOf(this.targetConnection);
             FeatureSchemaCollection sourceSchemas = Describe(this.sourceConnection);
             FeatureSchemaCollection targetSchemas = Describe(this.targetConnection);
-            Dictionary<string, string> sourceSystems = this.sourceSpatialContexts != null
-                ? ReadSystems(this.sourceSpatialContexts)
-                : ReadSystems(sourceStore);
+            Dictionary<string, string> sourceSystems = this.sourceSpatialContexts ?? ReadSystems(sourceStore);
             Dictionary<string, string> targetSystems = ReadSystems(targetStore);
 
             foreach (MappingSchema schema in this.mappingSchemas.Items)
