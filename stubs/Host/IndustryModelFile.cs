@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Autodesk.Gis.Map.SpatialReferenceMgd;
 using Microsoft.Data.Sqlite;
 using OSGeo.FDO.Connections;
 
@@ -59,7 +60,7 @@ namespace Autodesk.Map.IM.Data
                     FeatureClass parent = classes.Get((string)key[0]);
                     string parentColumn = (key[2] as string) ?? (parent == null ? null : parent.KeyColumn);
                     Domain domain = null;
-                    if (parent != null && parent.Name.EndsWith("_TBL", StringComparison.OrdinalIgnoreCase) && !domains.TryGetValue(parent.Name, out domain))
+                    if (IsDomainTable(parent) && !domains.TryGetValue(parent.Name, out domain))
                     {
                         domain = new Domain(connection, parent.Name);
                         domains.Add(parent.Name, domain);
@@ -79,7 +80,9 @@ namespace Autodesk.Map.IM.Data
             return classes;
         }
 
-        // The first coordinate system of spatial_ref_sys(srid, srtext), named by its srid.
+        // The first coordinate system of spatial_ref_sys(srid, srtext): named by its code in the
+        // coordinate system dictionary (found by its WKT, else by the srid as EPSG number), else
+        // by its srid.
         internal static CoordinateSystem ReadDefaultCoordinateSystem(IConnectionImp store)
         {
             if (Query(store, "SELECT name FROM sqlite_master WHERE type = 'table' AND name = 'spatial_ref_sys' COLLATE NOCASE", null).Count == 0)
@@ -93,7 +96,22 @@ namespace Autodesk.Map.IM.Data
                 return null;
             }
 
-            return new CoordinateSystem(Convert.ToString(rows[0][0], CultureInfo.InvariantCulture), rows[0][1] as string);
+            string srid = Convert.ToString(rows[0][0], CultureInfo.InvariantCulture);
+            string wkt = rows[0][1] as string;
+            string code = string.IsNullOrEmpty(wkt) ? string.Empty : CoordinateSystemUtility.WktToAdskId(wkt);
+            if (string.IsNullOrEmpty(code))
+            {
+                code = CoordinateSystemUtility.ToAdskId(srid);
+            }
+
+            return new CoordinateSystem(string.IsNullOrEmpty(code) ? srid : code, wkt);
+        }
+
+        // A domain table is named `*_TBL` and has the ID and VALUE columns.
+        private static bool IsDomainTable(FeatureClass featureClass)
+        {
+            return featureClass != null && featureClass.Name.EndsWith("_TBL", StringComparison.OrdinalIgnoreCase)
+                && featureClass.Attributes.Contains("ID") && featureClass.Attributes.Contains("VALUE");
         }
 
         // INTEGER-like: Int64; REAL, DOUBLE, FLOAT, DECIMAL(p,s), NUMERIC: Double; BLOB: Binary;
