@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Resources;
+using Autodesk.Gis.Map.Platform.DataExchange;
+using Autodesk.Gis.Map.Platform.SyncService;
+using Autodesk.Map.IM.Data;
+using Autodesk.Map.IM.Data.Provider;
+using Autodesk.Map.IM.Exchange.AddData.Utils;
+using Autodesk.Map.IM.Forms;
+using Autodesk.Map.IM.Sys;
+using Microsoft.Data.Sqlite;
+using OSGeo.FDO.Expression;
+using Xunit;
+
+namespace Autodesk.Map.IM.Exchange.AddData.Tests
+{
+    [Collection("Host")]
+    public class SyncTests
+    {
+        private const string ModelSql =
+            "CREATE TABLE WA_PIPE (FID INTEGER PRIMARY KEY, NAME VARCHAR(40), DIAMETER DOUBLE, MATERIAL TEXT);" +
+            "CREATE TABLE WA_VALVE (FID INTEGER PRIMARY KEY, NAME VARCHAR(40));";
+
+        // The industry-model file that is extracted and merged back into.
+        private const string SourceSql =
+            "CREATE TABLE PIPE (FID INTEGER PRIMARY KEY, NAME VARCHAR(40), DIAM DOUBLE, MAT INTEGER);" +
+            "INSERT INTO PIPE (NAME, DIAM, MAT) VALUES ('P1', 10, 1), ('P2', 20, 2);";
+
+        private const string RangeTable = "RangeTable(ToDouble(MAT),ToDouble('1'),'PE',ToDouble('2'),'PVC','OTHER')";
+
+        private readonly HostFixture host;
+
+        public SyncTests(HostFixture host)
+        {
+            this.host = host;
+        }
+
+        [Fact]
+        public void Extract_CopiesAndRecordsTheFeaturesOfAMergeBackSourceOnly()
+        {
+            Document document = this.host.OpenDocument(ModelSql);
+            AddDataManager manager = Manager(this.Topobase(), this.GisFile());
+
+            Assert.True(manager.Extract());
+
+            Assert.Equal(new object[] { "P1|20.0|PE", "P2|40.0|PVC" }, Rows(document, "SELECT NAME || '|' || DIAMETER || '|' || MATERIAL FROM WA_PIPE ORDER BY NAME"));
+            Assert.Equal(new object[] { "V1" }, Rows(document, "SELECT NAME FROM WA_VALVE"));
+            Assert.Equal(2, Count(manager.ExtractedFeatures));
+        }
+
+        [Fact]
+        public void Synchronize_WritesTheChangedRowsBackThroughTheReverseMapping()
+        {
+            Document document = this.host.OpenDocument(ModelSql);
+            TopobaseSource source = this.Topobase();
+            AddDataManager manager = Manager(source, this.GisFile());
+            Assert.True(manager.Extract());
+            Execute(Path(document), "UPDATE WA_PIPE SET NAME = 'P1b', DIAMETER = 30, MATERIAL = 'PVC' WHERE NAME = 'P1';" +
+                "INSERT INTO WA_PIPE (NAME, DIAMETER, MATERIAL) VALUES ('P3', 8, 'PE');");
+            var operations = new List<SynchronizationType>();
+            manager.FeatureToBeSynchronized += args => operations.Add(args.Operation);
+
+            Assert.Equal(2, Count(manager.ModifiedFeatures));
+            Assert.True(manager.Synchronize());
+
+            Assert.Equal(new[] { SynchronizationType.Update, SynchronizationType.Insert }, operations);
+            Assert.Equal(new object[] { "P1b|15.0|2", "P2|20.0|2", "P3|4.0|1" }, Rows(Path(source), "SELECT NAME || '|' || DIAM || '|' || MAT FROM PIPE ORDER BY NAME"));
+            Assert.Contains(Text("SkippedMergeBack"), manager.Logger.Messages);
+            Assert.Equal(0, Count(manager.ModifiedFeatures));
+        }
+
+        [Fact]
+        public void Synchronize_WritesNothingWhenTheSourceRowChangedToo()
+        {
+            Document document = this.host.OpenDocument(ModelSql);
+            TopobaseSource source = this.Topobase();
+            AddDataManager manager = Manager(source);
+            Assert.True(manager.Extract());
+            Execute(Path(document), "UPDATE WA_PIPE SET DIAMETER = 50 WHERE NAME IN ('P1', 'P2');");
+            Execute(Path(source), "UPDATE PIPE SET DIAM = 11 WHERE NAME = 'P1';");
+
+            ISyncFeatureReader modified = manager.ModifiedFeatures;
+            var conflicts = new List<bool>();
+            while (modified.ReadNext())
+            {
+                conflicts.Add(modified.IsConflicted);
+            }
+
+            Assert.Equal(new[] { true, false }, conflicts);
+            manager.Synchronize();
+            Assert.Equal(new object[] { 11.0, 20.0 }, Rows(Path(source), "SELECT DIAM FROM PIPE ORDER BY NAME"));
+        }
+
+        // The reverse mapping leaves out a class the source does not have, the range-table pairs
+        // whose target is ambiguous, and a multiplication by zero.
+        [Fact]
+        public void ReverseMapping_DropsWhatCannotGoBack()
+        {
+            this.host.OpenDocument(ModelSql);
+            TopobaseSource source = this.Topobase(
+                Map("PIPE", "WA_PIPE", P("NAME", "NAME"), E("DIAMETER", "DIAM * 0"),
+                    E("MATERIAL", "RangeTable(ToDouble(MAT),ToDouble('1'),'A',ToDouble('2'),'A',ToDouble('3'),'B','C')")),
+                Map("GONE", "WA_VALVE", P("NAME", "NAME")));
+
+            MappingClass reverse = Assert.Single(source.ReverseSchemaMapping.MappingClasses);
+
+            Assert.Equal("WA_PIPE", reverse.SourceClassName);
+            Assert.Equal(new[] { "NAME", "MAT" }, reverse.MappingProperties.Select(p => p.TargetPropertyName));
+            var rangeTable = new RangeTableUtil();
+            Assert.True(rangeTable.ReadExpression(reverse.MappingProperties[1].Expression.ToString()));
+            DataPair pair = Assert.Single(rangeTable.ValueMapping);
+            Assert.Equal(new object[] { "B", 3.0 }, new[] { pair.Source, pair.Target });
+        }
+
+        private static AddDataManager Manager(params IAddDataSource[] sources)
+        {
+            var manager = new AddDataManager { DataTarget = new CurrentTBDatabaseTarget() };
+            manager.DataSources.AddRange(sources);
+            return manager;
+        }
+
+        // A source over a new industry-model file; by default PIPE goes to WA_PIPE with the name as
+        // it is, the diameter doubled and the material through a range table.
+        private TopobaseSource Topobase(params MappingClass[] classes)
+        {
+            ConnectionIdentifier identifier = ConnectionIdentifier.Create("SQLite");
+            identifier.FullConnectionString = string.Format("Data Source={0};Version=3", this.host.CreateFile(SourceSql));
+            var connection = new TBConnection(identifier, false, LocalSysConnectionManager.Instance.LocalSysConnection);
+            connection.Open();
+            var source = new TopobaseSource(connection);
+            var schema = new MappingSchema { SourceSchemaName = "IndustryModelSchema", TargetSchemaName = "IndustryModelSchema" };
+            if (classes.Length == 0)
+            {
+                classes = new[] { Map("PIPE", "WA_PIPE", P("NAME", "NAME"), E("DIAMETER", "DIAM * 2"), E("MATERIAL", RangeTable)) };
+            }
+
+            foreach (MappingClass mappingClass in classes)
+            {
+                schema.MappingClasses.Add(mappingClass);
+            }
+
+            source.SchemaMapping = schema;
+            return source;
+        }
+
+        // A source that cannot merge back: a GIS file whose VALVES go to WA_VALVE.
+        private IAddDataSource GisFile()
+        {
+            var source = new GisFileSource();
+            Assert.True(source.ValidateAndInitialize(this.host.CreateFile("CREATE TABLE VALVES (ID INTEGER PRIMARY KEY, LABEL TEXT); INSERT INTO VALVES (LABEL) VALUES ('V1');")));
+            var schema = new MappingSchema { SourceSchemaName = "Default", TargetSchemaName = "IndustryModelSchema" };
+            schema.MappingClasses.Add(Map("VALVES", "WA_VALVE", P("NAME", "LABEL")));
+            source.SchemaMapping = schema;
+            return source;
+        }
+
+        private static MappingClass Map(string source, string target, params MappingProperty[] properties)
+        {
+            var mappingClass = new MappingClass { SourceClassName = source, TargetClassName = target };
+            foreach (MappingProperty property in properties)
+            {
+                mappingClass.MappingProperties.Add(property);
+            }
+
+            return mappingClass;
+        }
+
+        private static MappingProperty P(string target, string source)
+        {
+            return new MappingProperty { TargetPropertyName = target, SourcePropertyName = source };
+        }
+
+        private static MappingProperty E(string target, string expression)
+        {
+            return new MappingProperty { TargetPropertyName = target, Expression = Expression.Parse(expression) };
+        }
+
+        private static int Count(ISyncFeatureReader reader)
+        {
+            int count = 0;
+            while (reader.ReadNext())
+            {
+                count++;
+            }
+
+            return count;
+        }
+
+        private static string Path(Document document)
+        {
+            return document.Connection.Identifier.SafeConnectionString;
+        }
+
+        private static string Path(TopobaseSource source)
+        {
+            return source.TBConnection.Identifier.SafeConnectionString;
+        }
+
+        private static void Execute(string path, string sql)
+        {
+            using (var connection = new SqliteConnection("Data Source=" + path + ";Pooling=False"))
+            {
+                connection.Open();
+                using (SqliteCommand command = connection.CreateCommand())
+                {
+                    command.CommandText = sql;
+                    command.ExecuteNonQuery();
+                }
+            }
+        }
+
+        private static object[] Rows(string path, string sql)
+        {
+            return HostFixture.Query(path, sql).Select(r => r[0]).ToArray();
+        }
+
+        private static object[] Rows(Document document, string sql)
+        {
+            return Rows(Path(document), sql);
+        }
+
+        private static string Text(string name)
+        {
+            return new ResourceManager("Autodesk.Map.IM.Exchange.AddData.Properties.Resources", typeof(AddDataManager).Assembly).GetString(name);
+        }
+    }
+}
