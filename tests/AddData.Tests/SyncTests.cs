@@ -94,23 +94,27 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
 
         // The reverse mapping leaves out a class the source does not have, the range-table pairs
         // whose target is ambiguous, and a multiplication by zero.
-        [Fact]
-        public void ReverseMapping_DropsWhatCannotGoBack()
+        [Theory]
+        [InlineData("DIAM * 2", "DIAMETER / 2")]
+        [InlineData("DIAM * 0", null)]
+        public void ReverseMapping_DropsWhatCannotGoBack(string diameter, string reversed)
         {
             this.host.OpenDocument(ModelSql);
             TopobaseSource source = this.Topobase(
-                Map("PIPE", "WA_PIPE", P("NAME", "NAME"), E("DIAMETER", "DIAM * 0"),
+                Map("PIPE", "WA_PIPE", P("NAME", "NAME"), E("DIAMETER", diameter),
                     E("MATERIAL", "RangeTable(ToDouble(MAT),ToDouble('1'),'A',ToDouble('2'),'A',ToDouble('3'),'B','C')")),
                 Map("GONE", "WA_VALVE", P("NAME", "NAME")));
 
             MappingClass reverse = Assert.Single(source.ReverseSchemaMapping.MappingClasses);
 
             Assert.Equal("WA_PIPE", reverse.SourceClassName);
-            Assert.Equal(new[] { "NAME", "MAT" }, reverse.MappingProperties.Select(p => p.TargetPropertyName));
+            MappingProperty[] properties = reverse.MappingProperties.ToArray();
+            Assert.Equal(reversed == null ? new[] { "NAME", "MAT" } : new[] { "NAME", "DIAM", "MAT" }, properties.Select(p => p.TargetPropertyName));
+            Assert.Equal(reversed, properties.Where(p => p.TargetPropertyName == "DIAM").Select(p => p.Expression.ToString()).SingleOrDefault());
             var rangeTable = new RangeTableUtil();
-            Assert.True(rangeTable.ReadExpression(reverse.MappingProperties[1].Expression.ToString()));
+            Assert.True(rangeTable.ReadExpression(properties.Last().Expression.ToString()));
             DataPair pair = Assert.Single(rangeTable.ValueMapping);
-            Assert.Equal(new object[] { "B", 3.0 }, new[] { pair.Source, pair.Target });
+            Assert.Equal(new object[] { "B", 3L }, new[] { pair.Source, pair.Target });
         }
 
         private static AddDataManager Manager(params IAddDataSource[] sources)
