@@ -324,7 +324,10 @@ namespace Autodesk.Gis.Map.Platform.SyncService
                 object value = property.DefaultValue;
                 if (!string.IsNullOrEmpty(property.SourcePropertyName))
                 {
-                    row.TryGetValue(property.SourcePropertyName, out value);
+                    if (!row.TryGetValue(property.SourcePropertyName, out value))
+                    {
+                        throw new InvalidOperationException(string.Format("The class {0} has no property {1}.", mapping.SourceClassName, property.SourcePropertyName));
+                    }
                 }
                 else if (property.Expression != null)
                 {

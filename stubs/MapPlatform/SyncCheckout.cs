@@ -179,11 +179,5 @@ namespace Autodesk.Gis.Map.Platform.SyncService
             Dictionary<string, object> row;
             return this.All(className).TryGetValue(id, out row) ? row : null;
         }
-
-        // Reads the class again at the next call, after it was written.
-        internal void Forget(string className)
-        {
-            this.classes.Remove(className);
-        }
     }
 }
