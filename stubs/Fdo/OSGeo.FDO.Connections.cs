@@ -45,14 +45,18 @@ namespace OSGeo.FDO.Connections
 
         private SqliteConnection sqlite;
 
+        // The provider the connection serves its file for.
+        private readonly string provider = Provider;
+
         public IConnectionImp()
         {
         }
 
-        // The drawing enabler hands over a native handle; here the drawing is served through this
-        // same SQLite store, so the handle names nothing to hold.
+        // A connection of the drawing enabler, by its handle (taken over with autoDelete): the
+        // drawing file is served through this same SQLite store, under the enabler's provider.
         public IConnectionImp(IntPtr handle, bool autoDelete)
         {
+            this.provider = ManagedInternal.DwgEnablerHelper.DwgEnabler.TakeHandle(handle, autoDelete);
         }
 
         // The stand-in's own access to the store, for the other stand-ins (host database, exchange
@@ -318,7 +322,7 @@ namespace OSGeo.FDO.Connections
 
             public IConnectionPropertyDictionary ConnectionProperties { get { return this; } }
 
-            public string ProviderName { get { return Provider + "." + Version; } }
+            public string ProviderName { get { return this.connection.provider + "." + Version; } }
 
             public string ProviderVersion { get { return Version; } }
 

@@ -100,12 +100,15 @@ namespace OSGeo.MapGuide
         {
             string folder = resource.ToString();
             XElement list = new XElement("ResourceList");
-            foreach (FeatureSourceRegistration registration in AcMapFeatureService.Registrations)
+            lock (AcMapFeatureService.Registrations)
             {
-                if (registration.ResourceId.StartsWith(folder, StringComparison.Ordinal)
-                    && (string.IsNullOrEmpty(type) || registration.ResourceId.EndsWith("." + type, StringComparison.Ordinal)))
+                foreach (FeatureSourceRegistration registration in AcMapFeatureService.Registrations)
                 {
-                    list.Add(new XElement("ResourceDocument", new XElement("ResourceId", registration.ResourceId)));
+                    if (registration.ResourceId.StartsWith(folder, StringComparison.Ordinal)
+                        && (string.IsNullOrEmpty(type) || registration.ResourceId.EndsWith("." + type, StringComparison.Ordinal)))
+                    {
+                        list.Add(new XElement("ResourceDocument", new XElement("ResourceId", registration.ResourceId)));
+                    }
                 }
             }
             return ToReader(list);
@@ -126,14 +129,10 @@ namespace OSGeo.MapGuide
         internal FeatureSourceRegistration FindFeatureSource(MgResourceIdentifier resource)
         {
             string id = resource.ToString();
-            foreach (FeatureSourceRegistration registration in AcMapFeatureService.Registrations)
+            lock (AcMapFeatureService.Registrations)
             {
-                if (registration.ResourceId == id)
-                {
-                    return registration;
-                }
+                return AcMapFeatureService.Registrations.Find(registration => registration.ResourceId == id);
             }
-            return null;
         }
 
         private static MgByteReader ToReader(XElement root)
