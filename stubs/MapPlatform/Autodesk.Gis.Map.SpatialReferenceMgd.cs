@@ -79,12 +79,18 @@ namespace Autodesk.Gis.Map.SpatialReferenceMgd
             return new WKBWriter(ByteOrder.LittleEndian, false, filter.HasZ, filter.HasM).Write(geometry);
         }
 
+        // An unknown code cannot be loaded: it raises AcMapCoordinateSystemLoadFailedException.
         public static string AdskIdToWkt(string adskId)
         {
             CoordinateSystemEntry entry = CoordinateSystemDictionary.FindByCode(adskId);
-            return entry == null ? string.Empty : entry.Wkt;
+            if (entry == null)
+            {
+                throw CoordinateSystemDictionary.LoadFailed(adskId);
+            }
+            return entry.Wkt;
         }
 
+        // An unknown number gives an empty string.
         public static string EpsgIdToWkt(int epsgCode)
         {
             CoordinateSystemEntry entry = CoordinateSystemDictionary.FindByEpsg(epsgCode);
@@ -254,9 +260,14 @@ namespace Autodesk.Gis.Map.SpatialReferenceMgd
             CoordinateSystem system = entry != null ? entry.Definition : Parse(cs);
             if (system == null)
             {
-                throw new AcMapCoordinateSystemLoadFailedException(string.Format(CultureInfo.InvariantCulture, "The coordinate system '{0}' cannot be loaded.", cs));
+                throw LoadFailed(cs);
             }
             return system;
+        }
+
+        public static AcMapCoordinateSystemLoadFailedException LoadFailed(string cs)
+        {
+            return new AcMapCoordinateSystemLoadFailedException(string.Format(CultureInfo.InvariantCulture, "The coordinate system '{0}' cannot be loaded.", cs));
         }
 
         // The transform between two systems; null when they are the same.
