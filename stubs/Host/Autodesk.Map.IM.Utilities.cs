@@ -6,11 +6,12 @@ using OSGeo.FDO.Common;
 
 namespace Autodesk.Map.IM.Utilities
 {
+    // The database stand-in has no utilities: these plain shapes are never filled.
     public class Utility
     {
-        public Autodesk.Map.IM.Data.FeatureClass LineFeatureClass { get { throw new NotSupportedException(); } }
+        public Autodesk.Map.IM.Data.FeatureClass LineFeatureClass { get; private set; }
 
-        public Autodesk.Map.IM.Data.FeatureClass PointFeatureClass { get { throw new NotSupportedException(); } }
+        public Autodesk.Map.IM.Data.FeatureClass PointFeatureClass { get; private set; }
     }
 
     // The database stand-in has no utilities, so its dictionary stays empty.
@@ -31,20 +32,20 @@ namespace Autodesk.Map.IM.Utilities
 
     public class UtilityEntity
     {
-        public Autodesk.Map.IM.Data.FeatureClass AttrFeatureClass { get { throw new NotSupportedException(); } }
+        public Autodesk.Map.IM.Data.FeatureClass AttrFeatureClass { get; private set; }
 
-        public FeatureClassType GeometryType { get { throw new NotSupportedException(); } }
+        public FeatureClassType GeometryType { get; private set; }
 
-        public Autodesk.Map.IM.Data.FeatureClass GeomFeatureClass { get { throw new NotSupportedException(); } }
+        public Autodesk.Map.IM.Data.FeatureClass GeomFeatureClass { get; private set; }
     }
 
     public class UtilityFeatureClass
     {
-        public Autodesk.Map.IM.Data.FeatureClass AttrFeatureClass { get { throw new NotSupportedException(); } }
+        public Autodesk.Map.IM.Data.FeatureClass AttrFeatureClass { get; private set; }
 
-        public FeatureClassType GeometryType { get { throw new NotSupportedException(); } }
+        public FeatureClassType GeometryType { get; private set; }
 
-        public Autodesk.Map.IM.Data.FeatureClass GeomFeatureClass { get { throw new NotSupportedException(); } }
+        public Autodesk.Map.IM.Data.FeatureClass GeomFeatureClass { get; private set; }
     }
 
     // No class of the stand-in database belongs to a utility.
