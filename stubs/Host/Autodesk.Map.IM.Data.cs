@@ -431,8 +431,6 @@ namespace Autodesk.Map.IM.Data
 
         private readonly ConnectionIdentifier identifier;
 
-        private readonly List<Topology> topologies = new List<Topology>();
-
         private readonly List<Utility> utilities = new List<Utility>();
 
         private readonly UtilityDictionary utilityDictionary = new UtilityDictionary();
@@ -492,10 +490,10 @@ namespace Autodesk.Map.IM.Data
             get { return this.IsOpen ? System.Data.ConnectionState.Open : System.Data.ConnectionState.Closed; }
         }
 
-        // Topology classes come with the validation stand-ins; until then the file has none.
+        // The topologies of the file's TB_TOPOLOGY table.
         public IEnumerable<Topology> Topologies
         {
-            get { return this.topologies; }
+            get { return TopologyStore.Get(this); }
         }
 
         public IEnumerable<Utility> Utilities

@@ -52,6 +52,7 @@ namespace Autodesk.Map.IM.Forms
             connection.Open();
 
             var document = new Document(connection);
+            document.PlugIns.Add(new Autodesk.Map.IM.TopologyExplorer.Logical.DocumentPlugIn { Document = document });
             active.documents.Add(document);
             return document;
         }

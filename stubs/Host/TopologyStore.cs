@@ -2,11 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Autodesk.Gis.Map.Platform;
 using Microsoft.Data.Sqlite;
-using OSGeo.FDO.Commands.Schema;
 using OSGeo.FDO.Connections;
-using OSGeo.FDO.Schema;
 
 namespace Autodesk.Map.IM.Data.Doc.Topologies
 {
@@ -20,6 +17,11 @@ namespace Autodesk.Map.IM.Data.Doc.Topologies
         // state (initialized) lasts as long as the connection.
         internal static IEnumerable<Topology> Get(TBConnection connection)
         {
+            if (connection.Store == null)
+            {
+                return Array.Empty<Topology>();
+            }
+
             return topologies.GetValue(connection, Read);
         }
 
@@ -28,7 +30,7 @@ namespace Autodesk.Map.IM.Data.Doc.Topologies
         private static List<Topology> Read(TBConnection connection)
         {
             List<Topology> result = new List<Topology>();
-            IConnectionImp fdo = GetFdoConnection(connection);
+            IConnectionImp fdo = connection.Store;
             if (!HasTable(fdo, TableName))
             {
                 return result;
@@ -76,32 +78,25 @@ namespace Autodesk.Map.IM.Data.Doc.Topologies
         // geometry property whose geometry is null is an error.
         internal static TopologyCheck Check(Topology topology)
         {
-            IConnectionImp fdo = GetFdoConnection(topology.Connection);
+            IConnectionImp fdo = topology.Connection.Store;
             TopologyCheck check = new TopologyCheck();
             foreach (Autodesk.Map.IM.Data.FeatureClass featureClass in topology.DefiningFeatureClasses)
             {
-                string geometryName = GetGeometryPropertyName(fdo, featureClass.Name);
+                Attribute geometry = featureClass.Attributes.Geometry;
                 List<Dictionary<string, object>> rows = fdo.ReadRows(featureClass.Name, null);
                 check.FeatureCount += rows.Count;
-                if (geometryName == null)
+                if (geometry == null)
                 {
                     continue;
                 }
 
-                List<Dictionary<string, object>> withoutGeometry = rows.FindAll(row => !row.TryGetValue(geometryName, out object value) || value == null);
+                List<Dictionary<string, object>> withoutGeometry = rows.FindAll(row => !row.TryGetValue(geometry.Name, out object value) || value == null);
                 if (withoutGeometry.Count != 0)
                 {
                     check.Errors.Add(featureClass, withoutGeometry);
                 }
             }
             return check;
-        }
-
-        // The document's database as the map's feature source.
-        private static IConnectionImp GetFdoConnection(TBConnection connection)
-        {
-            AcMapFeatureService service = (AcMapFeatureService)AcMapServiceFactory.GetService(ServiceType.FeatureService);
-            return (IConnectionImp)service.GetFdoConnection(connection.FeatureSource);
         }
 
         private static bool HasTable(IConnectionImp fdo, string tableName)
@@ -113,22 +108,6 @@ namespace Autodesk.Map.IM.Data.Doc.Topologies
                 command.Parameters.AddWithValue("$name", tableName);
                 return Convert.ToInt64(command.ExecuteScalar()) != 0;
             }
-        }
-
-        private static string GetGeometryPropertyName(IConnectionImp fdo, string className)
-        {
-            using (IDescribeSchema describe = (IDescribeSchema)fdo.CreateCommand(OSGeo.FDO.Commands.CommandType.DescribeSchema))
-            {
-                foreach (FeatureSchema schema in describe.Execute())
-                {
-                    if (schema.Classes.Contains(className))
-                    {
-                        OSGeo.FDO.Schema.FeatureClass featureClass = schema.Classes[className] as OSGeo.FDO.Schema.FeatureClass;
-                        return featureClass == null || featureClass.GeometryProperty == null ? null : featureClass.GeometryProperty.Name;
-                    }
-                }
-            }
-            return null;
         }
     }
 

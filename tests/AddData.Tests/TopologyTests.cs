@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Map.IM.Data;
+using Autodesk.Map.IM.Data.Doc.Topologies;
+using Autodesk.Map.IM.Data.Provider;
+using Autodesk.Map.IM.Forms;
+using Autodesk.Map.IM.Sys;
+using Autodesk.Map.IM.TopologyExplorer.Area;
+using Autodesk.Map.IM.TopologyExplorer.Logical;
+using Autodesk.Gis.Map.Platform.DataExchange;
+using Xunit;
+
+namespace Autodesk.Map.IM.Exchange.AddData.Tests
+{
+    /// <summary>
+    /// Validation after an import: the topologies that received features are initialized and
+    /// checked, and the ones with errors (features without geometry) are reported.
+    /// </summary>
+    [Collection("Host")]
+    public class TopologyTests
+    {
+        // WA_PIPE defines an area and a logical topology; WA_ZONE, which already holds a feature
+        // without geometry, defines a logical topology that the import does not touch.
+        private const string ModelSql =
+            "CREATE TABLE WA_PIPE (FID INTEGER PRIMARY KEY, NAME VARCHAR(40) NOT NULL, GEOM LINESTRING);" +
+            "CREATE TABLE WA_ZONE (FID INTEGER PRIMARY KEY, NAME TEXT, GEOM POLYGON);" +
+            "INSERT INTO WA_ZONE (NAME, GEOM) VALUES ('Z1', NULL);" +
+            "CREATE TABLE TB_TOPOLOGY (NAME TEXT, TYPE TEXT, FEATURE_CLASS TEXT);" +
+            "INSERT INTO TB_TOPOLOGY VALUES ('PIPE_AREAS', 'AREA', 'WA_PIPE'), ('NETWORK', 'LOGICAL', 'WA_PIPE'), ('ZONES', 'LOGICAL', 'WA_ZONE');";
+
+        private static readonly string SourceSql =
+            "CREATE TABLE PIPES (ID INTEGER PRIMARY KEY, LABEL TEXT, GEOM LINESTRING);" +
+            "INSERT INTO PIPES (LABEL, GEOM) VALUES ('P1', " + HostFixture.Wkb("LINESTRING (0 0, 10 5)") + "), ('P2', NULL);";
+
+        private readonly HostFixture host;
+
+        public TopologyTests(HostFixture host)
+        {
+            this.host = host;
+        }
+
+        [Fact]
+        public void ValidatedImport_InitializesAndReportsTheTouchedTopologiesWithErrors()
+        {
+            Document document = this.host.OpenDocument(ModelSql);
+            var target = new CurrentTBDatabaseTarget();
+            AddDataManager manager = Manager(target, this.Pipes(null));
+            manager.ValidateExchange = true;
+            var areaEvents = new List<AreaTopologyCheckerData>();
+            var logicalEvents = new List<LogicalTopologyCheckerData>();
+            target.AreaTopologyErrors += args => areaEvents.Add(args.TopologyCheckerData);
+            target.LogicalTopologyErrors += args => logicalEvents.Add(args.TopologyCheckerData);
+
+            Assert.True(manager.Exchange());
+
+            Topology[] topologies = document.Connection.Topologies.ToArray();
+            Assert.Equal(new[] { true, true, false }, topologies.Select(t => t.IsInitialized));
+            AreaTopologyCheckerData area = Assert.Single(target.AreaTopologiesWithErrors);
+            Assert.Same(topologies[0], area.Topology);
+            Assert.Equal(new[] { area }, areaEvents);
+            LogicalTopologyCheckerData logical = Assert.Single(target.LogicalTopologiesWithErrors);
+            Assert.Same(topologies[1], logical.Topology);
+            Assert.Equal(new[] { logical }, logicalEvents);
+            var category = (LogicalTopologyErrorCategory)Assert.Single(logical.Categories);
+            Assert.Equal(new object[] { "P2" }, category.Features.Select(f => f["NAME"]));
+        }
+
+        // Either flag runs the validation; a topology whose features all have geometry is
+        // initialized but not reported. No validation without a flag, after a failed import
+        // (a second source whose feature breaks NOT NULL), or when an industry-model source took part.
+        [Theory]
+        [InlineData("reinitialize", true, 1)]
+        [InlineData("clean", true, 0)]
+        [InlineData("no flag", false, -1)]
+        [InlineData("failed import", false, -1)]
+        [InlineData("model source", false, -1)]
+        public void Validation_RunsOnlyAfterASuccessfulFlaggedImportWithoutModelSource(string setup, bool initialized, int errors)
+        {
+            Document document = this.host.OpenDocument(ModelSql);
+            var target = new CurrentTBDatabaseTarget();
+            AddDataManager manager = Manager(target, this.Pipes(setup == "clean" ? "GEOM IS NOT NULL" : null));
+            manager.ValidateExchange = setup != "reinitialize" && setup != "no flag";
+            manager.ReinitializeTopology = setup == "reinitialize";
+            if (setup == "failed import")
+            {
+                manager.DataSources.Add(this.Source("CREATE TABLE PIPES (ID INTEGER PRIMARY KEY, LABEL TEXT); INSERT INTO PIPES (LABEL) VALUES (NULL);", null));
+            }
+            else if (setup == "model source")
+            {
+                manager.DataSources.Add(this.ModelSource());
+            }
+
+            Assert.Equal(setup != "failed import", manager.Exchange());
+
+            Assert.Equal(new[] { initialized, initialized, false }, document.Connection.Topologies.Select(t => t.IsInitialized));
+            Assert.Equal(errors, target.AreaTopologiesWithErrors == null ? -1 : target.AreaTopologiesWithErrors.Count);
+            Assert.Equal(errors, target.LogicalTopologiesWithErrors == null ? -1 : target.LogicalTopologiesWithErrors.Count);
+        }
+
+        private static AddDataManager Manager(CurrentTBDatabaseTarget target, IAddDataSource source)
+        {
+            var manager = new AddDataManager { DataTarget = target };
+            manager.DataSources.Add(source);
+            return manager;
+        }
+
+        private IAddDataSource Pipes(string filter)
+        {
+            return this.Source(SourceSql, filter, Property("GEOM", "GEOM"));
+        }
+
+        // A GIS file source whose PIPES go to WA_PIPE (LABEL as NAME, and the given properties).
+        private IAddDataSource Source(string sql, string filter, params MappingProperty[] properties)
+        {
+            var source = new GisFileSource();
+            Assert.True(source.ValidateAndInitialize(this.host.CreateFile(sql)));
+            source.SchemaMapping = Mapping("Default", "PIPES", filter, properties);
+            return source;
+        }
+
+        // An industry-model file as a source, its PIPE going to WA_PIPE.
+        private IAddDataSource ModelSource()
+        {
+            ConnectionIdentifier identifier = ConnectionIdentifier.Create("SQLite");
+            identifier.FullConnectionString = "Data Source=" + this.host.CreateFile("CREATE TABLE PIPES (FID INTEGER PRIMARY KEY, LABEL TEXT); INSERT INTO PIPES (LABEL) VALUES ('M1');") + ";Version=3";
+            var connection = new TBConnection(identifier, false, LocalSysConnectionManager.Instance.LocalSysConnection);
+            connection.Open();
+            return new TopobaseSource(connection) { SchemaMapping = Mapping("IndustryModelSchema", "PIPES", null) };
+        }
+
+        private static MappingSchema Mapping(string sourceSchema, string sourceClass, string filter, params MappingProperty[] properties)
+        {
+            var mappingClass = new MappingClass { SourceClassName = sourceClass, TargetClassName = "WA_PIPE", Filter = filter == null ? null : OSGeo.FDO.Filter.Filter.Parse(filter) };
+            mappingClass.MappingProperties.Add(Property("NAME", "LABEL"));
+            foreach (MappingProperty property in properties)
+            {
+                mappingClass.MappingProperties.Add(property);
+            }
+
+            var schema = new MappingSchema { SourceSchemaName = sourceSchema, TargetSchemaName = "IndustryModelSchema" };
+            schema.MappingClasses.Add(mappingClass);
+            return schema;
+        }
+
+        private static MappingProperty Property(string target, string source)
+        {
+            return new MappingProperty { TargetPropertyName = target, SourcePropertyName = source };
+        }
+    }
+}
