@@ -1,7 +1,6 @@
 namespace Autodesk.Map.IM.Exchange.AddData.Tests
 {
     using System.Linq;
-    using System.Resources;
     using System.Text.RegularExpressions;
     using Autodesk.Gis.Map.Platform.DataExchange;
     using Autodesk.Map.IM.Exchange.AddData.Context;
@@ -14,6 +13,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
     using OSGeo.FDO.Expression;
     using OSGeo.FDO.Filter;
     using Xunit;
+using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
 
     /// <summary>
     /// Coordinate systems: each source's list and description from its spatial contexts, the
@@ -203,15 +203,6 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Assert.Same(bounds, CoordSysUtil.TransformBound(bounds, fromCs, toCs));
         }
 
-        private static string SystemSql(int epsg)
-        {
-            return "CREATE TABLE spatial_ref_sys (srid INTEGER PRIMARY KEY, srtext TEXT); INSERT INTO spatial_ref_sys VALUES ("
-                + epsg + ", '" + CoordSysUtil.ConvertEpsgCodeToWkt(epsg) + "');";
-        }
 
-        private static string Text(string name)
-        {
-            return new ResourceManager("Autodesk.Map.IM.Exchange.AddData.Properties.Resources", typeof(AddDataManager).Assembly).GetString(name);
-        }
     }
 }

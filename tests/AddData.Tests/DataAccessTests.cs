@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Resources;
 using Autodesk.Gis.Map.Platform.DataExchange;
 using Autodesk.Map.IM.Exchange.AddData.Framework;
 using Microsoft.Data.Sqlite;
@@ -12,6 +11,7 @@ using NetTopologySuite.IO;
 using OSGeo.FDO.Connections;
 using OSGeo.FDO.Schema;
 using Xunit;
+using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
 
 namespace Autodesk.Map.IM.Exchange.AddData.Tests
 {
@@ -263,15 +263,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             }
         }
 
-        internal static string Wkb(string wkt)
-        {
-            return "X'" + Convert.ToHexString(new WKBWriter().Write(new WKTReader().Read(wkt))) + "'";
-        }
 
-        private static string Text(string name)
-        {
-            return new ResourceManager("Autodesk.Map.IM.Exchange.AddData.Properties.Resources", typeof(AddDataManager).Assembly).GetString(name);
-        }
 
         private static AddDataProfileSchema Profile(string path, string dataSource, string provider)
         {

@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Resources;
+using Autodesk.Gis.Map.Platform.DataExchange;
+using Autodesk.Map.IM.Exchange.AddData.Utils;
 using Autodesk.Map.IM.Forms;
 using Microsoft.Data.Sqlite;
 using NetTopologySuite.IO;
+using OSGeo.FDO.Expression;
+using OSGeo.FDO.Filter;
 using Xunit;
 
 namespace Autodesk.Map.IM.Exchange.AddData.Tests
@@ -81,6 +86,49 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         public static string Wkb(string wkt)
         {
             return "X'" + Convert.ToHexString(new WKBWriter().Write(new WKTReader().Read(wkt))) + "'";
+        }
+
+        /// <summary>A spatial_ref_sys table holding the EPSG system, for scripts.</summary>
+        public static string SystemSql(int epsg)
+        {
+            return "CREATE TABLE spatial_ref_sys (srid INTEGER PRIMARY KEY, srtext TEXT); INSERT INTO spatial_ref_sys VALUES ("
+                + epsg + ", '" + CoordSysUtil.ConvertEpsgCodeToWkt(epsg) + "');";
+        }
+
+        /// <summary>The plug-in's message of that name, as its log writes it.</summary>
+        public static string Text(string name)
+        {
+            return new ResourceManager("Autodesk.Map.IM.Exchange.AddData.Properties.Resources", typeof(AddDataManager).Assembly).GetString(name);
+        }
+
+        /// <summary>A mapping of a source class to a target class, with an optional filter.</summary>
+        public static MappingClass MapClass(string source, string target, string filter, params MappingProperty[] properties)
+        {
+            var mappingClass = new MappingClass { SourceClassName = source, TargetClassName = target, Filter = filter == null ? null : Filter.Parse(filter) };
+            foreach (MappingProperty property in properties)
+            {
+                mappingClass.MappingProperties.Add(property);
+            }
+
+            return mappingClass;
+        }
+
+        /// <summary>A target property from a source property.</summary>
+        public static MappingProperty P(string target, string source)
+        {
+            return new MappingProperty { TargetPropertyName = target, SourcePropertyName = source };
+        }
+
+        /// <summary>A target property from an expression.</summary>
+        public static MappingProperty E(string target, string expression)
+        {
+            return new MappingProperty { TargetPropertyName = target, Expression = Expression.Parse(expression) };
+        }
+
+        /// <summary>A target property with a default value.</summary>
+        public static MappingProperty D(string target, object value)
+        {
+            return new MappingProperty { TargetPropertyName = target, DefaultValue = value };
         }
 
         public void Dispose()

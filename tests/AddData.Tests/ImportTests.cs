@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Resources;
 using Autodesk.Gis.Map.Platform.DataExchange;
 using Autodesk.Map.IM.Exchange.AddData.Utils;
 using Autodesk.Map.IM.FeatureRules;
@@ -11,6 +10,7 @@ using OSGeo.FDO.Expression;
 using OSGeo.FDO.Filter;
 using OSGeo.MapGuide;
 using Xunit;
+using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
 using Stage = Autodesk.Map.IM.Exchange.AddData.AddDataManager.StageEventArgs.Stage;
 
 namespace Autodesk.Map.IM.Exchange.AddData.Tests
@@ -49,7 +49,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             rangeTable.ValueMapping.Add(new DataPair { Source = 1L, Target = 10L });
             rangeTable.ValueMapping.Add(new DataPair { Source = 2L, Target = 20L });
 
-            AddDataManager manager = this.Manager(this.Source(Map("PIPES", "WA_PIPE", null, P("NAME", "LABEL"), E("MATERIAL", rangeTable.WriteExpression()))));
+            AddDataManager manager = this.Manager(this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"), E("MATERIAL", rangeTable.WriteExpression()))));
 
             Assert.True(manager.Exchange());
             Assert.Equal(new object[] { "P1:10", "P2:20", "P3:0" }, Rows(document, "SELECT NAME || ':' || MATERIAL FROM WA_PIPE ORDER BY NAME"));
@@ -90,8 +90,8 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Document document = this.host.OpenDocument(ModelSql);
             var target = new CurrentTBDatabaseTarget();
             AddDataManager manager = this.Manager(target, this.Source(
-                Map("PIPES", "WA_PIPE", "DIAM > 0.05", P("NAME", "LABEL"), E("DIAMETER", "DIAM * 1000"), D("STATUS", "new"), P("GEOM", "GEOM")),
-                Map("MAINS", "WA_PIPE", null, P("NAME", "LABEL"), D("STATUS", "main"), P("GEOM", "GEOM"))));
+                MapClass("PIPES", "WA_PIPE", "DIAM > 0.05", P("NAME", "LABEL"), E("DIAMETER", "DIAM * 1000"), D("STATUS", "new"), P("GEOM", "GEOM")),
+                MapClass("MAINS", "WA_PIPE", null, P("NAME", "LABEL"), D("STATUS", "main"), P("GEOM", "GEOM"))));
 
             Assert.True(manager.Exchange());
 
@@ -114,7 +114,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             var rule = new Rule();
             RuleEngine rules = Autodesk.Map.IM.Forms.Extensions.GetFeatureRulesPlugInHandler(document.Connection).Engine;
             rules.AttachRule(rule);
-            AddDataManager manager = this.Manager(this.Source(Map("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))));
+            AddDataManager manager = this.Manager(this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))));
             var stages = new List<Stage>();
             var rulesDuringImport = new List<int>();
             int progress = 0;
@@ -137,9 +137,9 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         public void FailingSource_StopsTheLoopAndRollsItsFeaturesBack()
         {
             Document document = this.host.OpenDocument(ModelSql);
-            IAddDataSource failing = this.Source(Map("VALVES", "WA_VALVE", null, P("NAME", "LABEL")));
-            IAddDataSource skipped = this.Source(Map("MAINS", "WA_PIPE", null, P("NAME", "LABEL")));
-            AddDataManager manager = this.Manager(this.Source(Map("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))), failing, skipped);
+            IAddDataSource failing = this.Source(MapClass("VALVES", "WA_VALVE", null, P("NAME", "LABEL")));
+            IAddDataSource skipped = this.Source(MapClass("MAINS", "WA_PIPE", null, P("NAME", "LABEL")));
+            AddDataManager manager = this.Manager(this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))), failing, skipped);
             var started = new List<IAddDataSource>();
             manager.StageStart += args => { if (args.CurrentStage == Stage.StartSource) started.Add(args.Source); };
 
@@ -156,7 +156,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         public void SourceWithoutMapping_IsSkipped()
         {
             Document document = this.host.OpenDocument(ModelSql);
-            AddDataManager manager = this.Manager(this.Source(), this.Source(Map("MAINS", "WA_PIPE", null, P("NAME", "LABEL"))));
+            AddDataManager manager = this.Manager(this.Source(), this.Source(MapClass("MAINS", "WA_PIPE", null, P("NAME", "LABEL"))));
             var started = new List<IAddDataSource>();
             manager.StageStart += args => { if (args.CurrentStage == Stage.StartSource) started.Add(args.Source); };
 
@@ -171,8 +171,8 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         {
             Document document = this.host.OpenDocument(ModelSql);
             AddDataManager manager = this.Manager(
-                this.Source(Map("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))),
-                this.Source(Map("MAINS", "WA_PIPE", null, P("NAME", "LABEL"))));
+                this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))),
+                this.Source(MapClass("MAINS", "WA_PIPE", null, P("NAME", "LABEL"))));
             var stages = new List<Stage>();
             manager.StageStart += args => stages.Add(args.CurrentStage);
             manager.Progress += args => manager.CancelExchange();
@@ -188,7 +188,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         public void Import_CopiesOnlyTheFeaturesThatMeetTheSchemasSpatialFilter()
         {
             Document document = this.host.OpenDocument(ModelSql);
-            IAddDataSource source = this.Source(Map("PIPES", "WA_PIPE", null, P("NAME", "LABEL")));
+            IAddDataSource source = this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL")));
             source.SchemaMapping.SetSpatialFilter(SpatialOperations.SpatialOperations_EnvelopeIntersects, "POLYGON ((-1 -1, 5 -1, 5 5, -1 5, -1 -1))");
 
             Assert.True(this.Manager(source).Exchange());
@@ -201,7 +201,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         {
             Document document = this.host.OpenDocument(SystemSql(32632) + "CREATE TABLE WA_VALVE (FID INTEGER PRIMARY KEY, NAME TEXT, GEOM POINT);");
             string sourceSql = SystemSql(4326) + "CREATE TABLE VALVES (ID INTEGER PRIMARY KEY, GEOM POINT); INSERT INTO VALVES (GEOM) VALUES (" + HostFixture.Wkb("POINT (9 0)") + ");";
-            AddDataManager manager = this.Manager(this.Source(sourceSql, Map("VALVES", "WA_VALVE", null, P("GEOM", "GEOM"))));
+            AddDataManager manager = this.Manager(this.Source(sourceSql, MapClass("VALVES", "WA_VALVE", null, P("GEOM", "GEOM"))));
 
             Assert.True(manager.Exchange());
 
@@ -210,11 +210,6 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Assert.Equal(0.0, point.Y, 3);
         }
 
-        private static string SystemSql(int epsg)
-        {
-            return "CREATE TABLE spatial_ref_sys (srid INTEGER PRIMARY KEY, srtext TEXT); INSERT INTO spatial_ref_sys VALUES ("
-                + epsg + ", '" + Autodesk.Gis.Map.SpatialReferenceMgd.CoordinateSystemUtility.EpsgIdToWkt(epsg) + "');";
-        }
 
         private AddDataManager Manager(params IAddDataSource[] sources)
         {
@@ -248,37 +243,10 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             return source;
         }
 
-        private static MappingClass Map(string source, string target, string filter, params MappingProperty[] properties)
-        {
-            var mappingClass = new MappingClass { SourceClassName = source, TargetClassName = target, Filter = filter == null ? null : Filter.Parse(filter) };
-            foreach (MappingProperty property in properties)
-            {
-                mappingClass.MappingProperties.Add(property);
-            }
 
-            return mappingClass;
-        }
 
-        private static MappingProperty P(string target, string source)
-        {
-            return new MappingProperty { TargetPropertyName = target, SourcePropertyName = source };
-        }
 
-        private static MappingProperty E(string target, string expression)
-        {
-            return new MappingProperty { TargetPropertyName = target, Expression = Expression.Parse(expression) };
-        }
 
-        private static MappingProperty D(string target, object value)
-        {
-            return new MappingProperty { TargetPropertyName = target, DefaultValue = value };
-        }
-
-        // The plug-in's message of that name, as its log writes it.
-        private static string Text(string name)
-        {
-            return new ResourceManager("Autodesk.Map.IM.Exchange.AddData.Properties.Resources", typeof(AddDataManager).Assembly).GetString(name);
-        }
 
         private static object[] Rows(Document document, string sql)
         {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Resources;
 using Autodesk.Gis.Map.Platform;
 using Autodesk.Gis.Map.Platform.DataExchange;
 using Autodesk.Map.IM.Data;
@@ -14,6 +13,7 @@ using Autodesk.Map.IM.Sys;
 using OSGeo.FDO.Connections;
 using OSGeo.MapGuide;
 using Xunit;
+using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
 
 namespace Autodesk.Map.IM.Exchange.AddData.Tests
 {
@@ -352,9 +352,5 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             return HostFixture.Query(document.Connection.Identifier.SafeConnectionString, sql).Select(r => r[0]).ToArray();
         }
 
-        private static string Text(string name)
-        {
-            return new ResourceManager("Autodesk.Map.IM.Exchange.AddData.Properties.Resources", typeof(AddDataManager).Assembly).GetString(name);
-        }
     }
 }

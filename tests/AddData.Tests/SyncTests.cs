@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Resources;
 using Autodesk.Gis.Map.Platform.DataExchange;
 using Autodesk.Gis.Map.Platform.SyncService;
 using Autodesk.Map.IM.Data;
@@ -12,6 +11,7 @@ using Autodesk.Map.IM.Sys;
 using Microsoft.Data.Sqlite;
 using OSGeo.FDO.Expression;
 using Xunit;
+using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
 
 namespace Autodesk.Map.IM.Exchange.AddData.Tests
 {
@@ -101,9 +101,9 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         {
             this.host.OpenDocument(ModelSql);
             TopobaseSource source = this.Topobase(
-                Map("PIPE", "WA_PIPE", P("NAME", "NAME"), E("DIAMETER", diameter),
+                MapClass("PIPE", "WA_PIPE", null, P("NAME", "NAME"), E("DIAMETER", diameter),
                     E("MATERIAL", "RangeTable(ToDouble(MAT),ToDouble('1'),'A',ToDouble('2'),'A',ToDouble('3'),'B','C')")),
-                Map("GONE", "WA_VALVE", P("NAME", "NAME")));
+                MapClass("GONE", "WA_VALVE", null, P("NAME", "NAME")));
 
             MappingClass reverse = Assert.Single(source.ReverseSchemaMapping.MappingClasses);
 
@@ -136,7 +136,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             var schema = new MappingSchema { SourceSchemaName = "IndustryModelSchema", TargetSchemaName = "IndustryModelSchema" };
             if (classes.Length == 0)
             {
-                classes = new[] { Map("PIPE", "WA_PIPE", P("NAME", "NAME"), E("DIAMETER", "DIAM * 2"), E("MATERIAL", RangeTable)) };
+                classes = new[] { MapClass("PIPE", "WA_PIPE", null, P("NAME", "NAME"), E("DIAMETER", "DIAM * 2"), E("MATERIAL", RangeTable)) };
             }
 
             foreach (MappingClass mappingClass in classes)
@@ -154,31 +154,13 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             var source = new GisFileSource();
             Assert.True(source.ValidateAndInitialize(this.host.CreateFile("CREATE TABLE VALVES (ID INTEGER PRIMARY KEY, LABEL TEXT); INSERT INTO VALVES (LABEL) VALUES ('V1');")));
             var schema = new MappingSchema { SourceSchemaName = "Default", TargetSchemaName = "IndustryModelSchema" };
-            schema.MappingClasses.Add(Map("VALVES", "WA_VALVE", P("NAME", "LABEL")));
+            schema.MappingClasses.Add(MapClass("VALVES", "WA_VALVE", null, P("NAME", "LABEL")));
             source.SchemaMapping = schema;
             return source;
         }
 
-        private static MappingClass Map(string source, string target, params MappingProperty[] properties)
-        {
-            var mappingClass = new MappingClass { SourceClassName = source, TargetClassName = target };
-            foreach (MappingProperty property in properties)
-            {
-                mappingClass.MappingProperties.Add(property);
-            }
 
-            return mappingClass;
-        }
 
-        private static MappingProperty P(string target, string source)
-        {
-            return new MappingProperty { TargetPropertyName = target, SourcePropertyName = source };
-        }
-
-        private static MappingProperty E(string target, string expression)
-        {
-            return new MappingProperty { TargetPropertyName = target, Expression = Expression.Parse(expression) };
-        }
 
         private static int Count(ISyncFeatureReader reader)
         {
@@ -224,9 +206,5 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             return Rows(Path(document), sql);
         }
 
-        private static string Text(string name)
-        {
-            return new ResourceManager("Autodesk.Map.IM.Exchange.AddData.Properties.Resources", typeof(AddDataManager).Assembly).GetString(name);
-        }
     }
 }

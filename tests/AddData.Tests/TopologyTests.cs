@@ -10,6 +10,7 @@ using Autodesk.Map.IM.TopologyExplorer.Area;
 using Autodesk.Map.IM.TopologyExplorer.Logical;
 using Autodesk.Gis.Map.Platform.DataExchange;
 using Xunit;
+using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
 
 namespace Autodesk.Map.IM.Exchange.AddData.Tests
 {
@@ -107,7 +108,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
 
         private IAddDataSource Pipes(string filter)
         {
-            return this.Source(SourceSql, filter, Property("GEOM", "GEOM"));
+            return this.Source(SourceSql, filter, P("GEOM", "GEOM"));
         }
 
         // A GIS file source whose PIPES go to WA_PIPE (LABEL as NAME, and the given properties).
@@ -132,7 +133,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         private static MappingSchema Mapping(string sourceSchema, string sourceClass, string filter, params MappingProperty[] properties)
         {
             var mappingClass = new MappingClass { SourceClassName = sourceClass, TargetClassName = "WA_PIPE", Filter = filter == null ? null : OSGeo.FDO.Filter.Filter.Parse(filter) };
-            mappingClass.MappingProperties.Add(Property("NAME", "LABEL"));
+            mappingClass.MappingProperties.Add(P("NAME", "LABEL"));
             foreach (MappingProperty property in properties)
             {
                 mappingClass.MappingProperties.Add(property);
@@ -141,11 +142,6 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             var schema = new MappingSchema { SourceSchemaName = sourceSchema, TargetSchemaName = "IndustryModelSchema" };
             schema.MappingClasses.Add(mappingClass);
             return schema;
-        }
-
-        private static MappingProperty Property(string target, string source)
-        {
-            return new MappingProperty { TargetPropertyName = target, SourcePropertyName = source };
         }
     }
 }
