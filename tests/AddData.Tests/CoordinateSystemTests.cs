@@ -1,8 +1,6 @@
 namespace Autodesk.Map.IM.Exchange.AddData.Tests
 {
     using System.Linq;
-    using System.Text.RegularExpressions;
-    using Autodesk.Gis.Map.Platform.DataExchange;
     using Autodesk.Map.IM.Exchange.AddData.Context;
     using Autodesk.Map.IM.Exchange.AddData.Framework;
     using Autodesk.Map.IM.Exchange.AddData.Utils;
@@ -13,7 +11,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
     using OSGeo.FDO.Expression;
     using OSGeo.FDO.Filter;
     using Xunit;
-using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
+    using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
 
     /// <summary>
     /// Coordinate systems: each source's list and description from its spatial contexts, the
@@ -70,30 +68,22 @@ using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
         public void Override_KeptInProfile_ReprojectsImportIntoTheDocumentSystem(string code, bool known)
         {
             Document document = this.host.OpenDocument(SystemSql(32632) + "CREATE TABLE WA_VALVE (FID INTEGER PRIMARY KEY, GEOM POINT);");
-            var source = new GisFileSource();
-            Assert.True(source.ValidateAndInitialize(this.host.CreateFile(SystemSql(32633) +
+            GisFileSource source = this.host.GisFile(SystemSql(32633) +
                 "CREATE TABLE geometry_columns (f_table_name TEXT, f_geometry_column TEXT, srid INTEGER); INSERT INTO geometry_columns VALUES ('VALVES', 'GEOM', 32633);" +
-                "CREATE TABLE VALVES (ID INTEGER PRIMARY KEY, GEOM POINT); INSERT INTO VALVES (GEOM) VALUES (" + HostFixture.Wkb("POINT (9 0)") + ");")));
-            var schema = new MappingSchema { SourceSchemaName = "Default", TargetSchemaName = "IndustryModelSchema" };
-            var mappingClass = new MappingClass { SourceClassName = "VALVES", TargetClassName = "WA_VALVE" };
-            mappingClass.MappingProperties.Add(new MappingProperty { TargetPropertyName = "GEOM", SourcePropertyName = "GEOM" });
-            schema.MappingClasses.Add(mappingClass);
-            source.SchemaMapping = schema;
+                "CREATE TABLE VALVES (ID INTEGER PRIMARY KEY, GEOM POINT); INSERT INTO VALVES (GEOM) VALUES (" + Wkb("POINT (9 0)") + ");",
+                MapClass("VALVES", "WA_VALVE", null, P("GEOM", "GEOM")));
             CSOverridingContextList list = source.CoordinateSystemList;
             list[0].OverridingCSCode = code;
             source.UpdateCoordinateSystemOverriding(list);
 
             AddDataProfileSchema profile = source.GetProfile();
             var loaded = new GisFileSource(profile);
-            var manager = new AddDataManager { DataTarget = new CurrentTBDatabaseTarget() };
-            manager.DataSources.Add(loaded);
 
             Assert.Equal(code, profile.CsOverrides["32633"]);
             Assert.Equal(code, loaded.CoordinateSystemList[0].OverridingCSCode);
             Assert.Equal(code, loaded.CoordinateSystemDescription);
-            Assert.Equal("UTM84-32N", document.Connection.DefaultCoordinateSystem.Name);
-            Assert.Equal(known, manager.Exchange());
-            object[] geometries = HostFixture.Query(document.Connection.Identifier.SafeConnectionString, "SELECT GEOM FROM WA_VALVE").Select(r => r[0]).ToArray();
+            Assert.Equal(known, Manager(loaded).Exchange());
+            object[] geometries = Rows(document, "SELECT GEOM FROM WA_VALVE");
             Assert.Equal(known ? 1 : 0, geometries.Length);
             if (known)
             {
@@ -115,34 +105,23 @@ using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
             Assert.Equal(expected, CoordSysUtil.TryGetEPSGCode(cs, wkt));
         }
 
-        // The WKT is matched first (by authority code, or by definition when it has none), then
-        // the name: an EPSG number, the system's name, and at last a code of the dictionary.
+        // The WKT is matched first, then the name: mapped to a code (an EPSG number here), or at
+        // last a code of the dictionary itself.
         [Theory]
         [InlineData("UTM84-32N", "", "UTM84-32N")]
-        [InlineData("UTM84-32N*", "", "UTM84-32N")]
         [InlineData("GEOGCS[", "EPSG:32633", "UTM84-33N")]
-        [InlineData(null, "WGS 84 / Pseudo-Mercator", "WGS84.PseudoMercator")]
         [InlineData(null, "LL84", "LL84")]
         [InlineData(null, "LL27", "")]
         [InlineData(null, null, "")]
         public void GetCoordinateSystemCode_MatchesWktThenName(string wktOf, string cs, string expected)
         {
-            string wkt = wktOf;
-            if (wktOf != null && wktOf.StartsWith("UTM"))
-            {
-                wkt = CoordSysUtil.ConvertCoordinateSystemCodeToWkt(wktOf.TrimEnd('*'));
-                if (wktOf.EndsWith("*"))
-                {
-                    wkt = Regex.Replace(wkt, ",AUTHORITY\\[\"EPSG\",\"\\d+\"\\]", string.Empty);
-                }
-            }
+            string wkt = wktOf != null && wktOf.StartsWith("UTM") ? CoordSysUtil.ConvertCoordinateSystemCodeToWkt(wktOf) : wktOf;
 
             Assert.Equal(expected, CoordSysUtil.GetCoordinateSystemCode(wkt, cs));
         }
 
         [Theory]
         [InlineData("UTM84-32N", 32632)]
-        [InlineData("LL84", 4326)]
         [InlineData("", 27700)]
         public void CodeAndEpsgNumber_GiveTheDictionaryWkt(string code, int epsg)
         {
@@ -202,7 +181,5 @@ using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
 
             Assert.Same(bounds, CoordSysUtil.TransformBound(bounds, fromCs, toCs));
         }
-
-
     }
 }

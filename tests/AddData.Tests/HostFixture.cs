@@ -3,8 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Resources;
 using Autodesk.Gis.Map.Platform.DataExchange;
+using Autodesk.Map.IM.Data;
+using Autodesk.Map.IM.Data.Provider;
 using Autodesk.Map.IM.Exchange.AddData.Utils;
 using Autodesk.Map.IM.Forms;
+using Autodesk.Map.IM.Sys;
 using Microsoft.Data.Sqlite;
 using NetTopologySuite.IO;
 using OSGeo.FDO.Expression;
@@ -33,16 +36,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         public string CreateFile(string sql, string extension = ".sqlite")
         {
             string path = Path.Combine(this.folder, "file" + (++this.fileCount) + extension);
-            using (var connection = new SqliteConnection("Data Source=" + path + ";Pooling=False"))
-            {
-                connection.Open();
-                using (var command = connection.CreateCommand())
-                {
-                    command.CommandText = sql;
-                    command.ExecuteNonQuery();
-                }
-            }
-
+            Execute(path, sql);
             return path;
         }
 
@@ -57,10 +51,43 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             return document;
         }
 
-        /// <summary>The rows the query gives on the file, each as its column values.</summary>
-        public static List<object[]> Query(string path, string sql)
+        /// <summary>Another industry-model file made from the script, opened as the host opens a database.</summary>
+        public TBConnection OpenDatabase(string sql)
         {
-            var rows = new List<object[]>();
+            ConnectionIdentifier identifier = ConnectionIdentifier.Create("SQLite");
+            identifier.FullConnectionString = "Data Source=" + this.CreateFile(sql) + ";Version=3";
+            var connection = new TBConnection(identifier, false, LocalSysConnectionManager.Instance.LocalSysConnection);
+            connection.Open();
+            return connection;
+        }
+
+        /// <summary>A GIS file source over a new file made from the script, with the class mappings.</summary>
+        public GisFileSource GisFile(string sql, params MappingClass[] classes)
+        {
+            var source = new GisFileSource();
+            Assert.True(source.ValidateAndInitialize(this.CreateFile(sql)));
+            source.SchemaMapping = MapSchema("Default", classes);
+            return source;
+        }
+
+        /// <summary>Runs the script on the SQLite file.</summary>
+        public static void Execute(string path, string sql)
+        {
+            using (var connection = new SqliteConnection("Data Source=" + path + ";Pooling=False"))
+            {
+                connection.Open();
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = sql;
+                    command.ExecuteNonQuery();
+                }
+            }
+        }
+
+        /// <summary>The first column of each row the query gives on the file.</summary>
+        public static object[] Rows(string path, string sql)
+        {
+            var rows = new List<object>();
             using (var connection = new SqliteConnection("Data Source=" + path + ";Mode=ReadOnly;Pooling=False"))
             {
                 connection.Open();
@@ -71,15 +98,32 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
                     {
                         while (reader.Read())
                         {
-                            var row = new object[reader.FieldCount];
-                            reader.GetValues(row);
-                            rows.Add(row);
+                            rows.Add(reader.GetValue(0));
                         }
                     }
                 }
             }
 
-            return rows;
+            return rows.ToArray();
+        }
+
+        /// <summary>The first column of each row the query gives on the document's file.</summary>
+        public static object[] Rows(Document document, string sql)
+        {
+            return Rows(document.Connection.Identifier.SafeConnectionString, sql);
+        }
+
+        /// <summary>A manager that imports the sources into the active document.</summary>
+        public static AddDataManager Manager(params IAddDataSource[] sources)
+        {
+            return Manager(new CurrentTBDatabaseTarget(), sources);
+        }
+
+        public static AddDataManager Manager(CurrentTBDatabaseTarget target, params IAddDataSource[] sources)
+        {
+            var manager = new AddDataManager { DataTarget = target };
+            manager.DataSources.AddRange(sources);
+            return manager;
         }
 
         /// <summary>A geometry as an SQL blob literal of its WKB, for scripts.</summary>
@@ -99,6 +143,18 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         public static string Text(string name)
         {
             return new ResourceManager("Autodesk.Map.IM.Exchange.AddData.Properties.Resources", typeof(AddDataManager).Assembly).GetString(name);
+        }
+
+        /// <summary>A mapping from the source schema to the industry model, with the classes.</summary>
+        public static MappingSchema MapSchema(string sourceSchema, params MappingClass[] classes)
+        {
+            var schema = new MappingSchema { SourceSchemaName = sourceSchema, TargetSchemaName = "IndustryModelSchema" };
+            foreach (MappingClass mappingClass in classes)
+            {
+                schema.MappingClasses.Add(mappingClass);
+            }
+
+            return schema;
         }
 
         /// <summary>A mapping of a source class to a target class, with an optional filter.</summary>

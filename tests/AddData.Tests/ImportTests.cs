@@ -6,7 +6,6 @@ using Autodesk.Gis.Map.Platform.DataExchange;
 using Autodesk.Map.IM.Exchange.AddData.Utils;
 using Autodesk.Map.IM.FeatureRules;
 using Autodesk.Map.IM.Forms;
-using OSGeo.FDO.Expression;
 using OSGeo.FDO.Filter;
 using OSGeo.MapGuide;
 using Xunit;
@@ -25,13 +24,13 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         private static readonly string SourceSql =
             "CREATE TABLE PIPES (ID INTEGER PRIMARY KEY, LABEL TEXT, DIAM REAL, MAT INTEGER, GEOM LINESTRING);" +
             "INSERT INTO PIPES (LABEL, DIAM, MAT, GEOM) VALUES " +
-            "('P1', 0.1, 1, " + HostFixture.Wkb("LINESTRING (0 0, 10 5)") + ")," +
-            "('P2', 0.2, 2, " + HostFixture.Wkb("LINESTRING (10 5, 20 -3)") + ")," +
-            "('P3', 0.02, 7, " + HostFixture.Wkb("LINESTRING (1 1, 2 2)") + ");" +
+            "('P1', 0.1, 1, " + Wkb("LINESTRING (0 0, 10 5)") + ")," +
+            "('P2', 0.2, 2, " + Wkb("LINESTRING (10 5, 20 -3)") + ")," +
+            "('P3', 0.02, 7, " + Wkb("LINESTRING (1 1, 2 2)") + ");" +
             "CREATE TABLE MAINS (ID INTEGER PRIMARY KEY, LABEL TEXT, GEOM LINESTRING);" +
-            "INSERT INTO MAINS (LABEL, GEOM) VALUES ('M1', " + HostFixture.Wkb("LINESTRING (-4 2, 0 0)") + ");" +
+            "INSERT INTO MAINS (LABEL, GEOM) VALUES ('M1', " + Wkb("LINESTRING (-4 2, 0 0)") + ");" +
             "CREATE TABLE VALVES (ID INTEGER PRIMARY KEY, LABEL TEXT, GEOM POINT);" +
-            "INSERT INTO VALVES (LABEL, GEOM) VALUES ('V1', " + HostFixture.Wkb("POINT (3 3)") + "), (NULL, " + HostFixture.Wkb("POINT (4 4)") + ");";
+            "INSERT INTO VALVES (LABEL, GEOM) VALUES ('V1', " + Wkb("POINT (3 3)") + "), (NULL, " + Wkb("POINT (4 4)") + ");";
 
         private readonly HostFixture host;
 
@@ -49,7 +48,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             rangeTable.ValueMapping.Add(new DataPair { Source = 1L, Target = 10L });
             rangeTable.ValueMapping.Add(new DataPair { Source = 2L, Target = 20L });
 
-            AddDataManager manager = this.Manager(this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"), E("MATERIAL", rangeTable.WriteExpression()))));
+            AddDataManager manager = Manager(this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"), E("MATERIAL", rangeTable.WriteExpression()))));
 
             Assert.True(manager.Exchange());
             Assert.Equal(new object[] { "P1:10", "P2:20", "P3:0" }, Rows(document, "SELECT NAME || ':' || MATERIAL FROM WA_PIPE ORDER BY NAME"));
@@ -89,7 +88,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         {
             Document document = this.host.OpenDocument(ModelSql);
             var target = new CurrentTBDatabaseTarget();
-            AddDataManager manager = this.Manager(target, this.Source(
+            AddDataManager manager = Manager(target, this.Source(
                 MapClass("PIPES", "WA_PIPE", "DIAM > 0.05", P("NAME", "LABEL"), E("DIAMETER", "DIAM * 1000"), D("STATUS", "new"), P("GEOM", "GEOM")),
                 MapClass("MAINS", "WA_PIPE", null, P("NAME", "LABEL"), D("STATUS", "main"), P("GEOM", "GEOM"))));
 
@@ -114,7 +113,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             var rule = new Rule();
             RuleEngine rules = Autodesk.Map.IM.Forms.Extensions.GetFeatureRulesPlugInHandler(document.Connection).Engine;
             rules.AttachRule(rule);
-            AddDataManager manager = this.Manager(this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))));
+            AddDataManager manager = Manager(this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))));
             var stages = new List<Stage>();
             var rulesDuringImport = new List<int>();
             int progress = 0;
@@ -139,7 +138,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Document document = this.host.OpenDocument(ModelSql);
             IAddDataSource failing = this.Source(MapClass("VALVES", "WA_VALVE", null, P("NAME", "LABEL")));
             IAddDataSource skipped = this.Source(MapClass("MAINS", "WA_PIPE", null, P("NAME", "LABEL")));
-            AddDataManager manager = this.Manager(this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))), failing, skipped);
+            AddDataManager manager = Manager(this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))), failing, skipped);
             var started = new List<IAddDataSource>();
             manager.StageStart += args => { if (args.CurrentStage == Stage.StartSource) started.Add(args.Source); };
 
@@ -156,7 +155,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         public void SourceWithoutMapping_IsSkipped()
         {
             Document document = this.host.OpenDocument(ModelSql);
-            AddDataManager manager = this.Manager(this.Source(), this.Source(MapClass("MAINS", "WA_PIPE", null, P("NAME", "LABEL"))));
+            AddDataManager manager = Manager(this.Source(), this.Source(MapClass("MAINS", "WA_PIPE", null, P("NAME", "LABEL"))));
             var started = new List<IAddDataSource>();
             manager.StageStart += args => { if (args.CurrentStage == Stage.StartSource) started.Add(args.Source); };
 
@@ -170,7 +169,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         public void CancelDuringASource_RollsThatSourceBack()
         {
             Document document = this.host.OpenDocument(ModelSql);
-            AddDataManager manager = this.Manager(
+            AddDataManager manager = Manager(
                 this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))),
                 this.Source(MapClass("MAINS", "WA_PIPE", null, P("NAME", "LABEL"))));
             var stages = new List<Stage>();
@@ -191,7 +190,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             IAddDataSource source = this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL")));
             source.SchemaMapping.SetSpatialFilter(SpatialOperations.SpatialOperations_EnvelopeIntersects, "POLYGON ((-1 -1, 5 -1, 5 5, -1 5, -1 -1))");
 
-            Assert.True(this.Manager(source).Exchange());
+            Assert.True(Manager(source).Exchange());
 
             Assert.Equal(new object[] { "P1", "P3" }, Rows(document, "SELECT NAME FROM WA_PIPE ORDER BY NAME"));
         }
@@ -200,57 +199,20 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         public void Import_ReprojectsGeometryWhenTheSourceAndTargetSystemsDiffer()
         {
             Document document = this.host.OpenDocument(SystemSql(32632) + "CREATE TABLE WA_VALVE (FID INTEGER PRIMARY KEY, NAME TEXT, GEOM POINT);");
-            string sourceSql = SystemSql(4326) + "CREATE TABLE VALVES (ID INTEGER PRIMARY KEY, GEOM POINT); INSERT INTO VALVES (GEOM) VALUES (" + HostFixture.Wkb("POINT (9 0)") + ");";
-            AddDataManager manager = this.Manager(this.Source(sourceSql, MapClass("VALVES", "WA_VALVE", null, P("GEOM", "GEOM"))));
+            string sourceSql = SystemSql(4326) + "CREATE TABLE VALVES (ID INTEGER PRIMARY KEY, GEOM POINT); INSERT INTO VALVES (GEOM) VALUES (" + Wkb("POINT (9 0)") + ");";
+            AddDataManager manager = Manager(this.host.GisFile(sourceSql, MapClass("VALVES", "WA_VALVE", null, P("GEOM", "GEOM"))));
 
             Assert.True(manager.Exchange());
 
-            var point = (NetTopologySuite.Geometries.Point)new NetTopologySuite.IO.WKBReader().Read((byte[])HostFixture.Query(document.Connection.Identifier.SafeConnectionString, "SELECT GEOM FROM WA_VALVE")[0][0]);
+            var point = (NetTopologySuite.Geometries.Point)new NetTopologySuite.IO.WKBReader().Read((byte[])Rows(document, "SELECT GEOM FROM WA_VALVE")[0]);
             Assert.Equal(500000.0, point.X, 3);
             Assert.Equal(0.0, point.Y, 3);
         }
 
-
-        private AddDataManager Manager(params IAddDataSource[] sources)
-        {
-            return this.Manager(new CurrentTBDatabaseTarget(), sources);
-        }
-
-        private AddDataManager Manager(CurrentTBDatabaseTarget target, params IAddDataSource[] sources)
-        {
-            var manager = new AddDataManager { DataTarget = target };
-            manager.DataSources.AddRange(sources);
-            return manager;
-        }
-
-        // A GIS file source over a new file made from the script, with the given class mappings.
+        // A GIS file source over a new file of the source's classes, with the class mappings.
         private IAddDataSource Source(params MappingClass[] classes)
         {
-            return this.Source(SourceSql, classes);
-        }
-
-        private IAddDataSource Source(string sql, params MappingClass[] classes)
-        {
-            var source = new GisFileSource();
-            Assert.True(source.ValidateAndInitialize(this.host.CreateFile(sql)));
-            var schema = new MappingSchema { SourceSchemaName = "Default", TargetSchemaName = "IndustryModelSchema" };
-            foreach (MappingClass mappingClass in classes)
-            {
-                schema.MappingClasses.Add(mappingClass);
-            }
-
-            source.SchemaMapping = schema;
-            return source;
-        }
-
-
-
-
-
-
-        private static object[] Rows(Document document, string sql)
-        {
-            return HostFixture.Query(document.Connection.Identifier.SafeConnectionString, sql).Select(r => r[0]).ToArray();
+            return this.host.GisFile(SourceSql, classes);
         }
 
         private class Rule : IRuleEntity

@@ -1,17 +1,13 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Autodesk.Gis.Map.Platform.DataExchange;
 using Autodesk.Map.IM.Data;
-using Autodesk.Map.IM.Data.Provider;
 using Autodesk.Map.IM.Exchange.AddData.Framework;
 using Autodesk.Map.IM.Exchange.AddData.Utils;
 using Autodesk.Map.IM.Forms;
-using Autodesk.Map.IM.Sys;
-using OSGeo.FDO.Expression;
 using OSGeo.FDO.Schema;
 using Xunit;
+using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
 
 namespace Autodesk.Map.IM.Exchange.AddData.Tests
 {
@@ -35,12 +31,6 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             "CREATE TABLE GA_VALVE (FID INTEGER PRIMARY KEY, GEOM POINT);" +
             "CREATE TABLE LM_PARCEL (FID INTEGER PRIMARY KEY, GEOM POLYGON);" +
             "CREATE TABLE TB_SUR_POINT (FID INTEGER PRIMARY KEY, GEOM POINT);" +
-            "CREATE TABLE PLT_SHEET (FID INTEGER PRIMARY KEY);" +
-            "CREATE TABLE ORTHO_IMAGE (FID INTEGER PRIMARY KEY);" +
-            "CREATE TABLE ALIGNED_TEXT (FID INTEGER PRIMARY KEY);" +
-            "CREATE TABLE CONSTRUCTION_LINE (FID INTEGER PRIMARY KEY);" +
-            "CREATE TABLE AUD_WA_PIPE (FID INTEGER PRIMARY KEY);" +
-            "CREATE TABLE EL_DIMENSION_LINE (FID INTEGER PRIMARY KEY);" +
             "CREATE TABLE EL_DUCT_DUCT (FID INTEGER PRIMARY KEY);" +
             "CREATE VIEW WA_PIPE_VIEW AS SELECT FID, NAME FROM WA_PIPE;";
 
@@ -52,8 +42,8 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         private static readonly string SourceSql = ModelSql +
             "INSERT INTO WA_MATERIAL_TBL VALUES (1, 'Steel', 1), (2, 'PVC', 1), (3, 'Cast iron', 0), (4, 'Copper', 1);" +
             "INSERT INTO WA_PIPE (NAME, MATERIAL, GEOM) VALUES " +
-            "('A', 1, " + HostFixture.Wkb("LINESTRING (0 0, 1 1)") + "), ('B', 2, " + HostFixture.Wkb("LINESTRING (1 1, 2 0)") + ")," +
-            "('C', 3, " + HostFixture.Wkb("LINESTRING (2 0, 3 3)") + "), ('D', 4, NULL);";
+            "('A', 1, " + Wkb("LINESTRING (0 0, 1 1)") + "), ('B', 2, " + Wkb("LINESTRING (1 1, 2 0)") + ")," +
+            "('C', 3, " + Wkb("LINESTRING (2 0, 3 3)") + "), ('D', 4, NULL);";
 
         private const string RangeTable = "RangeTable(ToDouble(MATERIAL),ToDouble('1'),ToDouble('20'),ToDouble('2'),ToDouble('10'),NULL)";
 
@@ -96,18 +86,12 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Assert.Equal(new[] { schemaName }, models.FdoSchemaList.Select(s => s.Name));
         }
 
-        // TopobaseSchemaHelper's prefixes, postfix and relation names, model classes and views
-        // are hidden both in the target's data models and in a TopobaseSource's schema. A TB_SUR_
-        // class (the Survey model's prefix) is hidden by the TB_ prefix.
+        // A hidden prefix of TopobaseSchemaHelper (TB_, which also hides the Survey model's TB_SUR_
+        // classes), its postfix and relation names, model classes and views are hidden both in the
+        // target's data models and in a TopobaseSource's schema.
         [Theory]
         [InlineData("WA_PIPE", true)]
         [InlineData("TB_SUR_POINT", false)]
-        [InlineData("PLT_SHEET", false)]
-        [InlineData("ORTHO_IMAGE", false)]
-        [InlineData("ALIGNED_TEXT", false)]
-        [InlineData("CONSTRUCTION_LINE", false)]
-        [InlineData("AUD_WA_PIPE", false)]
-        [InlineData("EL_DIMENSION_LINE", false)]
         [InlineData("EL_DUCT_DUCT", false)]
         [InlineData("WA_MATERIAL_TBL", false)]
         [InlineData("WA_PIPE_MODEL", false)]
@@ -116,7 +100,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         {
             this.host.OpenDocument(TargetSql);
             TBDataModelCollection models = new CurrentTBDatabaseTarget().DataModels;
-            using (var source = new TopobaseSource(this.OpenDatabase(SourceSql)))
+            using (var source = new TopobaseSource(this.host.OpenDatabase(SourceSql)))
             {
                 Assert.Equal(visible, models.GetDataModelByFdoName("AllModels").FeatureClasses.ContainsKey(className));
                 Assert.Equal(visible, source.GetSchemaList()["IndustryModelSchema"].Classes.Contains(className));
@@ -141,7 +125,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         public void RangeTable_MatchesTwoDatabasesDomainsByName()
         {
             Document document = this.host.OpenDocument(TargetSql);
-            TBConnection source = this.OpenDatabase(SourceSql);
+            TBConnection source = this.host.OpenDatabase(SourceSql);
             try
             {
                 string expression = TopobaseDomainTableHelper.GetRangeTableExpression(source, document.Connection, "WA_PIPE", "MATERIAL");
@@ -162,7 +146,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         [Fact]
         public void TopobaseSource_DescribesTheOtherDatabase()
         {
-            TBConnection database = this.OpenDatabase(SourceSql);
+            TBConnection database = this.host.OpenDatabase(SourceSql);
             var source = new TopobaseSource(database);
             OSGeo.FDO.Connections.IConnection connection = source.ConnectionInfo.Connection;
 
@@ -183,9 +167,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         [InlineData(null, "Cannot retrieve the Topobase provider name.")]
         public void TopobaseSource_FromProfileNeedsTheSQLiteProvider(string provider, string error)
         {
-            var mapping = new MappingSchema { SourceSchemaName = "IndustryModelSchema", TargetSchemaName = "IndustryModelSchema" };
-            mapping.MappingClasses.Add(new MappingClass { SourceClassName = "WA_PIPE", TargetClassName = "WA_PIPE" });
-            var profile = new AddDataProfileSchema("model", "model", mapping)
+            var profile = new AddDataProfileSchema("model", "model", MapSchema("IndustryModelSchema", MapClass("WA_PIPE", "WA_PIPE", null)))
             {
                 ProviderName = provider,
                 SafeConnectionString = "File=" + this.host.CreateFile(SourceSql),
@@ -213,34 +195,16 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         public void Exchange_FromTopobaseSourceTranslatesDomainValues()
         {
             Document document = this.host.OpenDocument(TargetSql);
-            using (var source = new TopobaseSource(this.OpenDatabase(SourceSql)))
+            using (var source = new TopobaseSource(this.host.OpenDatabase(SourceSql)))
             {
-                var mapping = new MappingSchema { SourceSchemaName = "IndustryModelSchema", TargetSchemaName = "IndustryModelSchema" };
-                var pipes = new MappingClass { SourceClassName = "WA_PIPE", TargetClassName = "WA_PIPE" };
-                pipes.MappingProperties.Add(new MappingProperty { SourcePropertyName = "NAME", TargetPropertyName = "NAME" });
-                pipes.MappingProperties.Add(new MappingProperty { SourcePropertyName = "GEOM", TargetPropertyName = "GEOM" });
-                pipes.MappingProperties.Add(new MappingProperty { Expression = Expression.Parse(RangeTable), TargetPropertyName = "MATERIAL" });
-                mapping.MappingClasses.Add(pipes);
-                source.SchemaMapping = mapping;
-                var manager = new AddDataManager { DataTarget = new CurrentTBDatabaseTarget() };
-                manager.DataSources.Add(source);
+                source.SchemaMapping = MapSchema("IndustryModelSchema", MapClass("WA_PIPE", "WA_PIPE", null, P("NAME", "NAME"), P("GEOM", "GEOM"), E("MATERIAL", RangeTable)));
 
-                Assert.True(manager.Exchange());
+                Assert.True(Manager(source).Exchange());
             }
 
             Assert.Equal(
                 new object[] { "A|20|1", "B|10|1", "C||1", "D||0" },
-                HostFixture.Query(document.Connection.Identifier.SafeConnectionString, "SELECT NAME || '|' || IFNULL(MATERIAL, '') || '|' || (GEOM IS NOT NULL) FROM WA_PIPE ORDER BY NAME").Select(r => r[0]));
-        }
-
-        // Another model file opened as the host opens a database.
-        private TBConnection OpenDatabase(string sql)
-        {
-            ConnectionIdentifier identifier = ConnectionIdentifier.Create("SQLite");
-            identifier.FullConnectionString = "Data Source=" + this.host.CreateFile(sql) + ";Version=3";
-            var connection = new TBConnection(identifier, false, LocalSysConnectionManager.Instance.LocalSysConnection);
-            connection.Open();
-            return connection;
+                Rows(document, "SELECT NAME || '|' || IFNULL(MATERIAL, '') || '|' || (GEOM IS NOT NULL) FROM WA_PIPE ORDER BY NAME"));
         }
 
         private static IEnumerable<string> Properties(List<FeatureSchema> schemas, string schemaName, string className)

@@ -4,12 +4,9 @@ using System.IO;
 using System.Linq;
 using Autodesk.Gis.Map.Platform;
 using Autodesk.Gis.Map.Platform.DataExchange;
-using Autodesk.Map.IM.Data;
-using Autodesk.Map.IM.Data.Provider;
 using Autodesk.Map.IM.Exchange.AddData.Context;
 using Autodesk.Map.IM.Exchange.AddData.Framework;
 using Autodesk.Map.IM.Forms;
-using Autodesk.Map.IM.Sys;
 using OSGeo.FDO.Connections;
 using OSGeo.MapGuide;
 using Xunit;
@@ -27,12 +24,12 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
 
         private static readonly string PipesSql =
             "CREATE TABLE PIPES (ID INTEGER PRIMARY KEY, LABEL TEXT, GEOM LINESTRING);" +
-            "INSERT INTO PIPES (LABEL, GEOM) VALUES ('P1', " + HostFixture.Wkb("LINESTRING (0 0, 1 1)") + "), ('P2', NULL);";
+            "INSERT INTO PIPES (LABEL, GEOM) VALUES ('P1', " + Wkb("LINESTRING (0 0, 1 1)") + "), ('P2', NULL);";
 
         // A drawing here: a SQLite file with a table per layer.
         private static readonly string DrawingSql =
             "CREATE TABLE ROADS (ID INTEGER PRIMARY KEY, LABEL TEXT, GEOM LINESTRING);" +
-            "INSERT INTO ROADS (LABEL, GEOM) VALUES ('R1', " + HostFixture.Wkb("LINESTRING (0 0, 5 0)") + ");" +
+            "INSERT INTO ROADS (LABEL, GEOM) VALUES ('R1', " + Wkb("LINESTRING (0 0, 5 0)") + ");" +
             "CREATE TABLE PIPES (ID INTEGER PRIMARY KEY, LABEL TEXT, GEOM LINESTRING);";
 
         private readonly HostFixture host;
@@ -229,7 +226,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             var drawing = new DwgFileSource();
             Assert.True(drawing.ValidateAndInitialize(this.host.CreateFile(DrawingSql, ".dwg"), "Autodesk.DesignService"));
             var map = new FdoFeatureSource { Identifier = this.MapSource() };
-            var model = new TopobaseSource(this.Database());
+            var model = new TopobaseSource(this.host.OpenDatabase(PipesSql));
             var missing = new GisFileSource();
             Assert.True(missing.ValidateAndInitialize(gone));
             var sources = new IAddDataSource[] { gisFile, drawing, map, model, missing };
@@ -315,42 +312,15 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             return AcMapFeatureService.RegisterFeatureSource(resourceId, "OSGeo.SQLite", "File=" + path);
         }
 
-        // An open industry-model database that holds the pipes.
-        private TBConnection Database()
-        {
-            ConnectionIdentifier identifier = ConnectionIdentifier.Create("SQLite");
-            identifier.FullConnectionString = string.Format("Data Source={0};Version=3", this.host.CreateFile(PipesSql));
-            var connection = new TBConnection(identifier, false, LocalSysConnectionManager.Instance.LocalSysConnection);
-            connection.Open();
-            return connection;
-        }
-
         private static AcMapFeatureService Service()
         {
             return (AcMapFeatureService)AcMapServiceFactory.GetService(MgServiceType.FeatureService);
         }
 
-        private static AddDataManager Manager(params IAddDataSource[] sources)
-        {
-            var manager = new AddDataManager { DataTarget = new CurrentTBDatabaseTarget() };
-            manager.DataSources.AddRange(sources);
-            return manager;
-        }
-
         // PIPES' labels go to WA_PIPE's names.
         private static MappingSchema Mapping(string sourceSchema = "Default")
         {
-            var schema = new MappingSchema { SourceSchemaName = sourceSchema, TargetSchemaName = "IndustryModelSchema" };
-            var pipes = new MappingClass { SourceClassName = "PIPES", TargetClassName = "WA_PIPE" };
-            pipes.MappingProperties.Add(new MappingProperty { SourcePropertyName = "LABEL", TargetPropertyName = "NAME" });
-            schema.MappingClasses.Add(pipes);
-            return schema;
+            return MapSchema(sourceSchema, MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL")));
         }
-
-        private static object[] Rows(Document document, string sql)
-        {
-            return HostFixture.Query(document.Connection.Identifier.SafeConnectionString, sql).Select(r => r[0]).ToArray();
-        }
-
     }
 }

@@ -1,15 +1,9 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Gis.Map.Platform.DataExchange;
 using Autodesk.Gis.Map.Platform.SyncService;
-using Autodesk.Map.IM.Data;
-using Autodesk.Map.IM.Data.Provider;
 using Autodesk.Map.IM.Exchange.AddData.Utils;
 using Autodesk.Map.IM.Forms;
-using Autodesk.Map.IM.Sys;
-using Microsoft.Data.Sqlite;
-using OSGeo.FDO.Expression;
 using Xunit;
 using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
 
@@ -117,50 +111,24 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Assert.Equal(new object[] { "B", 3L }, new[] { pair.Source, pair.Target });
         }
 
-        private static AddDataManager Manager(params IAddDataSource[] sources)
-        {
-            var manager = new AddDataManager { DataTarget = new CurrentTBDatabaseTarget() };
-            manager.DataSources.AddRange(sources);
-            return manager;
-        }
-
         // A source over a new industry-model file; by default PIPE goes to WA_PIPE with the name as
         // it is, the diameter doubled and the material through a range table.
         private TopobaseSource Topobase(params MappingClass[] classes)
         {
-            ConnectionIdentifier identifier = ConnectionIdentifier.Create("SQLite");
-            identifier.FullConnectionString = string.Format("Data Source={0};Version=3", this.host.CreateFile(SourceSql));
-            var connection = new TBConnection(identifier, false, LocalSysConnectionManager.Instance.LocalSysConnection);
-            connection.Open();
-            var source = new TopobaseSource(connection);
-            var schema = new MappingSchema { SourceSchemaName = "IndustryModelSchema", TargetSchemaName = "IndustryModelSchema" };
             if (classes.Length == 0)
             {
                 classes = new[] { MapClass("PIPE", "WA_PIPE", null, P("NAME", "NAME"), E("DIAMETER", "DIAM * 2"), E("MATERIAL", RangeTable)) };
             }
 
-            foreach (MappingClass mappingClass in classes)
-            {
-                schema.MappingClasses.Add(mappingClass);
-            }
-
-            source.SchemaMapping = schema;
-            return source;
+            return new TopobaseSource(this.host.OpenDatabase(SourceSql)) { SchemaMapping = MapSchema("IndustryModelSchema", classes) };
         }
 
         // A source that cannot merge back: a GIS file whose VALVES go to WA_VALVE.
         private IAddDataSource GisFile()
         {
-            var source = new GisFileSource();
-            Assert.True(source.ValidateAndInitialize(this.host.CreateFile("CREATE TABLE VALVES (ID INTEGER PRIMARY KEY, LABEL TEXT); INSERT INTO VALVES (LABEL) VALUES ('V1');")));
-            var schema = new MappingSchema { SourceSchemaName = "Default", TargetSchemaName = "IndustryModelSchema" };
-            schema.MappingClasses.Add(MapClass("VALVES", "WA_VALVE", null, P("NAME", "LABEL")));
-            source.SchemaMapping = schema;
-            return source;
+            return this.host.GisFile("CREATE TABLE VALVES (ID INTEGER PRIMARY KEY, LABEL TEXT); INSERT INTO VALVES (LABEL) VALUES ('V1');",
+                MapClass("VALVES", "WA_VALVE", null, P("NAME", "LABEL")));
         }
-
-
-
 
         private static int Count(ISyncFeatureReader reader)
         {
@@ -182,29 +150,5 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         {
             return source.TBConnection.Identifier.SafeConnectionString;
         }
-
-        private static void Execute(string path, string sql)
-        {
-            using (var connection = new SqliteConnection("Data Source=" + path + ";Pooling=False"))
-            {
-                connection.Open();
-                using (SqliteCommand command = connection.CreateCommand())
-                {
-                    command.CommandText = sql;
-                    command.ExecuteNonQuery();
-                }
-            }
-        }
-
-        private static object[] Rows(string path, string sql)
-        {
-            return HostFixture.Query(path, sql).Select(r => r[0]).ToArray();
-        }
-
-        private static object[] Rows(Document document, string sql)
-        {
-            return Rows(Path(document), sql);
-        }
-
     }
 }

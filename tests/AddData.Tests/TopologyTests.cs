@@ -1,14 +1,10 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Map.IM.Data;
 using Autodesk.Map.IM.Data.Doc.Topologies;
-using Autodesk.Map.IM.Data.Provider;
 using Autodesk.Map.IM.Forms;
-using Autodesk.Map.IM.Sys;
 using Autodesk.Map.IM.TopologyExplorer.Area;
 using Autodesk.Map.IM.TopologyExplorer.Logical;
-using Autodesk.Gis.Map.Platform.DataExchange;
 using Xunit;
 using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
 
@@ -32,7 +28,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
 
         private static readonly string SourceSql =
             "CREATE TABLE PIPES (ID INTEGER PRIMARY KEY, LABEL TEXT, GEOM LINESTRING);" +
-            "INSERT INTO PIPES (LABEL, GEOM) VALUES ('P1', " + HostFixture.Wkb("LINESTRING (0 0, 10 5)") + "), ('P2', NULL);";
+            "INSERT INTO PIPES (LABEL, GEOM) VALUES ('P1', " + Wkb("LINESTRING (0 0, 10 5)") + "), ('P2', NULL);";
 
         private readonly HostFixture host;
 
@@ -85,11 +81,13 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             manager.ReinitializeTopology = setup == "reinitialize";
             if (setup == "failed import")
             {
-                manager.DataSources.Add(this.Source("CREATE TABLE PIPES (ID INTEGER PRIMARY KEY, LABEL TEXT); INSERT INTO PIPES (LABEL) VALUES (NULL);", null));
+                manager.DataSources.Add(this.host.GisFile("CREATE TABLE PIPES (ID INTEGER PRIMARY KEY, LABEL TEXT); INSERT INTO PIPES (LABEL) VALUES (NULL);",
+                    MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))));
             }
             else if (setup == "model source")
             {
-                manager.DataSources.Add(this.ModelSource());
+                TBConnection model = this.host.OpenDatabase("CREATE TABLE PIPES (FID INTEGER PRIMARY KEY, LABEL TEXT); INSERT INTO PIPES (LABEL) VALUES ('M1');");
+                manager.DataSources.Add(new TopobaseSource(model) { SchemaMapping = MapSchema("IndustryModelSchema", MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))) });
             }
 
             Assert.Equal(setup != "failed import", manager.Exchange());
@@ -99,49 +97,11 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Assert.Equal(errors, target.LogicalTopologiesWithErrors == null ? -1 : target.LogicalTopologiesWithErrors.Count);
         }
 
-        private static AddDataManager Manager(CurrentTBDatabaseTarget target, IAddDataSource source)
-        {
-            var manager = new AddDataManager { DataTarget = target };
-            manager.DataSources.Add(source);
-            return manager;
-        }
-
+        // A GIS file source whose PIPES go to WA_PIPE with their geometry, those without one too
+        // unless the filter leaves them out.
         private IAddDataSource Pipes(string filter)
         {
-            return this.Source(SourceSql, filter, P("GEOM", "GEOM"));
-        }
-
-        // A GIS file source whose PIPES go to WA_PIPE (LABEL as NAME, and the given properties).
-        private IAddDataSource Source(string sql, string filter, params MappingProperty[] properties)
-        {
-            var source = new GisFileSource();
-            Assert.True(source.ValidateAndInitialize(this.host.CreateFile(sql)));
-            source.SchemaMapping = Mapping("Default", "PIPES", filter, properties);
-            return source;
-        }
-
-        // An industry-model file as a source, its PIPE going to WA_PIPE.
-        private IAddDataSource ModelSource()
-        {
-            ConnectionIdentifier identifier = ConnectionIdentifier.Create("SQLite");
-            identifier.FullConnectionString = "Data Source=" + this.host.CreateFile("CREATE TABLE PIPES (FID INTEGER PRIMARY KEY, LABEL TEXT); INSERT INTO PIPES (LABEL) VALUES ('M1');") + ";Version=3";
-            var connection = new TBConnection(identifier, false, LocalSysConnectionManager.Instance.LocalSysConnection);
-            connection.Open();
-            return new TopobaseSource(connection) { SchemaMapping = Mapping("IndustryModelSchema", "PIPES", null) };
-        }
-
-        private static MappingSchema Mapping(string sourceSchema, string sourceClass, string filter, params MappingProperty[] properties)
-        {
-            var mappingClass = new MappingClass { SourceClassName = sourceClass, TargetClassName = "WA_PIPE", Filter = filter == null ? null : OSGeo.FDO.Filter.Filter.Parse(filter) };
-            mappingClass.MappingProperties.Add(P("NAME", "LABEL"));
-            foreach (MappingProperty property in properties)
-            {
-                mappingClass.MappingProperties.Add(property);
-            }
-
-            var schema = new MappingSchema { SourceSchemaName = sourceSchema, TargetSchemaName = "IndustryModelSchema" };
-            schema.MappingClasses.Add(mappingClass);
-            return schema;
+            return this.host.GisFile(SourceSql, MapClass("PIPES", "WA_PIPE", filter, P("NAME", "LABEL"), P("GEOM", "GEOM")));
         }
     }
 }
