@@ -15,7 +15,8 @@ namespace Autodesk.Map.IM.Exchange.AddData.Example
     {
         public static int Main(string[] args)
         {
-            if (args.Length < 2 || args.Length > 3)
+            string mode = args.Length > 2 ? args[2] : "import";
+            if (args.Length < 2 || args.Length > 3 || (mode != "import" && mode != "extract" && mode != "synchronize"))
             {
                 Console.Error.WriteLine("usage: Example <industry-model file> <profile xml> [import|extract|synchronize]");
                 return 2;
@@ -23,7 +24,6 @@ namespace Autodesk.Map.IM.Exchange.AddData.Example
 
             string modelFile = Path.GetFullPath(args[0]);
             string profileFile = Path.GetFullPath(args[1]);
-            string mode = args.Length > 2 ? args[2] : "import";
 
             Document document = Application.OpenDocument(modelFile);
             document.LoadPlugIns(typeof(AddDataManager).Assembly);

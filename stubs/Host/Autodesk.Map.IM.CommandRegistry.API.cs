@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.Map.IM.Forms;
-using OSGeo.FDO.Common;
 
 namespace Autodesk.Map.IM.CommandRegistry.API
 {

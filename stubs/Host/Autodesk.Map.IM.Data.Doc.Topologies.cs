@@ -6,16 +6,16 @@ namespace Autodesk.Map.IM.Data.Doc.Topologies
 {
     public class AreaTopology : Topology
     {
-        internal AreaTopology(TBConnection connection, string name, IList<Autodesk.Map.IM.Data.FeatureClass> definingFeatureClasses)
-            : base(connection, name, TopologyType.Area, definingFeatureClasses)
+        internal AreaTopology(TBConnection connection, IList<Autodesk.Map.IM.Data.FeatureClass> definingFeatureClasses)
+            : base(connection, TopologyType.Area, definingFeatureClasses)
         {
         }
     }
 
     public class LogicalTopology : Topology
     {
-        internal LogicalTopology(TBConnection connection, string name, IList<Autodesk.Map.IM.Data.FeatureClass> definingFeatureClasses)
-            : base(connection, name, TopologyType.Logical, definingFeatureClasses)
+        internal LogicalTopology(TBConnection connection, IList<Autodesk.Map.IM.Data.FeatureClass> definingFeatureClasses)
+            : base(connection, TopologyType.Logical, definingFeatureClasses)
         {
         }
     }
@@ -26,18 +26,15 @@ namespace Autodesk.Map.IM.Data.Doc.Topologies
     {
         private readonly IList<Autodesk.Map.IM.Data.FeatureClass> definingFeatureClasses;
 
-        internal Topology(TBConnection connection, string name, TopologyType type, IList<Autodesk.Map.IM.Data.FeatureClass> definingFeatureClasses)
+        internal Topology(TBConnection connection, TopologyType type, IList<Autodesk.Map.IM.Data.FeatureClass> definingFeatureClasses)
         {
             this.Connection = connection;
-            this.Name = name;
             this.Type = type;
             this.definingFeatureClasses = definingFeatureClasses;
         }
 
         // The model database the topology belongs to.
         internal TBConnection Connection { get; }
-
-        internal string Name { get; }
 
         // Set by the maintenance's InitializeTopology.
         internal bool IsInitialized { get; set; }

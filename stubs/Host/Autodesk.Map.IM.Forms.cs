@@ -52,7 +52,7 @@ namespace Autodesk.Map.IM.Forms
             connection.Open();
 
             var document = new Document(connection);
-            document.PlugIns.Add(new Autodesk.Map.IM.TopologyExplorer.Logical.DocumentPlugIn { Document = document });
+            document.PlugIns.Add(new Autodesk.Map.IM.TopologyExplorer.Logical.DocumentPlugIn());
             active.documents.Add(document);
             return document;
         }
@@ -88,7 +88,6 @@ namespace Autodesk.Map.IM.Forms
                 if (typeof(DocumentPlugIn).IsAssignableFrom(type))
                 {
                     var plugIn = (DocumentPlugIn)Activator.CreateInstance(type);
-                    plugIn.Document = this;
                     this.PlugIns.Add(plugIn);
                     plugIn.OnLoad(this, EventArgs.Empty);
                 }
@@ -147,8 +146,6 @@ namespace Autodesk.Map.IM.Forms
         public DocumentPlugIn()
         {
         }
-
-        internal Document Document { get; set; }
 
         public virtual void OnLoad(object sender, EventArgs e)
         {

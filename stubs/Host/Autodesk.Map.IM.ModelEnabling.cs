@@ -48,11 +48,7 @@ namespace Autodesk.Map.IM.ModelEnabling
 
     public class ModelEnablerInitializationFailedException : System.Exception
     {
-        public ModelEnablerInitializationFailedException()
-        {
-        }
-
-        public ModelEnablerInitializationFailedException(string message)
+        internal ModelEnablerInitializationFailedException(string message)
             : base(message)
         {
         }

@@ -17,12 +17,6 @@ namespace Autodesk.Map.IM.TopologyExplorer.Area
 
         internal Autodesk.Map.IM.Data.Doc.Topologies.AreaTopology Topology { get; }
 
-        // The features without geometry, by defining class, once FindErrors has run.
-        internal IDictionary<Autodesk.Map.IM.Data.FeatureClass, List<Dictionary<string, object>>> Errors
-        {
-            get { return this.check == null ? null : this.check.Errors; }
-        }
-
         public bool HasFeatures
         {
             get

@@ -19,7 +19,7 @@ namespace Autodesk.Map.IM.TopologyExplorer.Logical
             List<object> categories = new List<object>();
             foreach (KeyValuePair<Autodesk.Map.IM.Data.FeatureClass, List<Dictionary<string, object>>> error in check.Errors)
             {
-                categories.Add(new LogicalTopologyErrorCategory(error.Key, error.Value));
+                categories.Add(new LogicalTopologyErrorCategory(error.Value));
             }
             return new LogicalTopologyCheckerData(topology, categories);
         }
@@ -48,13 +48,10 @@ namespace Autodesk.Map.IM.TopologyExplorer.Logical
     // The features of one defining class that have no geometry.
     internal class LogicalTopologyErrorCategory
     {
-        internal LogicalTopologyErrorCategory(Autodesk.Map.IM.Data.FeatureClass featureClass, List<Dictionary<string, object>> features)
+        internal LogicalTopologyErrorCategory(List<Dictionary<string, object>> features)
         {
-            this.FeatureClass = featureClass;
             this.Features = features;
         }
-
-        internal Autodesk.Map.IM.Data.FeatureClass FeatureClass { get; }
 
         internal List<Dictionary<string, object>> Features { get; }
     }

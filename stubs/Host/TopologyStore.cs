@@ -61,13 +61,13 @@ namespace Autodesk.Map.IM.Data.Doc.Topologies
                 switch (types[name])
                 {
                     case TopologyType.Area:
-                        result.Add(new AreaTopology(connection, name, classes[name]));
+                        result.Add(new AreaTopology(connection, classes[name]));
                         break;
                     case TopologyType.Logical:
-                        result.Add(new LogicalTopology(connection, name, classes[name]));
+                        result.Add(new LogicalTopology(connection, classes[name]));
                         break;
                     default:
-                        result.Add(new Topology(connection, name, types[name], classes[name]));
+                        result.Add(new Topology(connection, types[name], classes[name]));
                         break;
                 }
             }

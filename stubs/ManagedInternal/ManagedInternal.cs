@@ -8,8 +8,6 @@ namespace ManagedInternal
 {
     public static class DwgEnablerHelper
     {
-
-
         public static class DwgEnabler
         {
             // The provider of the connections the enabler makes. Reading drawings needs the CAD
@@ -55,14 +53,12 @@ namespace ManagedInternal
 
     public static class UserDefinedFunctionsHelper
     {
-
-
         public static class UserFunctions
         {
             private static bool registered;
 
-            // Registers ToDouble and RangeTable with the expression registry, which takes each name
-            // once: a second registration is an error.
+            // Registers ToDouble and RangeTable with the expression registry, once per process: a
+            // second registration is an error.
             public static void RegisterFunctions()
             {
                 if (registered)
