@@ -1,6 +1,5 @@
 // Stand-in for the outside namespace OSGeo.FDO.ClientServices.
 using System;
-using System.Collections.Generic;
 using OSGeo.FDO.Connections;
 
 namespace OSGeo.FDO.ClientServices

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using OSGeo.FDO.Connections;
 using OSGeo.FDO.Expression;
-using OSGeo.FDO.Filter;
 using OSGeo.FDO.Schema;
 
 namespace OSGeo.FDO.Commands.Feature
@@ -107,7 +106,7 @@ namespace OSGeo.FDO.Commands.Feature
             if (this.PropertyNames.Items.Count > 0)
             {
                 FeatureClass fullFeatureClass = full as FeatureClass;
-                selected = fullFeatureClass != null ? (ClassDefinition)new FeatureClass(full.Name, null) : new Class(full.Name, null);
+                selected = fullFeatureClass != null ? (ClassDefinition)new FeatureClass(full.Name, null) : new Class(full.Name);
                 selected.Schema = full.Schema;
                 foreach (Identifier name in this.PropertyNames.Items)
                 {

@@ -1,6 +1,4 @@
 // Stand-in for the outside namespace OSGeo.FDO.Commands.Schema.
-using System;
-using System.Collections.Generic;
 using OSGeo.FDO.Connections;
 using OSGeo.FDO.Schema;
 

@@ -1,5 +1,4 @@
 // Stand-in for the outside namespace OSGeo.FDO.Common.
-using System;
 using System.Collections.Generic;
 
 namespace OSGeo.FDO.Common

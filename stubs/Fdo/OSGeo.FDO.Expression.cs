@@ -2,10 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text;
 using OSGeo.FDO.Geometry;
 using OSGeo.FDO.Schema;
-using Autodesk.Map.IM.Graphic;
 
 namespace OSGeo.FDO.Expression
 {
@@ -330,10 +328,6 @@ namespace OSGeo.FDO.Expression
 
     public class GeometryValue : ValueExpression, IDisposable
     {
-        internal GeometryValue()
-        {
-        }
-
         internal GeometryValue(byte[] geometry)
         {
             this.Geometry = geometry;

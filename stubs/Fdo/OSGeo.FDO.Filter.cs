@@ -1,7 +1,5 @@
 // Stand-in for the outside namespace OSGeo.FDO.Filter.
-using System;
 using System.Collections.Generic;
-using Autodesk.Map.IM.Graphic;
 using OSGeo.FDO.Expression;
 
 namespace OSGeo.FDO.Filter
@@ -169,15 +167,13 @@ namespace OSGeo.FDO.Filter
 
     public class UnaryLogicalOperator : OSGeo.FDO.Filter.Filter
     {
+        // NOT is the one operation there is.
         public UnaryLogicalOperator(OSGeo.FDO.Filter.Filter operand, UnaryLogicalOperations operation)
         {
             this.Operand = operand;
-            this.Operation = operation;
         }
 
         public OSGeo.FDO.Filter.Filter Operand { get; }
-
-        internal UnaryLogicalOperations Operation { get; }
 
         public override string ToString()
         {

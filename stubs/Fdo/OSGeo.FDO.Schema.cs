@@ -11,7 +11,7 @@ namespace OSGeo.FDO.Schema
         {
         }
 
-        public bool IsReadOnly { get; internal set; }
+        public bool IsReadOnly { get; }
     }
 
     public class ClassCollection : IEnumerable<ClassDefinition>
@@ -75,10 +75,9 @@ namespace OSGeo.FDO.Schema
 
     public abstract class ClassDefinition : IDisposable
     {
-        internal ClassDefinition(string name, string description)
+        internal ClassDefinition(string name)
         {
             this.Name = name;
-            this.Description = description;
             this.Properties = new PropertyDefinitionCollection();
             this.IdentityProperties = new List<DataPropertyDefinition>();
         }
@@ -86,8 +85,6 @@ namespace OSGeo.FDO.Schema
         public bool IsAbstract { get; set; }
 
         public string Name { get; private set; }
-
-        internal string Description { get; private set; }
 
         public PropertyDefinitionCollection Properties { get; private set; }
 
@@ -115,8 +112,8 @@ namespace OSGeo.FDO.Schema
     // A class without geometry (a plain table).
     internal class Class : ClassDefinition
     {
-        internal Class(string name, string description)
-            : base(name, description)
+        internal Class(string name)
+            : base(name)
         {
         }
     }
@@ -165,7 +162,7 @@ namespace OSGeo.FDO.Schema
     public class FeatureClass : ClassDefinition
     {
         public FeatureClass(string name, string description)
-            : base(name, description)
+            : base(name)
         {
         }
 
@@ -177,15 +174,12 @@ namespace OSGeo.FDO.Schema
         public FeatureSchema(string name, string description)
         {
             this.Name = name;
-            this.Description = description;
             this.Classes = new ClassCollection(this);
         }
 
         public ClassCollection Classes { get; private set; }
 
         public string Name { get; private set; }
-
-        internal string Description { get; private set; }
 
         // Schema objects keep no pending state: every change is already in effect.
         public void AcceptChanges()

@@ -188,7 +188,7 @@ namespace OSGeo.FDO.Connections
             contexts = contexts ?? GeometryContexts(connection);
             List<SqliteColumn> columns = Columns(connection, table);
             bool hasGeometry = columns.Exists(c => c.GeometryWord != null);
-            ClassDefinition classDef = hasGeometry ? (ClassDefinition)new FeatureClass(table, null) : new Class(table, null);
+            ClassDefinition classDef = hasGeometry ? (ClassDefinition)new FeatureClass(table, null) : new Class(table);
             List<SqliteColumn> keys = columns.FindAll(c => c.PrimaryKey > 0);
             keys.Sort((a, b) => a.PrimaryKey.CompareTo(b.PrimaryKey));
             // An INTEGER PRIMARY KEY is the row id: SQLite generates it.

@@ -211,7 +211,7 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
 
                 if (this.ProgressEvent != null)
                 {
-                    this.ProgressEvent(new ProgressArgs(targetClass.Name, count));
+                    this.ProgressEvent(new ProgressArgs());
                 }
 
                 if (this.FeatureCopied != null)
@@ -381,7 +381,7 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
                 foreach (KeyValuePair<string, object> value in this.values)
                 {
                     ValueExpression expression = string.Equals(value.Key, this.geometryName, StringComparison.OrdinalIgnoreCase)
-                        ? new GeometryValue { Geometry = value.Value as byte[] }
+                        ? new GeometryValue(value.Value as byte[])
                         : ExpressionEngine.ToValue(value.Value);
                     collection.Add(new PropertyValue(value.Key, expression));
                 }
@@ -389,8 +389,6 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
                 return collection;
             }
         }
-
-        internal IDictionary<string, object> Values { get { return this.values; } }
 
         public void Dispose()
         {
@@ -433,18 +431,9 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
         }
     }
 
-    // Progress of the class being copied: the features inserted so far.
+    // Raised once for each inserted feature; it carries nothing that the plug-in reads.
     internal class ProgressArgs : IProgressArgs
     {
-        internal ProgressArgs(string className, long count)
-        {
-            this.ClassName = className;
-            this.Count = count;
-        }
-
-        internal string ClassName { get; private set; }
-
-        internal long Count { get; private set; }
     }
 
     public class MappingClass
@@ -503,15 +492,13 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
         {
         }
 
-        public string LogFile { set { this.LogFilePath = value; } }
+        // Log and options are not kept: the extract runs with its DataExchangeService's own, and the
+        // merge back writes no log and has no option that changes it.
+        public string LogFile { set { } }
 
         public MappingSchemaCollection MappingSchemas { get { return this.mappingSchemas; } }
 
-        public int Options { set { this.OptionValue = value; } }
-
-        internal string LogFilePath { get; private set; }
-
-        internal int OptionValue { get; private set; }
+        public int Options { set { } }
     }
 
     public class MappingProperty

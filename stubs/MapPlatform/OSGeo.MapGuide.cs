@@ -1,6 +1,5 @@
 // Stand-in for the outside namespace OSGeo.MapGuide.
 using System;
-using System.Collections.Generic;
 using System.Text;
 using System.Xml.Linq;
 using Autodesk.Gis.Map.Platform;

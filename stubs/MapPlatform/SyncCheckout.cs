@@ -35,7 +35,7 @@ namespace Autodesk.Gis.Map.Platform.SyncService
 
         internal static void Create(IConnectionImp store)
         {
-            using (SqliteCommand command = Command(store, "CREATE TABLE IF NOT EXISTS \"TB_CHECKOUT\" (\"ID\" INTEGER PRIMARY KEY, " +
+            using (SqliteCommand command = store.NewCommand("CREATE TABLE IF NOT EXISTS \"TB_CHECKOUT\" (\"ID\" INTEGER PRIMARY KEY, " +
                 "\"SOURCE_STORE\" TEXT, \"SOURCE_CLASS\" TEXT, \"SOURCE_ID\" INTEGER, \"TARGET_CLASS\" TEXT, \"TARGET_ID\" INTEGER, " +
                 "\"SOURCE_VALUES\" TEXT, \"TARGET_VALUES\" TEXT)"))
             {
@@ -47,15 +47,12 @@ namespace Autodesk.Gis.Map.Platform.SyncService
         internal static List<CheckoutRecord> Read(IConnectionImp store, string sourceStore)
         {
             List<CheckoutRecord> records = new List<CheckoutRecord>();
-            using (SqliteCommand exists = Command(store, "SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = 'TB_CHECKOUT'"))
+            if (!SqliteStore.TableExists(store, "TB_CHECKOUT"))
             {
-                if ((long)exists.ExecuteScalar() == 0)
-                {
-                    return records;
-                }
+                return records;
             }
 
-            using (SqliteCommand command = Command(store, "SELECT \"ID\", " + Columns + " FROM \"TB_CHECKOUT\" " +
+            using (SqliteCommand command = store.NewCommand("SELECT \"ID\", " + Columns + " FROM \"TB_CHECKOUT\" " +
                 "WHERE $store IS NULL OR \"SOURCE_STORE\" = $store ORDER BY \"ID\""))
             {
                 command.Parameters.AddWithValue("$store", (object)sourceStore ?? DBNull.Value);
@@ -86,7 +83,7 @@ namespace Autodesk.Gis.Map.Platform.SyncService
             string sql = record.Id == 0
                 ? "INSERT INTO \"TB_CHECKOUT\" (" + Columns + ") VALUES ($store, $sourceClass, $sourceId, $targetClass, $targetId, $sourceValues, $targetValues)"
                 : "UPDATE \"TB_CHECKOUT\" SET (" + Columns + ") = ($store, $sourceClass, $sourceId, $targetClass, $targetId, $sourceValues, $targetValues) WHERE \"ID\" = $id";
-            using (SqliteCommand command = Command(store, sql))
+            using (SqliteCommand command = store.NewCommand(sql))
             {
                 command.Parameters.AddWithValue("$id", record.Id);
                 command.Parameters.AddWithValue("$store", record.SourceStore);
@@ -100,7 +97,7 @@ namespace Autodesk.Gis.Map.Platform.SyncService
             }
             if (record.Id == 0)
             {
-                using (SqliteCommand command = Command(store, "SELECT last_insert_rowid()"))
+                using (SqliteCommand command = store.NewCommand("SELECT last_insert_rowid()"))
                 {
                     record.Id = (long)command.ExecuteScalar();
                 }
@@ -125,7 +122,7 @@ namespace Autodesk.Gis.Map.Platform.SyncService
         // The name of the identity column of a class (its table's primary key).
         internal static string IdentityName(IConnectionImp store, string className)
         {
-            using (SqliteCommand command = Command(store, "SELECT name FROM pragma_table_info($table) WHERE pk > 0"))
+            using (SqliteCommand command = store.NewCommand("SELECT name FROM pragma_table_info($table) WHERE pk > 0"))
             {
                 command.Parameters.AddWithValue("$table", className);
                 object name = command.ExecuteScalar();
@@ -135,14 +132,6 @@ namespace Autodesk.Gis.Map.Platform.SyncService
                 }
                 return (string)name;
             }
-        }
-
-        private static SqliteCommand Command(IConnectionImp store, string sql)
-        {
-            SqliteCommand command = store.Sqlite.CreateCommand();
-            command.CommandText = sql;
-            command.Transaction = store.Transaction;
-            return command;
         }
     }
 
