@@ -5,10 +5,6 @@ namespace OSGeo.FDO.Common
 {
     public class Exception : System.Exception
     {
-        public Exception()
-        {
-        }
-
         internal Exception(string message)
             : base(message)
         {

@@ -48,7 +48,7 @@ namespace OSGeo.FDO.Connections
         // The provider the connection serves its file for.
         private readonly string provider = Provider;
 
-        public IConnectionImp()
+        internal IConnectionImp()
         {
         }
 

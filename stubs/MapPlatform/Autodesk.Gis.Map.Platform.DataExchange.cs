@@ -339,9 +339,8 @@ namespace Autodesk.Gis.Map.Platform.DataExchange
 
             string shape = text.TrimStart().StartsWith("GeomFromText", StringComparison.OrdinalIgnoreCase)
                 ? text
-                : "GeomFromText('" + text + "')";
-            string keyword = operation.ToString().Substring("SpatialOperations_".Length).ToUpperInvariant();
-            return OSGeo.FDO.Filter.Filter.Parse(geometry.Name + " " + keyword + " " + shape);
+                : "GeomFromText(" + StringValue.Quote(text) + ")";
+            return new SpatialCondition(new Identifier(geometry.Name), operation, OSGeo.FDO.Expression.Expression.Parse(shape));
         }
 
         private void Log(string format, params object[] args)

@@ -7,6 +7,7 @@ using OSGeo.FDO.Commands;
 using OSGeo.FDO.Commands.Schema;
 using OSGeo.FDO.Connections;
 using OSGeo.FDO.Expression;
+using OSGeo.FDO.Filter;
 using OSGeo.FDO.Schema;
 
 namespace Autodesk.Gis.Map.Platform.SyncService
@@ -197,7 +198,7 @@ namespace Autodesk.Gis.Map.Platform.SyncService
                     else
                     {
                         string identity = SyncCheckout.IdentityName(source, record.SourceClass);
-                        source.Update(record.SourceClass, values, OSGeo.FDO.Filter.Filter.Parse(identity + " = " + record.SourceId));
+                        source.Update(record.SourceClass, values, new ComparisonCondition(new Identifier(identity), ComparisonOperations.EqualTo, new Int64Value(record.SourceId)));
                     }
                     written.Add(feature);
                 }
