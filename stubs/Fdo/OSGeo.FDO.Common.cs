@@ -1,15 +1,10 @@
 // Stand-in for the outside namespace OSGeo.FDO.Common.
-using System;
 using System.Collections.Generic;
 
 namespace OSGeo.FDO.Common
 {
     public class Exception : System.Exception
     {
-        public Exception()
-        {
-        }
-
         internal Exception(string message)
             : base(message)
         {
