@@ -189,10 +189,8 @@ namespace Autodesk.Map.IM.Data
 
         private static List<object[]> Query(IConnectionImp store, string sql, string table)
         {
-            using (SqliteCommand command = store.Sqlite.CreateCommand())
+            using (SqliteCommand command = store.NewCommand(sql))
             {
-                command.Transaction = store.Transaction;
-                command.CommandText = sql;
                 if (table != null)
                 {
                     command.Parameters.AddWithValue("$table", table);

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Microsoft.Data.Sqlite;
 using OSGeo.FDO.Connections;
 
 namespace Autodesk.Map.IM.Data.Doc.Topologies
@@ -31,7 +30,7 @@ namespace Autodesk.Map.IM.Data.Doc.Topologies
         {
             List<Topology> result = new List<Topology>();
             IConnectionImp fdo = connection.Store;
-            if (!HasTable(fdo, TableName))
+            if (!SqliteStore.TableExists(fdo, TableName))
             {
                 return result;
             }
@@ -97,17 +96,6 @@ namespace Autodesk.Map.IM.Data.Doc.Topologies
                 }
             }
             return check;
-        }
-
-        private static bool HasTable(IConnectionImp fdo, string tableName)
-        {
-            using (SqliteCommand command = fdo.Sqlite.CreateCommand())
-            {
-                command.Transaction = fdo.Transaction;
-                command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = $name COLLATE NOCASE";
-                command.Parameters.AddWithValue("$name", tableName);
-                return Convert.ToInt64(command.ExecuteScalar()) != 0;
-            }
         }
     }
 
