@@ -449,7 +449,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
             {
                 // This outer finally detaches the manager from the target and every source even on
                 // the early returns above, including a cancelled run.
-                DataTarget.Manager = null; //Cleanup Hack.
+                if (DataTarget != null) DataTarget.Manager = null; //Cleanup Hack.
                 foreach (IAddDataSource source in DataSources)
                 {
                     source.Manager = null; //Cleanup Hack.

@@ -166,6 +166,18 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         }
 
         [Fact]
+        public void ImportWithoutTarget_ReturnsFalseAndWritesNothing()
+        {
+            Document document = this.host.OpenDocument(ModelSql);
+            var manager = new AddDataManager();
+            manager.DataSources.Add(this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))));
+
+            Assert.False(manager.Exchange());
+
+            Assert.Empty(Rows(document, "SELECT NAME FROM WA_PIPE"));
+        }
+
+        [Fact]
         public void CancelDuringASource_RollsThatSourceBack()
         {
             Document document = this.host.OpenDocument(ModelSql);
