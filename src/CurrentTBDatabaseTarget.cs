@@ -325,10 +325,9 @@ namespace Autodesk.Map.IM.Exchange.AddData
         /// <param name="toCommit">Roll back data even if they changed if toCommit equals false.</param>
         public void PostExchange(bool toCommit)
         {
-            // Returns early with no Manager, which also skips restoring the rules. The rules stay
-            // detached in that case.
+            // Without a Manager the transaction is closed and the rules are restored, but no
+            // summary is logged.
             if (null == this.TBConnection) { return; }
-            if (null == this.Manager) { return; }
             // 1. Dispose transaction.
             if (null != _transaction)
             {
@@ -381,6 +380,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                 this.TBConnection.SetServerSideFeatureRulesState(true);
             }
 
+            if (null == this.Manager) { return; }
             // 4. Sumarize info. collected from all Addata maybe
             Manager.Logger.LogInformation("______________________________________________");
             Manager.Logger.LogInformation(Resources.Summary);
@@ -474,9 +474,9 @@ namespace Autodesk.Map.IM.Exchange.AddData
         }
 
         /// <summary>
-        /// Adds the inserted counts from the per-class statistics only when committing, so
-        /// rolled-back sources do not count toward the summary total. Errors from commit or
-        /// rollback are ignored.
+        /// Adds the inserted counts from the per-class statistics only when the commit succeeds, so
+        /// rolled-back sources and failed commits do not count toward the summary total. Errors
+        /// from commit or rollback are not rethrown.
         /// </summary>
         public void PostExchangeSource(bool toCommit)
         {
@@ -506,7 +506,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
 
             _transaction = null;
 
-            if (toCommit)
+            if (toCommit && _commitSucceeded)
             {
                 foreach (KeyValuePair<string, DataExchangeUtil.ClassImportInformation> kvp in Manager.DataExchangeUtil.Statisticformation)
                 {

@@ -102,7 +102,8 @@ namespace Autodesk.Map.IM.Exchange.AddData
             long fdoConnection = DwgEnablerHelper.DwgEnabler.CreateFdoConnection();
             Type IConnectionImpType = typeof(IConnectionImp);
             System.Reflection.ConstructorInfo ctor = IConnectionImpType.GetConstructor(
-                new Type[] { typeof(IntPtr), typeof(bool) });
+                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
+                null, new Type[] { typeof(IntPtr), typeof(bool) }, null);
             if (ctor == null)
             {
                 return null;

@@ -356,12 +356,12 @@ namespace Autodesk.Map.IM.Exchange.AddData
                 return null;
             }
 
-            if (!featClass.Attributes.Contains(attrName))
+            if (!featClass.Attributes.Contains(prefixName))
             {
                 return null;
             }
 
-            var attr = featClass.Attributes[attrName];
+            var attr = featClass.Attributes[prefixName];
             if (attr == null)
             {
                 return null;

@@ -587,6 +587,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
             {
                 areaTopologyData = null;
                 logicalTopologyData = null;
+                errorsFound = false;
 
                 // This uses the same set of feature classes as InitializeTopologies, so the
                 // checker looks at exactly the topologies that were initialized after the import.

@@ -173,9 +173,9 @@ namespace Autodesk.Map.IM.Exchange.AddData.Framework
         /// <param name="content">The XML content</param>
         public void ReadXml(String profileName, String content)
         {
-            // The text is encoded with the system default code page before parsing. Entries
+            // The text is encoded as UTF-8, the XML reader's default, before parsing. Entries
             // matching an already loaded schema are always replaced here.
-            byte[] data = System.Text.Encoding.Default.GetBytes(content);
+            byte[] data = System.Text.Encoding.UTF8.GetBytes(content);
             using (MemoryStream stream = new MemoryStream(data))
             {
                 ReadXml(stream, profileName, false);

@@ -415,7 +415,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
             }
 
             double dbTemp;
-            if (double.TryParse(str, out dbTemp))
+            if (double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dbTemp))
             {
                 return dbTemp;
             }

@@ -54,7 +54,7 @@ namespace OSGeo.FDO.Connections
 
         // A connection of the drawing enabler, by its handle (taken over with autoDelete): the
         // drawing file is served through this same SQLite store, under the enabler's provider.
-        public IConnectionImp(IntPtr handle, bool autoDelete)
+        internal IConnectionImp(IntPtr handle, bool autoDelete)
         {
             this.provider = ManagedInternal.DwgEnablerHelper.DwgEnabler.TakeHandle(handle, autoDelete);
         }

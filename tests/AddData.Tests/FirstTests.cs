@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Autodesk.Map.IM.Exchange.AddData.Context;
 using Autodesk.Map.IM.Exchange.AddData.Utils;
@@ -40,6 +41,20 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Assert.False(read.TargetIsDigital);
             Assert.Equal(new object[] { "a,b", "c" }, read.ValueMapping.Select(pair => pair.Source));
             Assert.Equal("other", read.DefaultTargetValue);
+
+            // Numbers are written with invariant decimals and read back so in any culture.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                read = new RangeTableUtil();
+                Assert.True(read.ReadExpression("RangeTable(ToDouble(D),ToDouble('1.5'),'thin','thick')"));
+                Assert.Equal(1.5, read.ValueMapping[0].Source);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Theory]

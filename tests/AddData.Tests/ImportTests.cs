@@ -132,6 +132,23 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Assert.Equal(new IRuleEntity[] { rule }, rules.GetRules());
         }
 
+        // Called without a manager, the target still puts the rules back after the exchange.
+        [Fact]
+        public void TargetWithoutManager_RestoresTheRules()
+        {
+            Document document = this.host.OpenDocument(ModelSql);
+            var rule = new Rule();
+            RuleEngine rules = Autodesk.Map.IM.Forms.Extensions.GetFeatureRulesPlugInHandler(document.Connection).Engine;
+            rules.AttachRule(rule);
+            var target = new CurrentTBDatabaseTarget();
+
+            target.PreExchange();
+            target.PostExchange(true);
+
+            Assert.Equal(new IRuleEntity[] { rule }, rules.GetRules());
+            Assert.True(document.Connection.GetServerSideFeatureRulesState());
+        }
+
         [Fact]
         public void FailingSource_StopsTheLoopAndRollsItsFeaturesBack()
         {
@@ -174,6 +191,21 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
 
             Assert.False(manager.Exchange());
 
+            Assert.Empty(Rows(document, "SELECT NAME FROM WA_PIPE"));
+        }
+
+        // The deferred foreign key fails the commit: the features are rolled back and not counted.
+        [Fact]
+        public void FailedCommit_CountsNoFeatures()
+        {
+            Document document = this.host.OpenDocument("CREATE TABLE WA_MATERIAL_TBL (ID INTEGER PRIMARY KEY, VALUE TEXT);" +
+                "CREATE TABLE WA_PIPE (FID INTEGER PRIMARY KEY, NAME TEXT, MATERIAL INTEGER REFERENCES WA_MATERIAL_TBL (ID) DEFERRABLE INITIALLY DEFERRED);");
+            var target = new CurrentTBDatabaseTarget();
+            AddDataManager manager = Manager(target, this.Source(MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"), P("MATERIAL", "MAT"))));
+
+            manager.Exchange();
+
+            Assert.Equal(0, target.InsertedFeatureCount);
             Assert.Empty(Rows(document, "SELECT NAME FROM WA_PIPE"));
         }
 

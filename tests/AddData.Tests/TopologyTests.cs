@@ -66,8 +66,10 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         // Either flag runs the validation; a topology whose features all have geometry is
         // initialized but not reported. No validation without a flag, after a failed import
         // (a second source whose feature breaks NOT NULL), or when an industry-model source took part.
+        // Without the logical checker only the area topology is reported.
         [Theory]
         [InlineData("reinitialize", true, 1)]
+        [InlineData("no logical checker", true, 1)]
         [InlineData("clean", true, 0)]
         [InlineData("no flag", false, -1)]
         [InlineData("failed import", false, -1)]
@@ -79,6 +81,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             AddDataManager manager = Manager(target, this.Pipes(setup == "clean" ? "GEOM IS NOT NULL" : null));
             manager.ValidateExchange = setup != "reinitialize" && setup != "no flag";
             manager.ReinitializeTopology = setup == "reinitialize";
+            document.PlugIns.RemoveAll(plugIn => setup == "no logical checker" && plugIn is Autodesk.Map.IM.TopologyExplorer.Logical.DocumentPlugIn);
             if (setup == "failed import")
             {
                 manager.DataSources.Add(this.host.GisFile("CREATE TABLE PIPES (ID INTEGER PRIMARY KEY, LABEL TEXT); INSERT INTO PIPES (LABEL) VALUES (NULL);",
@@ -94,7 +97,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
 
             Assert.Equal(new[] { initialized, initialized, false }, document.Connection.Topologies.Select(t => t.IsInitialized));
             Assert.Equal(errors, target.AreaTopologiesWithErrors == null ? -1 : target.AreaTopologiesWithErrors.Count);
-            Assert.Equal(errors, target.LogicalTopologiesWithErrors == null ? -1 : target.LogicalTopologiesWithErrors.Count);
+            Assert.Equal(setup == "no logical checker" ? 0 : errors, target.LogicalTopologiesWithErrors == null ? -1 : target.LogicalTopologiesWithErrors.Count);
         }
 
         // A GIS file source whose PIPES go to WA_PIPE with their geometry, those without one too
