@@ -306,9 +306,9 @@ namespace Autodesk.Map.IM.Exchange.AddData
                         {
                             this.ReverseSchemaMapping = null;
                         }
-                        else if (!profileSchema.IsReverseMappingDefault)
+                        else
                         {
-                            this.ReverseSchemaMapping = profileSchema.ReverseMappingSchema;
+                            this.ReverseSchemaMapping = profileSchema.IsReverseMappingDefault ? null : profileSchema.ReverseMappingSchema;
                         }
                         
                         isSchemaMatched = true;
@@ -377,6 +377,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                 if (_schemaMapping != value)
                 {
                     _schemaMapping = value;
+                    IsSchemaMappingValidDirty = true;
                     // A generated reverse mapping was derived from the old forward mapping, so it
                     // is dropped here. An explicitly assigned reverse mapping survives a change of
                     // the forward mapping.
@@ -443,8 +444,8 @@ namespace Autodesk.Map.IM.Exchange.AddData
             get
             {
                 // The result is cached until IsSchemaMappingValidDirty is set again. The
-                // SchemaMapping setter does not set that flag, so a caller that changes the
-                // mapping must set it to get a fresh answer.
+                // SchemaMapping setter sets that flag; a caller that changes the mapping in place
+                // must set it to get a fresh answer.
                 if (IsSchemaMappingValidDirty)
                 {
                     IsSchemaMappingValidDirty = false;
@@ -663,10 +664,10 @@ namespace Autodesk.Map.IM.Exchange.AddData
         public IEnumerable GetAttributeValues(string featureClassName, string attributeName, DataType type)
         {
             List<object> lst = new List<object>();
+            IReader reader = null;
 
             try
             {
-                IReader reader = null;
                 IConnection conn = CreateOpenSourceConnection();
                 // With SelectDistinct the provider removes duplicates. Otherwise every row is read
                 // and duplicates are removed below with Contains, which scans the list for each
@@ -731,6 +732,10 @@ namespace Autodesk.Map.IM.Exchange.AddData
             }
             catch
             {
+                if (reader != null)
+                {
+                    reader.Dispose();
+                }
                 // Any failure is logged only when a Manager is set, and is otherwise swallowed.
                 // Values collected before the failure are still returned.
                 if (Manager != null)

@@ -34,7 +34,16 @@ namespace Autodesk.Map.IM.Exchange.AddData
                 if (conn == null) return null;
 
                 conn.ConnectionString = connectionString;
-                conn.Open();
+                try
+                {
+                    conn.Open();
+                }
+                catch
+                {
+                    // The connection that failed to open is released before the error goes on.
+                    conn.Dispose();
+                    throw;
+                }
             }
             return conn;
         }

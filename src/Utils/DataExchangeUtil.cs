@@ -496,6 +496,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                 // Extract runs through the sync service so the checked-out features are recorded
                 // for a later merge back.
                 syncService.Extract(dxService, FeatureMetaDataUpdateType);
+                syncService.Dispose();
             }
             else
             {
@@ -530,6 +531,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
 
                 if (hasConflicted)
                 {
+                    syncService.Dispose();
                     return;
                 }
 
@@ -605,6 +607,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                         break;
                     }
                 }
+                syncService.Dispose();
 
                 if (hasError)
                 {

@@ -170,7 +170,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                         return false;
                     }
 
-                    if (inputs[i].EndsWith("'"))
+                    if (inputs[i].TrimEnd(new char[] { ' ' }).EndsWith("'"))
                     {
                         break;
                     }
@@ -178,7 +178,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                     tempStr.Append(",").Append(inputs[i]);
                 }
 
-                tempStr.Append(",").Append(inputs[i]);
+                tempStr.Append(",").Append(inputs[i].TrimEnd(new char[] { ' ' }));
                 args.Add(tempStr.ToString());
             }
 

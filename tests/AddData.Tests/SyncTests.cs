@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Gis.Map.Platform.DataExchange;
 using Autodesk.Gis.Map.Platform.SyncService;
+using Autodesk.Map.IM.Exchange.AddData.Framework;
 using Autodesk.Map.IM.Exchange.AddData.Utils;
 using Autodesk.Map.IM.Forms;
 using Xunit;
@@ -109,6 +110,20 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Assert.True(rangeTable.ReadExpression(properties.Last().Expression.ToString()));
             DataPair pair = Assert.Single(rangeTable.ValueMapping);
             Assert.Equal(new object[] { "B", 3L }, new[] { pair.Source, pair.Target });
+        }
+
+        // A profile whose reverse mapping is the default turns an assigned one back into the default.
+        [Fact]
+        public void LoadProfile_TakesTheProfilesDefaultReverseMapping()
+        {
+            this.host.OpenDocument(ModelSql);
+            TopobaseSource source = this.Topobase();
+            AddDataProfileSchema profile = source.GetProfile();
+            source.ReverseSchemaMapping = source.ReverseSchemaMapping;
+
+            Assert.True(source.LoadProfile(profile));
+
+            Assert.True(source.IsReverseMappingDefault);
         }
 
         // A source over a new industry-model file; by default PIPE goes to WA_PIPE with the name as
