@@ -81,8 +81,11 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             AddDataManager manager = Manager(target, this.Pipes(setup == "clean" ? "GEOM IS NOT NULL" : null));
             manager.ValidateExchange = setup != "reinitialize" && setup != "no flag";
             manager.ReinitializeTopology = setup == "reinitialize";
-            document.PlugIns.RemoveAll(plugIn => setup == "no logical checker" && plugIn is Autodesk.Map.IM.TopologyExplorer.Logical.DocumentPlugIn);
-            if (setup == "failed import")
+            if (setup == "no logical checker")
+            {
+                document.PlugIns.RemoveAll(plugIn => plugIn is Autodesk.Map.IM.TopologyExplorer.Logical.DocumentPlugIn);
+            }
+            else if (setup == "failed import")
             {
                 manager.DataSources.Add(this.host.GisFile("CREATE TABLE PIPES (ID INTEGER PRIMARY KEY, LABEL TEXT); INSERT INTO PIPES (LABEL) VALUES (NULL);",
                     MapClass("PIPES", "WA_PIPE", null, P("NAME", "LABEL"))));
