@@ -214,8 +214,8 @@ namespace Autodesk.Map.IM.Exchange.AddData
             {
                 // The comparison is ordinal and case-sensitive. For example, effective codes
                 // "CS-A", "CS-A" give "CS-A", while "CS-A", "CS-B" give the MULTIPLE_CS text.
-                var multiCs = arg.Skip(1).All(context => String.Equals(csCode, getCsCode(context), StringComparison.Ordinal));
-                if (!multiCs)
+                var sameCs = arg.Skip(1).All(context => String.Equals(csCode, getCsCode(context), StringComparison.Ordinal));
+                if (!sameCs)
                 {
                     csCode = Resources.MULTIPLE_CS;
                 }
@@ -785,7 +785,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                     // class definition. Its name as reported there is used to read the value.
                     PropertyDefinition propDef = reader.GetClassDefinition().Properties[0];
                     object value = null;
-                    string propName2 = propDef.Name;
+                    string readerPropName = propDef.Name;
 
                     if (reader.ReadNext())
                     {
@@ -797,7 +797,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                                 DataType t = dataPropDef.DataType;
                                 if (t == DataType.DataType_Int16 || t == DataType.DataType_Int32 || t == DataType.DataType_Int64)
                                 {
-                                    long iValue = GetInteger(reader, propName2, t);
+                                    long iValue = GetInteger(reader, readerPropName, t);
                                     if (iValue != long.MinValue)
                                     {
                                         value = iValue;
@@ -805,7 +805,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                                 }
                                 else if (t == DataType.DataType_Decimal || t == DataType.DataType_Double || t == DataType.DataType_Single)
                                 {
-                                    double decimalValue = this.GetDecimal(reader, propName2, t);
+                                    double decimalValue = this.GetDecimal(reader, readerPropName, t);
                                     if (!Double.IsNaN(decimalValue))
                                     {
                                         value = decimalValue;
@@ -813,7 +813,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                                 }
                                 else if (t == DataType.DataType_String)
                                 {
-                                    string val = GetString(reader, propName2);
+                                    string val = GetString(reader, readerPropName);
                                     if (!String.IsNullOrEmpty(val))
                                     {
                                         value = val;
@@ -824,7 +824,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                         else if (propDef.PropertyType == PropertyType.PropertyType_GeometricProperty)
                         {
                             //get geomtric wkt
-                            byte[] wkb = reader.GetGeometry(propName2);
+                            byte[] wkb = reader.GetGeometry(readerPropName);
                             FgfGeometryFactory gf = new FgfGeometryFactory();
                             using (IGeometry geom = gf.CreateGeometryFromFgf(wkb))
                             {

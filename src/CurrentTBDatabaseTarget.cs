@@ -536,9 +536,9 @@ namespace Autodesk.Map.IM.Exchange.AddData
 
             // When jobs are enabled and a job is selected, topology validation is left to that
             // job.
-            bool fromTopoVal = TBConnection.IsJobEnabled && ((null != TBConnection.Jobs.Selected) ? true : false);
+            bool jobSelected = TBConnection.IsJobEnabled && ((null != TBConnection.Jobs.Selected) ? true : false);
 
-            if (_commitSucceeded == true && hasTBSource == false && !fromTopoVal)
+            if (_commitSucceeded == true && hasTBSource == false && !jobSelected)
             {
                 // Initialize topologies.
                 InitializeTopologies();

@@ -71,14 +71,14 @@ namespace Autodesk.Map.IM.Exchange.AddData
             if (string.IsNullOrEmpty(filePath))
                 return null;
 
-            DwgFileSource obj = null;
+            DwgFileSource source = null;
             // With no provider in the profile, one is derived from the file path; an unknown
             // extension should not match this provider.
             string provider = profileSchema.ProviderName == null ? FdoUtility.GetProperProviderName(filePath) : profileSchema.ProviderName;
             if (provider.Equals("Autodesk.DesignService", StringComparison.InvariantCultureIgnoreCase))
-                obj = new DwgFileSource(profileSchema);
+                source = new DwgFileSource(profileSchema);
  
-            return obj;
+            return source;
         }
 
         /// <summary>

@@ -261,7 +261,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
         private static ImportFdoConnectionContext.ConnectionInformation GetConnectionSource(
                             ImportFdoConnectionContext fdoConnectionContext, AddDataProfileSchema profileSchema)
         {
-            ImportFdoConnectionContext.ConnectionInformation connection = null;
+            ImportFdoConnectionContext.ConnectionInformation matchingSource = null;
             // Enumerate all connections from FDO connection cache and 
             // check which file source matches the current file.
             AcMapFeatureService fs = AcMapServiceFactory.GetService(ServiceTypes.eFeature) as AcMapFeatureService;
@@ -269,13 +269,13 @@ namespace Autodesk.Map.IM.Exchange.AddData
             {
                 // Connections that are missing or closed are skipped, so only sources open at
                 // probe time can match.
-                OSGeo.FDO.Connections.IConnection connection_ = fs.GetFdoConnection(fileSrc.Identifier);
-                if (connection_ == null || connection_.ConnectionState == OSGeo.FDO.Connections.ConnectionState.ConnectionState_Closed)
+                OSGeo.FDO.Connections.IConnection fdoConnection = fs.GetFdoConnection(fileSrc.Identifier);
+                if (fdoConnection == null || fdoConnection.ConnectionState == OSGeo.FDO.Connections.ConnectionState.ConnectionState_Closed)
                     continue;
 
                 FdoConnectionInfo connectionInfo = new FdoConnectionInfo()
                 {
-                    Connection = connection_
+                    Connection = fdoConnection
                 };
 
                 // A match on either the safe connection string or the connection id is enough.
@@ -284,11 +284,11 @@ namespace Autodesk.Map.IM.Exchange.AddData
                     connectionInfo.ConnectionId.Equals(profileSchema.SafeConnectionString,
                                                                 StringComparison.InvariantCultureIgnoreCase))
                 {
-                    connection = fileSrc;
+                    matchingSource = fileSrc;
                     break;
                 }
             }
-            return connection;
+            return matchingSource;
         }
 
         private void RetrieveConnectionInformation()

@@ -160,8 +160,8 @@ namespace Autodesk.Map.IM.Exchange.AddData {
             foreach (FeatureClass featureClass in tbConnection.FeatureClasses) {
                 string modelName = TBDataModelClassifier.Instance.GetModelName(featureClass.Name);
                 if (null != modelName && !ignoreFeatureClasses.ContainsKey(featureClass)) {
-                    var tbModel2 = GetDataModel(modelName);
-                    FeatureClass newFeatureClass = tbModel2.TryAddFeatureClass(featureClass.Name);
+                    var featureClassModel = GetDataModel(modelName);
+                    FeatureClass newFeatureClass = featureClassModel.TryAddFeatureClass(featureClass.Name);
                     if (null != newFeatureClass) {
                         tbModel.AddFeatureClass(newFeatureClass);
                     }

@@ -224,27 +224,27 @@ namespace Autodesk.Map.IM.Exchange.AddData
                 // remains if a later step throws.
                 this._schemaList = new OGFdoSchema.FeatureSchemaCollection(null);
 
-                OGFdoSchema.FeatureSchemaCollection fdoSchema;
+                OGFdoSchema.FeatureSchemaCollection fdoSchemas;
 
                 var fdoConnection = this.CreateOpenSourceConnection();
-                using (var updateSchemaCmd = (OGFdoCommands.Schema.IDescribeSchema)fdoConnection.CreateCommand(OGFdoCommands.CommandType.CommandType_DescribeSchema))
+                using (var describeSchemaCmd = (OGFdoCommands.Schema.IDescribeSchema)fdoConnection.CreateCommand(OGFdoCommands.CommandType.CommandType_DescribeSchema))
                 {
-                    fdoSchema = updateSchemaCmd.Execute();
+                    fdoSchemas = describeSchemaCmd.Execute();
                 }
 
                 // The cast assumes that CreateOpenSourceConnection has stored a modeling-service
                 // connection in _fdoConnection.
                 var modelingServiceConnection = (IConnection)this._fdoConnection;
                 var modelingServiceSchema = modelingServiceConnection.SchemaCollection["IndustryModelSchema"];
-                var fdoSchema1 = fdoSchema["IndustryModelSchema"];
+                var industryModelSchema = fdoSchemas["IndustryModelSchema"];
                 // Hidden classes are collected first and removed after the loop, because removing
                 // from Classes while enumerating it would invalidate the enumerator.
-                List<OGFdoSchema.ClassDefinition> modelLayerPolygonneeToRemove = new List<OGFdoSchema.ClassDefinition>();
-                foreach (OGFdoSchema.ClassDefinition item in fdoSchema1.Classes)
+                List<OGFdoSchema.ClassDefinition> hiddenClassesToRemove = new List<OGFdoSchema.ClassDefinition>();
+                foreach (OGFdoSchema.ClassDefinition item in industryModelSchema.Classes)
                 {
                     if (this.HiddenFeatureClassNames.Contains(item.Name))
                     {
-                        modelLayerPolygonneeToRemove.Add(item);
+                        hiddenClassesToRemove.Add(item);
                     }
                     else
                     {
@@ -254,11 +254,11 @@ namespace Autodesk.Map.IM.Exchange.AddData
                         TopobaseSchemaHelper.UpdateClassDescription(modelClass, item, this.TBConnection);
                     }
                 }
-                foreach(OGFdoSchema.ClassDefinition item1 in modelLayerPolygonneeToRemove)
+                foreach(OGFdoSchema.ClassDefinition hiddenClass in hiddenClassesToRemove)
                 {
-                    fdoSchema1.Classes.Remove(item1);
+                    industryModelSchema.Classes.Remove(hiddenClass);
                 }
-                this._schemaList = fdoSchema;
+                this._schemaList = fdoSchemas;
             }
 
             return this._schemaList;
@@ -333,10 +333,10 @@ namespace Autodesk.Map.IM.Exchange.AddData
             var modelClass = modelingServiceConnection.SchemaCollection["IndustryModelSchema"].ClassCollection.FindItem(featClassName);
             // This keeps only the part after the last dot of the original property name; for
             // example "a.b.c" becomes "c".
-            var prefixName = modelClass.GetOriginalPropertyName(attrName);
-            if (prefixName.Contains("."))
+            var realAttrName = modelClass.GetOriginalPropertyName(attrName);
+            if (realAttrName.Contains("."))
             {
-                prefixName = prefixName.Substring(prefixName.LastIndexOf(".") + 1);
+                realAttrName = realAttrName.Substring(realAttrName.LastIndexOf(".") + 1);
             }
             // The connection check comes after the model lookup, so a closed source fails in that
             // lookup instead of returning null.
@@ -356,12 +356,12 @@ namespace Autodesk.Map.IM.Exchange.AddData
                 return null;
             }
 
-            if (!featClass.Attributes.Contains(prefixName))
+            if (!featClass.Attributes.Contains(realAttrName))
             {
                 return null;
             }
 
-            var attr = featClass.Attributes[prefixName];
+            var attr = featClass.Attributes[realAttrName];
             if (attr == null)
             {
                 return null;

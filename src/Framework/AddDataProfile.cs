@@ -188,9 +188,9 @@ namespace Autodesk.Map.IM.Exchange.AddData.Framework
         /// <param name="path">Path to profile file</param>
         public void WriteXml(String path)
         {
-            XElement elelemnt = GetAsXMLElement();
-            if (elelemnt != null)
-                elelemnt.Save(path);
+            XElement element = GetAsXMLElement();
+            if (element != null)
+                element.Save(path);
         }
 
         /// <summary>
@@ -199,13 +199,13 @@ namespace Autodesk.Map.IM.Exchange.AddData.Framework
         /// <returns>The XML document</returns>
         public String GetXmlAsString()
         {
-            XElement elelemnt = GetAsXMLElement();
+            XElement element = GetAsXMLElement();
             String retval = String.Empty;
             using (MemoryStream stream = new MemoryStream())
             {
-                if (elelemnt != null)
+                if (element != null)
                 {
-                    elelemnt.Save(stream);
+                    element.Save(stream);
                     // need to rewind to read...
                     stream.Seek(0, SeekOrigin.Begin);
                     // Disposing the reader also disposes the memory stream; the outer using
@@ -589,22 +589,22 @@ namespace Autodesk.Map.IM.Exchange.AddData.Framework
                 // TargetPropertyName.
                 foreach (XElement xProp in xClass.Elements())
                 {
-                    MappingProperty mppingProperty = new MappingProperty();
+                    MappingProperty mappingProperty = new MappingProperty();
 
                     XAttribute sourcePropAttr = xProp.Attribute("SourcePropertyName");
                     if (sourcePropAttr != null)
                     {
-                        mppingProperty.SourcePropertyName = sourcePropAttr.Value;
+                        mappingProperty.SourcePropertyName = sourcePropAttr.Value;
                     }
-                    mppingProperty.TargetPropertyName = xProp.Attribute("TargetPropertyName").Value;
+                    mappingProperty.TargetPropertyName = xProp.Attribute("TargetPropertyName").Value;
                     XAttribute exprAttr = xProp.Attribute("Expression");
                     if (exprAttr != null)
                     {
                         // Not caught: an unparsable expression aborts the whole read, leaving any
                         // schemas already appended in the list.
-                        mppingProperty.Expression = Expression.Parse(exprAttr.Value);
+                        mappingProperty.Expression = Expression.Parse(exprAttr.Value);
                     }
-                    mappingClass.MappingProperties.Add(mppingProperty);
+                    mappingClass.MappingProperties.Add(mappingProperty);
                 }
                 schema.MappingClasses.Add(mappingClass);
             }

@@ -146,7 +146,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                 return null;
             }
 
-            Dictionary<string, List<string>> displayNameList = new Dictionary<string, List<string>>();
+            Dictionary<string, List<string>> propertiesGroupedByCS = new Dictionary<string, List<string>>();
 
             FeatureSchemaCollection allSchemaList = source.GetSchemaList();
             if (null != allSchemaList)
@@ -164,7 +164,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                             if (null != curFeatClass.GeometryProperty)
                             {
                                 gpd = curFeatClass.GeometryProperty;
-                                GroupGeomPropertyByCoordSys(displayNameList, schema.Name, curFeatClass, curFeatClass.GeometryProperty);
+                                GroupGeomPropertyByCoordSys(propertiesGroupedByCS, schema.Name, curFeatClass, curFeatClass.GeometryProperty);
                             }
                         }
                         if (null == classDef.Properties)
@@ -182,13 +182,13 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                             {
                                 continue;
                             }
-                            GroupGeomPropertyByCoordSys(displayNameList, schema.Name, classDef, geomPropDef);
+                            GroupGeomPropertyByCoordSys(propertiesGroupedByCS, schema.Name, classDef, geomPropDef);
                         }
                     }
                 }
 
             }
-            return displayNameList;
+            return propertiesGroupedByCS;
         }
 
         /// <summary>

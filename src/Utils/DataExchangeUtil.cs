@@ -549,25 +549,25 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                     {
                         foreach (var kvp in ExpectedGeometrySyncOperations)
                         {
-                            int item = -1;
+                            int operation = -1;
                             // The sync service takes the expected operations as integers: Insert
                             // is 0, Update is 1 and Remove is 2. Any other action is skipped
                             // rather than passed on.
                             switch (kvp.Value)
                             {
                                 case SyncAction.Insert:
-                                    item = 0;
+                                    operation = 0;
                                     break;
                                 case SyncAction.Update:
-                                    item = 1;
+                                    operation = 1;
                                     break;
                                 case SyncAction.Remove:
-                                    item = 2;
+                                    operation = 2;
                                     break;
                             }
-                            if (item != -1)
+                            if (operation != -1)
                             {
-                                expectedGeomSyncOperations.Add(kvp.Key, item);
+                                expectedGeomSyncOperations.Add(kvp.Key, operation);
                             }
                         }
                     }

@@ -269,7 +269,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
             
             for (int i = 1; i < args.Count - 1; i += 2)
             {
-                bool bExsit = false;
+                bool exists = false;
                 object src = ReadString(args[i], SourceIsDigital);
                 // A source already in the mapping gets its target updated instead of a second row
                 // being added.
@@ -279,12 +279,12 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                     { 
                         _valueMapping[j].Target = ReadString(args[i + 1], TargetIsDigital);
                         ++j;
-                        bExsit = true;
+                        exists = true;
                         break;
                     }
                 }
 
-                if (!bExsit)
+                if (!exists)
                 {
                     DataPair pair = new DataPair();
                     pair.Source = src;
@@ -315,9 +315,9 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
             return object.Equals(objA, objB);
         }
 
-        private string WriteString(object obj, bool isDigital)
+        private string WriteString(object value, bool isDigital)
         {
-            if (obj == null)
+            if (value == null)
             {
                 return NullValue;
             }
@@ -325,45 +325,45 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
             if (!isDigital)
             {
                 // String values are quoted as written, and quotes inside them are not escaped.
-                return string.Format("'{0}'", obj);
+                return string.Format("'{0}'", value);
             }
 
             string strValue;
-            if (obj is int)
+            if (value is int)
             {
-                strValue = ((int)obj).ToString(CultureInfo.InvariantCulture);
+                strValue = ((int)value).ToString(CultureInfo.InvariantCulture);
             }
-            else if (obj is long)
+            else if (value is long)
             {
-                strValue = ((long)obj).ToString(CultureInfo.InvariantCulture);
+                strValue = ((long)value).ToString(CultureInfo.InvariantCulture);
             }
-            else if (obj is float)
+            else if (value is float)
             {
                 // The "R" round-trip format keeps full precision, so ReadExpression recovers the
                 // same value.
-                strValue = ((float)obj).ToString("R", CultureInfo.InvariantCulture);
+                strValue = ((float)value).ToString("R", CultureInfo.InvariantCulture);
             }
-            else if (obj is double)
+            else if (value is double)
             {
-                strValue = ((double)obj).ToString("R", CultureInfo.InvariantCulture);
+                strValue = ((double)value).ToString("R", CultureInfo.InvariantCulture);
             }
-            else if (obj is string)
+            else if (value is string)
             {
                 // A string is written as a number only if it parses as a long or a double; any
                 // other text throws.
                 long lTemp = long.MaxValue;
-                bool bArrow = long.TryParse((string)obj, out lTemp);
-                if (bArrow)
+                bool isNumber = long.TryParse((string)value, out lTemp);
+                if (isNumber)
                 {
-                    strValue = (string)obj;
+                    strValue = (string)value;
                 }
                 else
                 {
                     double dbTemp = double.NaN;
-                    bArrow = double.TryParse((string)obj, out dbTemp);
-                    if (bArrow)
+                    isNumber = double.TryParse((string)value, out dbTemp);
+                    if (isNumber)
                     {
-                        strValue = (string)obj;
+                        strValue = (string)value;
                     }
                     else
                     {
