@@ -264,7 +264,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
         /// <summary>
         /// Raise the post exchange process event
         /// </summary>
-        /// <param name="progess"></param>
+        /// <param name="progress"></param>
         public void FirePostExchangeUpdate(PostExchangeProgressArgs progress)
         {
             // A null argument is dropped, so subscribers never receive null.

@@ -1141,8 +1141,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                     else if (!srcPropDef.IsSystem)
                     {
                         // All properties not marked as 'System' are eligible
-                        PropertyType propDefType = srcPropDef.PropertyType;
-                        switch (propDefType)
+                        switch (srcPropDef.PropertyType)
                         {
                             case PropertyType.PropertyType_DataProperty:
                                 DataPropertyDefinition dataPropDef = srcPropDef as DataPropertyDefinition;

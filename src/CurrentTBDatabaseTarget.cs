@@ -536,7 +536,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
 
             // When jobs are enabled and a job is selected, topology validation is left to that
             // job.
-            bool jobSelected = TBConnection.IsJobEnabled && ((null != TBConnection.Jobs.Selected) ? true : false);
+            bool jobSelected = TBConnection.IsJobEnabled && null != TBConnection.Jobs.Selected;
 
             if (_commitSucceeded == true && hasTBSource == false && !jobSelected)
             {

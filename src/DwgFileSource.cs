@@ -152,7 +152,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
             };
             newSource.Description = Description;
             newSource._LayerEnablerLoaded = false;
-            IConnection connection = newSource.CreateOpenSourceConnection();
+            newSource.CreateOpenSourceConnection();
 
             // A failure to read coordinate systems is ignored; CopyCoordinateSystem below carries
             // over this source's settings anyway.

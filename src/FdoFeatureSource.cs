@@ -124,8 +124,6 @@ namespace Autodesk.Map.IM.Exchange.AddData
         /// <returns></returns>
         public static IAddDataSource Create(AddDataProfileSchema profileSchema)
         {
-            IAddDataSource obj;
-
             // With no identifier, the probe succeeds only if an open connection matches the
             // connection string; with an identifier it always tries, so a mismatch throws instead
             // of returning null.
@@ -139,9 +137,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
                 }
             }
 
-            obj = new FdoFeatureSource(profileSchema);
-
-            return obj;
+            return new FdoFeatureSource(profileSchema);
         }      
 
             
@@ -232,8 +228,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
             // value instead of the base options.
             if (turnOnClosedSetOption)
             {
-                int options = 4128;
-                return options;
+                return 4128;
             }
             else
                 return base.GetExchangeOptions();
@@ -244,8 +239,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
         {
             if (turnOnClosedSetOption)
             {
-                int options = 4128;
-                return options;
+                return 4128;
             }
             else
                 return base.GetMergeOptions();

@@ -81,7 +81,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
             string filePath = GetFilePathFromConnectionString(profileSchema.SafeConnectionString);
             if (string.IsNullOrEmpty(filePath))
             {
-                return gisFileSource;
+                return null;
             }
 
             string providerName = profileSchema.ProviderName == null ? FdoUtility.GetProperProviderName(filePath) : profileSchema.ProviderName;

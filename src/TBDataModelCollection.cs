@@ -65,7 +65,7 @@ namespace Autodesk.Map.IM.Exchange.AddData {
             OSGeo.FDO.Schema.FeatureSchemaCollection schemaCollection;
             // The describe command is disposed as soon as it has run; only the returned collection
             // is kept.
-            using (OSGeo.FDO.Commands.Schema.IDescribeSchema cmd = (OSGeo.FDO.Commands.Schema.IDescribeSchema)((OSGeo.FDO.Connections.IConnection)this.msconnection).CreateCommand(OSGeo.FDO.Commands.CommandType.CommandType_DescribeSchema)) {
+            using (OSGeo.FDO.Commands.Schema.IDescribeSchema cmd = (OSGeo.FDO.Commands.Schema.IDescribeSchema)this.msconnection.CreateCommand(OSGeo.FDO.Commands.CommandType.CommandType_DescribeSchema)) {
                 schemaCollection = cmd.Execute();
             }
 

@@ -306,8 +306,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
         {
             // This value is a fixed bit set of exchange options that does not depend on the
             // connection.
-            int exchangeOptions = 4640;
-            return exchangeOptions;
+            return 4640;
         }
 
         /// <inheritdoc />
@@ -315,8 +314,7 @@ namespace Autodesk.Map.IM.Exchange.AddData
         {
             // This value is a fixed bit set of merge options that does not depend on the
             // connection.
-            int mergeOptions = 4128;
-            return mergeOptions;
+            return 4128;
         }
 
         /// <summary>

@@ -278,7 +278,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Framework
                     // Attach schema id
                     XElement xSchema = null;
                     if (!String.IsNullOrEmpty(aProf.Identifier))
-                        xSchema = new XElement("Schema", new XAttribute("ResourceId", aProf.Identifier.ToString()));
+                        xSchema = new XElement("Schema", new XAttribute("ResourceId", aProf.Identifier));
                     else
                         xSchema = new XElement("Schema");
 

@@ -39,10 +39,8 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
             int code;
             if (coordinateSystem.StartsWith(EPSGPrefix))
             {
-                string epsgCS = coordinateSystem;
-                // Strips the five characters of the "EPSG:" prefix, e.g. "EPSG:4326" becomes
-                // "4326" and parses to 4326.
-                epsgCS = epsgCS.Remove(0, 5);
+                // Strips the "EPSG:" prefix, e.g. "EPSG:4326" becomes "4326" and parses to 4326.
+                string epsgCS = coordinateSystem.Remove(0, EPSGPrefix.Length);
 
                 if (int.TryParse(epsgCS, out code))
                 {

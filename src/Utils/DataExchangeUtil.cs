@@ -97,9 +97,8 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                 }
                 // For example, source "Pipes" and target "WaterPipe" give the key
                 // "Pipes_to_WaterPipe".
-                string res = String.Format("{0}_to_{1}",
+                return String.Format("{0}_to_{1}",
                         sourceFeatureClassName, targetFeatureClassName);
-                return res;
             }
         }
 
@@ -311,7 +310,6 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
         /// </summary>
         internal ISyncFeatureReader GetExtractedFeatures(IAddDataSource source, IAddDataTarget target)
         {
-            ISyncFeatureReader extractedFeatures = null;
             if (target == null)
             {
                 return null;
@@ -326,8 +324,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                 {
                     syncService.TargetProvider = target.CreateSyncTargetProvider();
                     // check against checkout log of target.
-                    extractedFeatures = syncService.CheckedOutFeatures;
-                    return extractedFeatures;
+                    return syncService.CheckedOutFeatures;
                 }
             }
 
@@ -341,7 +338,6 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
 
         internal ISyncFeatureReader GetModifiedFeatures(IAddDataSource source, IAddDataTarget target)
         {
-            ISyncFeatureReader modifiedFeatures = null;
             if (target == null)
             {
                 return null;
@@ -354,8 +350,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                 // empty.
                 using (SyncService syncService = CreateSyncService(source, target))
                 {
-                    modifiedFeatures = syncService.ModifiedFeatures;
-                    return modifiedFeatures;
+                    return syncService.ModifiedFeatures;
                 }
             }
             finally
@@ -478,7 +473,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
             // A plain copy, or an extract from a source that cannot merge back, runs the exchange
             // directly with no change tracking. _currentSource must be set here; the public Copy
             // sets it.
-            if (copyType == default(DataExchangeCopyType) ||
+            if (copyType == DataExchangeCopyType.Copy ||
                 (copyType == DataExchangeCopyType.Extract &&
                  !_currentSource.SupportsMergeBack))
             {
@@ -717,8 +712,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
 
                     dxService.LogFile = _logFileName;
                     dxService.SourceConnection = source.CreateOpenSourceConnection();
-                    IConnection targetConnection = target.Connection;
-                    dxService.TargetConnection = targetConnection;
+                    dxService.TargetConnection = target.Connection;
 
                     // set the overrided coordinate system information
                     if (source.CoordinateSystemList != null && source.CoordinateSystemList.HasCoordinateSystemOverridden)

@@ -139,7 +139,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                 }
             }
 
-            if (System.Linq.Enumerable.Count(valueMapping) == 0)
+            if (valueMapping.Count == 0)
             {
                 return string.Empty;
             }
