@@ -395,9 +395,9 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
             {
                 if (targetClassNames.Contains(mappingClass.TargetClassName))
                 {
-                    // Bit 32 of the options asks for duplicate sources to be merged. That is only
-                    // allowed when the source permits many-to-one mapping; otherwise the duplicate
-                    // class is deferred to a later pass.
+                    // The option value 32 (HandleDuplicateSourceMergeOption) asks for duplicate
+                    // sources to be merged. That is only allowed when the source permits
+                    // many-to-one mapping; otherwise the duplicate class is deferred to a later pass.
                     int dxMergeOption = options & HandleDuplicateSourceMergeOption;
                     if (dxMergeOption == HandleDuplicateSourceMergeOption &&
                         !source.IsManyTo1FeatureMappingAllowed)
