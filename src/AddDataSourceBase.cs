@@ -722,25 +722,23 @@ namespace Autodesk.Map.IM.Exchange.AddData
                         }
                     }
                 }
-
-                if (reader != null)
-                {
-                    reader.Close();
-                    reader.Dispose();
-                    reader = null;
-                }
             }
             catch
             {
-                if (reader != null)
-                {
-                    reader.Dispose();
-                }
                 // Any failure is logged only when a Manager is set, and is otherwise swallowed.
                 // Values collected before the failure are still returned.
                 if (Manager != null)
                 {
                     Manager.Logger.LogError(string.Format("Can't get value from {0}:{1}", featureClassName, attributeName));
+                }
+            }
+            finally
+            {
+                if (reader != null)
+                {
+                    reader.Close();
+                    reader.Dispose();
+                    reader = null;
                 }
             }
             return lst;

@@ -161,6 +161,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                 }
 
                 StringBuilder tempStr = new StringBuilder(trimString);
+                string closingPiece;
                 while (true)
                 {
                     i++;
@@ -170,7 +171,8 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                         return false;
                     }
 
-                    if (inputs[i].TrimEnd(new char[] { ' ' }).EndsWith("'"))
+                    closingPiece = inputs[i].TrimEnd(new char[] { ' ' });
+                    if (closingPiece.EndsWith("'"))
                     {
                         break;
                     }
@@ -178,7 +180,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Utils
                     tempStr.Append(",").Append(inputs[i]);
                 }
 
-                tempStr.Append(",").Append(inputs[i].TrimEnd(new char[] { ' ' }));
+                tempStr.Append(",").Append(closingPiece);
                 args.Add(tempStr.ToString());
             }
 
