@@ -22,7 +22,7 @@ namespace OSGeo.FDO.Expression
         private static readonly ConcurrentDictionary<string, Regex> LikePatterns = new ConcurrentDictionary<string, Regex>();
 
         // Values are plain CLR values: null, long, double, decimal, string, bool, DateTime, byte[]
-        // (geometry as WKB). Row keys are matched without case.
+        // (geometry as WKB). Rows are keyed without case.
         internal static object Evaluate(Expression expression, IDictionary<string, object> row)
         {
             if (expression is ValueExpression)
@@ -160,14 +160,6 @@ namespace OSGeo.FDO.Expression
                 return Normalize(value);
             }
 
-            foreach (KeyValuePair<string, object> entry in row)
-            {
-                if (string.Equals(entry.Key, name, StringComparison.OrdinalIgnoreCase))
-                {
-                    return Normalize(entry.Value);
-                }
-            }
-
             // A qualified name (CLASS.PROP or Schema:Class.PROP) falls back to its last part.
             int separator = name.LastIndexOfAny(new[] { '.', ':' });
             if (separator >= 0 && separator < name.Length - 1)
@@ -262,25 +254,13 @@ namespace OSGeo.FDO.Expression
         private static object ToNumber(object value)
         {
             value = Normalize(value);
-            if (value == null || value is long || value is double || value is decimal)
+            object number = TryNumber(value);
+            if (value != null && number == null)
             {
-                return value;
+                throw new OSGeo.FDO.Common.Exception("'" + value + "' is no number.");
             }
 
-            string text = value as string;
-            long integer;
-            double real;
-            if (text != null && long.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out integer))
-            {
-                return integer;
-            }
-
-            if (text != null && double.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out real))
-            {
-                return real;
-            }
-
-            throw new OSGeo.FDO.Common.Exception("'" + value + "' is no number.");
+            return number;
         }
 
         // Three-valued: null when a null value makes the outcome unknown.
@@ -465,8 +445,8 @@ namespace OSGeo.FDO.Expression
 
             if (IsNumber(left) || IsNumber(right))
             {
-                object a = IsNumber(left) ? left : TryNumber(left);
-                object b = IsNumber(right) ? right : TryNumber(right);
+                object a = TryNumber(left);
+                object b = TryNumber(right);
                 if (a != null && b != null)
                 {
                     if (a is double || b is double)
@@ -501,22 +481,29 @@ namespace OSGeo.FDO.Expression
             return value is long || value is double || value is decimal;
         }
 
+        // A number (long, double or decimal) as it is, numeric text as a long or else a double;
+        // null for anything else.
         private static object TryNumber(object value)
         {
-            string text = value as string;
-            if (text == null)
+            if (IsNumber(value))
             {
-                return null;
+                return value;
             }
 
-            try
+            string text = value as string;
+            long integer;
+            double real;
+            if (text != null && long.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out integer))
             {
-                return ToNumber(text);
+                return integer;
             }
-            catch (OSGeo.FDO.Common.Exception)
+
+            if (text != null && double.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out real))
             {
-                return null;
+                return real;
             }
+
+            return null;
         }
 
         private static bool ToDateTime(object value, out DateTime result)
@@ -534,7 +521,7 @@ namespace OSGeo.FDO.Expression
         {
             if (value is DateTime)
             {
-                return ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture).TrimEnd('.');
+                return DateTimeValue.Text((DateTime)value);
             }
 
             return Convert.ToString(value, CultureInfo.InvariantCulture);

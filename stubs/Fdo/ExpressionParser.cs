@@ -504,7 +504,7 @@ namespace OSGeo.FDO.Expression
             {
                 this.position += 2;
                 DateTime value;
-                string[] formats = { "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd" };
+                string[] formats = { DateTimeValue.TextFormat, "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd" };
                 if (!DateTime.TryParseExact(this.tokens[this.position - 1].Text, formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out value))
                 {
                     throw Error("Invalid date '" + this.tokens[this.position - 1].Text + "'", token.Position);
@@ -519,21 +519,12 @@ namespace OSGeo.FDO.Expression
             }
 
             this.position++;
-            if (!this.Accept("("))
+            if (!this.IsSymbol("("))
             {
                 return new Identifier(token.Text);
             }
 
-            List<Expression> arguments = new List<Expression>();
-            if (!this.Accept(")"))
-            {
-                do
-                {
-                    arguments.Add(this.ReadExpression());
-                }
-                while (this.Accept(","));
-                this.Expect(")");
-            }
+            List<Expression> arguments = this.ReadList();
 
             StringValue wkt = arguments.Count == 1 ? arguments[0] as StringValue : null;
             if (word == "GEOMFROMTEXT" && wkt != null && !wkt.IsNull())

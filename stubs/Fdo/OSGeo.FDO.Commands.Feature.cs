@@ -100,29 +100,19 @@ namespace OSGeo.FDO.Commands.Feature
         public IFeatureReader Execute()
         {
             string table = SqliteStore.TableName(this.className);
-            ClassDefinition full = SqliteStore.DescribeClass(this.connection, table);
-            full.Schema = new FeatureSchema(SqliteStore.SchemaName, null);
+            List<SqliteColumn> columns = SqliteStore.Columns(this.connection, table);
+            ClassDefinition full = SqliteStore.DescribeClass(this.connection, table, columns);
             ClassDefinition selected = full;
             if (this.PropertyNames.Items.Count > 0)
             {
-                FeatureClass fullFeatureClass = full as FeatureClass;
-                selected = fullFeatureClass != null ? (ClassDefinition)new FeatureClass(full.Name, null) : new Class(full.Name);
-                selected.Schema = full.Schema;
+                // Readers of the definition take just its properties, so a plain class holds them.
+                selected = new Class(full.Name);
                 foreach (Identifier name in this.PropertyNames.Items)
                 {
-                    PropertyDefinition property = full.Properties[name.Text];
-                    selected.Properties.Add(property);
-                    if (full.IdentityProperties.Contains(property))
-                    {
-                        selected.IdentityProperties.Add((DataPropertyDefinition)property);
-                    }
-                    if (fullFeatureClass != null && fullFeatureClass.GeometryProperty == property)
-                    {
-                        ((FeatureClass)selected).GeometryProperty = fullFeatureClass.GeometryProperty;
-                    }
+                    selected.Properties.Add(full.Properties[name.Text]);
                 }
             }
-            IEnumerable<Dictionary<string, object>> rows = this.connection.ReadRowIds(table, this.filter).Select(r => r.Value);
+            IEnumerable<Dictionary<string, object>> rows = this.connection.ReadRowIds(table, this.filter, columns: columns).Select(r => r.Value);
             if (this.fetchSize > 0)
             {
                 rows = rows.Take(this.fetchSize);

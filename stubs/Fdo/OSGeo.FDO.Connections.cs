@@ -94,9 +94,10 @@ namespace OSGeo.FDO.Connections
         }
 
         // The rows of a table (or just the given columns), each with its row id, that pass the filter.
-        internal List<KeyValuePair<long, Dictionary<string, object>>> ReadRowIds(string table, OSGeo.FDO.Filter.Filter filter, IList<string> columnNames = null, bool distinct = false)
+        // The table's columns are read unless the caller has read them already.
+        internal List<KeyValuePair<long, Dictionary<string, object>>> ReadRowIds(string table, OSGeo.FDO.Filter.Filter filter, IList<string> columnNames = null, bool distinct = false, List<SqliteColumn> columns = null)
         {
-            List<SqliteColumn> columns = SqliteStore.Columns(this, table);
+            columns = columns ?? SqliteStore.Columns(this, table);
             List<SqliteColumn> selected = columns;
             if (columnNames != null && columnNames.Count > 0)
             {
@@ -153,25 +154,15 @@ namespace OSGeo.FDO.Connections
             {
                 return 0;
             }
-            string sql = string.Format("UPDATE {0} SET {1} WHERE rowid = $rowid", SqliteStore.Quote(SqliteStore.TableName(className)),
+            string table = SqliteStore.TableName(className);
+            string sql = string.Format("UPDATE {0} SET {1} WHERE rowid = $rowid", SqliteStore.Quote(table),
                 string.Join(", ", values.Keys.Select((k, i) => SqliteStore.Quote(k) + " = $p" + i)));
-            return ForEachRow(className, filter, sql, values.Values);
-        }
-
-        internal int Delete(string className, OSGeo.FDO.Filter.Filter filter)
-        {
-            string sql = string.Format("DELETE FROM {0} WHERE rowid = $rowid", SqliteStore.Quote(SqliteStore.TableName(className)));
-            return ForEachRow(className, filter, sql, new object[0]);
-        }
-
-        // Runs the statement once for each row that passes the filter (every row when it is null).
-        private int ForEachRow(string className, OSGeo.FDO.Filter.Filter filter, string sql, ICollection<object> values)
-        {
-            List<KeyValuePair<long, Dictionary<string, object>>> rows = ReadRowIds(SqliteStore.TableName(className), filter);
+            // The statement runs once for each row that passes the filter (every row when it is null).
+            List<KeyValuePair<long, Dictionary<string, object>>> rows = ReadRowIds(table, filter);
             int count = 0;
             using (SqliteCommand command = NewCommand(sql))
             {
-                AddParameters(command, values);
+                AddParameters(command, values.Values);
                 SqliteParameter rowId = command.Parameters.Add("$rowid", SqliteType.Integer);
                 foreach (KeyValuePair<long, Dictionary<string, object>> row in rows)
                 {
@@ -193,27 +184,30 @@ namespace OSGeo.FDO.Connections
 
         public string ConnectionString { get; set; }
 
-        // The connection string's keys in its order, with their values.
-        internal List<KeyValuePair<string, string>> Properties
+        // A connection string's keys in its order, with their values.
+        internal static List<KeyValuePair<string, string>> Properties(string connectionString)
         {
-            get
+            List<KeyValuePair<string, string>> properties = new List<KeyValuePair<string, string>>();
+            foreach (string part in (connectionString ?? string.Empty).Split(';'))
             {
-                List<KeyValuePair<string, string>> properties = new List<KeyValuePair<string, string>>();
-                foreach (string part in (this.ConnectionString ?? string.Empty).Split(';'))
+                int equals = part.IndexOf('=');
+                if (equals > 0)
                 {
-                    int equals = part.IndexOf('=');
-                    if (equals > 0)
-                    {
-                        properties.Add(new KeyValuePair<string, string>(part.Substring(0, equals).Trim(), part.Substring(equals + 1).Trim()));
-                    }
+                    properties.Add(new KeyValuePair<string, string>(part.Substring(0, equals).Trim(), part.Substring(equals + 1).Trim()));
                 }
-                return properties;
             }
+            return properties;
+        }
+
+        // The value of a connection string's first key of that name (without case), else null.
+        internal static string GetProperty(string connectionString, string name)
+        {
+            return Properties(connectionString).Where(p => string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase)).Select(p => p.Value).FirstOrDefault();
         }
 
         internal string GetProperty(string name)
         {
-            return this.Properties.Where(p => string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase)).Select(p => p.Value).FirstOrDefault();
+            return GetProperty(this.ConnectionString, name);
         }
 
         // Opens the file named by File (read-only with ReadOnly=TRUE); a missing file, or one that
@@ -328,7 +322,7 @@ namespace OSGeo.FDO.Connections
 
             public string[] PropertyNames
             {
-                get { return this.connection.Properties.Select(p => p.Key).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(); }
+                get { return Properties(this.connection.ConnectionString).Select(p => p.Key).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(); }
             }
 
             public string GetProperty(string name)

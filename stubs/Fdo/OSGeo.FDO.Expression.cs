@@ -212,6 +212,9 @@ namespace OSGeo.FDO.Expression
 
     public class DateTimeValue : DataValue
     {
+        // The text form of a date and time, which Text writes and the parser reads.
+        internal const string TextFormat = "yyyy-MM-dd HH:mm:ss.FFFFFFF";
+
         private readonly DateTime? value;
 
         internal DateTimeValue(DateTime? value)
@@ -227,7 +230,13 @@ namespace OSGeo.FDO.Expression
 
         internal override string WriteValue()
         {
-            return "TIMESTAMP '" + this.value.Value.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture).TrimEnd('.') + "'";
+            return "TIMESTAMP '" + Text(this.value.Value) + "'";
+        }
+
+        // The fraction of a second is written only as far as it is not zero.
+        internal static string Text(DateTime value)
+        {
+            return value.ToString(TextFormat, CultureInfo.InvariantCulture).TrimEnd('.');
         }
     }
 
@@ -363,7 +372,7 @@ namespace OSGeo.FDO.Expression
 
         public override string ToString()
         {
-            return ExpressionParser.IsPlainName(this.Text) ? this.Text : "\"" + this.Text.Replace("\"", "\"\"") + "\"";
+            return ExpressionParser.IsPlainName(this.Text) ? this.Text : OSGeo.FDO.Connections.SqliteStore.Quote(this.Text);
         }
     }
 

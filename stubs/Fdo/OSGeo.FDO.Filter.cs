@@ -24,9 +24,9 @@ namespace OSGeo.FDO.Filter
         public override string ToString()
         {
             // Operators group from the left, so a right operand of the same rank keeps its parentheses.
-            return Wrap(this.LeftOperand, this.LeftOperand.Precedence < this.Precedence)
+            return OSGeo.FDO.Expression.Expression.Wrap(this.LeftOperand, this.LeftOperand.Precedence < this.Precedence)
                 + (this.Operation == BinaryLogicalOperations.And ? " AND " : " OR ")
-                + Wrap(this.RightOperand, this.RightOperand.Precedence <= this.Precedence);
+                + OSGeo.FDO.Expression.Expression.Wrap(this.RightOperand, this.RightOperand.Precedence <= this.Precedence);
         }
     }
 
@@ -83,11 +83,6 @@ namespace OSGeo.FDO.Filter
 
         // The binding strength when written: 1 for OR, 2 for AND, 3 for the rest.
         internal virtual int Precedence { get { return 3; } }
-
-        internal static string Wrap(OSGeo.FDO.Filter.Filter part, bool parentheses)
-        {
-            return parentheses ? "(" + part + ")" : part.ToString();
-        }
     }
 
     // value IN (v1, v2, ...).

@@ -79,7 +79,6 @@ namespace OSGeo.FDO.Schema
         {
             this.Name = name;
             this.Properties = new PropertyDefinitionCollection();
-            this.IdentityProperties = new List<DataPropertyDefinition>();
         }
 
         public bool IsAbstract { get; set; }
@@ -87,9 +86,6 @@ namespace OSGeo.FDO.Schema
         public string Name { get; private set; }
 
         public PropertyDefinitionCollection Properties { get; private set; }
-
-        // The properties that identify a feature (the table's primary key), also held in Properties.
-        internal List<DataPropertyDefinition> IdentityProperties { get; private set; }
 
         internal FeatureSchema Schema { get; set; }
 
@@ -123,7 +119,6 @@ namespace OSGeo.FDO.Schema
         public DataPropertyDefinition(string name, string description)
             : base(name, description, PropertyType.PropertyType_DataProperty)
         {
-            this.Nullable = true;
         }
 
         public OSGeo.FDO.Schema.DataType DataType { get; set; }

@@ -16,30 +16,13 @@ namespace Autodesk.Map.IM.Data.Provider
 
         public string ShortConnectionString
         {
-            get { return string.IsNullOrEmpty(this.FilePath) ? this.FilePath : Path.GetFileName(this.FilePath); }
+            get { return Path.GetFileName(this.FilePath); }
         }
 
         // The database file that FullConnectionString names (`Data Source=<file>;Version=3`).
         internal string FilePath
         {
-            get
-            {
-                if (this.FullConnectionString == null)
-                {
-                    return null;
-                }
-
-                foreach (string part in this.FullConnectionString.Split(';'))
-                {
-                    int equals = part.IndexOf('=');
-                    if (equals > 0 && part.Substring(0, equals).Trim().Equals("Data Source", StringComparison.OrdinalIgnoreCase))
-                    {
-                        return part.Substring(equals + 1).Trim();
-                    }
-                }
-
-                return null;
-            }
+            get { return OSGeo.FDO.Connections.IConnectionImp.GetProperty(this.FullConnectionString, "Data Source"); }
         }
 
         public static ConnectionIdentifier Create(string providerType)

@@ -1,6 +1,7 @@
 // Stand-in for the outside namespace Autodesk.Map.IM.FeatureRules.
 using System;
 using System.Collections.Generic;
+using Autodesk.Map.IM.Tools.Extensions;
 
 namespace Autodesk.Map.IM.FeatureRules
 {
@@ -28,10 +29,7 @@ namespace Autodesk.Map.IM.FeatureRules
 
         public void AttachRule(IRuleEntity rule)
         {
-            if (!this.rules.Contains(rule))
-            {
-                this.rules.Add(rule);
-            }
+            this.rules.Put(rule);
         }
 
         public void DetachRules()

@@ -11,13 +11,6 @@ namespace Autodesk.Map.IM.Data
 {
     internal static class IndustryModelFile
     {
-        private static readonly string[] GeometryTypes =
-        {
-            "GEOMETRY", "POINT", "LINESTRING", "POLYGON", "MULTIPOINT", "MULTILINESTRING", "MULTIPOLYGON", "GEOMETRYCOLLECTION"
-        };
-
-        private static readonly string[] NoClassTables = { "spatial_ref_sys", "geometry_columns" };
-
         // A class per table or view: its columns, its type from the geometry column, its foreign
         // keys, and the `<CLASS>_MODEL` class (with MODEL_NAME) that holds its models.
         internal static FeatureClassCollection ReadFeatureClasses(TBConnection connection, IConnectionImp store)
@@ -27,7 +20,7 @@ namespace Autodesk.Map.IM.Data
             foreach (object[] table in Query(store, "SELECT name, type FROM sqlite_master WHERE type IN ('table', 'view') ORDER BY rowid", null))
             {
                 string name = (string)table[0];
-                if (name.StartsWith("sqlite_", StringComparison.OrdinalIgnoreCase) || NoClassTables.Contains(name, StringComparer.OrdinalIgnoreCase))
+                if (!SqliteStore.IsClassTable(name))
                 {
                     continue;
                 }
@@ -85,7 +78,7 @@ namespace Autodesk.Map.IM.Data
         // by its srid.
         internal static CoordinateSystem ReadDefaultCoordinateSystem(IConnectionImp store)
         {
-            if (Query(store, "SELECT name FROM sqlite_master WHERE type = 'table' AND name = 'spatial_ref_sys' COLLATE NOCASE", null).Count == 0)
+            if (!SqliteStore.TableExists(store, "spatial_ref_sys"))
             {
                 return null;
             }
@@ -135,7 +128,7 @@ namespace Autodesk.Map.IM.Data
                 type = type.Substring(0, open).Trim();
             }
 
-            if (GeometryTypes.Contains(type))
+            if (SqliteStore.GeometryWords.Contains(type))
             {
                 return new Attribute(name, DataType.Geometry, 0, 0, 0);
             }

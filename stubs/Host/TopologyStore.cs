@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using Autodesk.Map.IM.Tools.Extensions;
 using OSGeo.FDO.Connections;
 
 namespace Autodesk.Map.IM.Data.Doc.Topologies
@@ -49,9 +50,9 @@ namespace Autodesk.Map.IM.Data.Doc.Topologies
                 }
 
                 Autodesk.Map.IM.Data.FeatureClass featureClass = connection.FeatureClasses.Get(Convert.ToString(row["FEATURE_CLASS"]));
-                if (featureClass != null && !classes[name].Contains(featureClass))
+                if (featureClass != null)
                 {
-                    classes[name].Add(featureClass);
+                    classes[name].Put(featureClass);
                 }
             }
 
