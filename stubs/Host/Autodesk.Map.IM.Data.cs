@@ -588,7 +588,7 @@ namespace Autodesk.Map.IM.Data
         {
             string name = Path.GetFileNameWithoutExtension(path);
             string id = "Library://IndustryModel/" + name + ".FeatureSource";
-            for (int number = 2; AcMapFeatureService.Registrations.Exists(registration => registration.ResourceId == id); number++)
+            for (int number = 2; AcMapFeatureService.FindRegistration(id) != null; number++)
             {
                 id = "Library://IndustryModel/" + name + "_" + number.ToString(CultureInfo.InvariantCulture) + ".FeatureSource";
             }

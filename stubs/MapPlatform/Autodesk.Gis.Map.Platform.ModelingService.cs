@@ -165,7 +165,7 @@ namespace Autodesk.Gis.Map.Platform.ModelingService
 
         public ICommand CreateCommand(CommandType commandType)
         {
-            if (commandType == CommandType.CommandType_DescribeSchema || commandType == CommandType.DescribeSchema)
+            if (commandType == CommandType.CommandType_DescribeSchema)
             {
                 return new DescribeSchemaCommand(this.FdoConnection);
             }

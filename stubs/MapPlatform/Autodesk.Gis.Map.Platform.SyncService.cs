@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Autodesk.Gis.Map.Platform.DataExchange;
-using OSGeo.FDO.Commands;
-using OSGeo.FDO.Commands.Schema;
 using OSGeo.FDO.Connections;
 using OSGeo.FDO.Expression;
 using OSGeo.FDO.Filter;
@@ -147,10 +145,11 @@ namespace Autodesk.Gis.Map.Platform.SyncService
             IConnectionImp target = this.targetProvider.Store;
             SyncRows sourceRows = new SyncRows(source);
             SyncRows targetRows = new SyncRows(target);
+            string sourceStore = StoreKey(source);
             SyncCheckout.Create(target);
             foreach (CheckoutRecord record in copied)
             {
-                record.SourceStore = StoreKey(source);
+                record.SourceStore = sourceStore;
                 record.SourceValues = SyncCheckout.Snapshot(sourceRows.Get(record.SourceClass, record.SourceId));
                 record.TargetValues = SyncCheckout.Snapshot(targetRows.Get(record.TargetClass, record.TargetId));
                 SyncCheckout.Write(target, record);
@@ -236,7 +235,6 @@ namespace Autodesk.Gis.Map.Platform.SyncService
             SyncRows targetRows = new SyncRows(target);
             List<SyncFeature> modified = new List<SyncFeature>();
             Dictionary<string, CheckoutRecord> lastByClass = new Dictionary<string, CheckoutRecord>(StringComparer.OrdinalIgnoreCase);
-            HashSet<string> recorded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (CheckoutRecord record in SyncCheckout.Read(target, StoreKey(source)))
             {
@@ -245,7 +243,6 @@ namespace Autodesk.Gis.Map.Platform.SyncService
                 {
                     lastByClass[record.TargetClass] = record;
                 }
-                recorded.Add(ErrorKey(record));
 
                 Dictionary<string, object> row = targetRows.Get(record.TargetClass, record.TargetId);
                 if (row != null && SyncCheckout.Snapshot(row) != record.TargetValues)
@@ -259,15 +256,15 @@ namespace Autodesk.Gis.Map.Platform.SyncService
             {
                 foreach (KeyValuePair<long, Dictionary<string, object>> pair in targetRows.All(last.TargetClass))
                 {
-                    CheckoutRecord record = new CheckoutRecord
+                    if (pair.Key > last.TargetId)
                     {
-                        SourceStore = last.SourceStore,
-                        SourceClass = last.SourceClass,
-                        TargetClass = last.TargetClass,
-                        TargetId = pair.Key,
-                    };
-                    if (pair.Key > last.TargetId && !recorded.Contains(ErrorKey(record)))
-                    {
+                        CheckoutRecord record = new CheckoutRecord
+                        {
+                            SourceStore = last.SourceStore,
+                            SourceClass = last.SourceClass,
+                            TargetClass = last.TargetClass,
+                            TargetId = pair.Key,
+                        };
                         modified.Add(new SyncFeature(record, pair.Value, false, this.ErrorOf(record)));
                     }
                 }
@@ -300,20 +297,11 @@ namespace Autodesk.Gis.Map.Platform.SyncService
         {
             if (schemas == null)
             {
-                using (IDescribeSchema command = (IDescribeSchema)this.sourceProvider.Connection.CreateCommand(CommandType.CommandType_DescribeSchema))
-                {
-                    schemas = command.Execute();
-                }
+                schemas = DataExchangeService.Describe(this.sourceProvider.Connection);
             }
-            foreach (FeatureSchema schema in schemas)
-            {
-                if (schema.Classes.Contains(className))
-                {
-                    OSGeo.FDO.Schema.FeatureClass featureClass = schema.Classes[className] as OSGeo.FDO.Schema.FeatureClass;
-                    return new Feature(schema.Classes[className], values, featureClass == null ? null : featureClass.GeometryProperty.Name);
-                }
-            }
-            throw new InvalidOperationException(string.Format("There is no class {0} to merge back into.", className));
+            ClassDefinition classDefinition = DataExchangeService.FindClass(schemas, null, className);
+            GeometricPropertyDefinition geometry = DataExchangeService.GeometryOf(classDefinition);
+            return new Feature(classDefinition, values, geometry == null ? null : geometry.Name);
         }
 
         // The source values of a target row, each from its source property, expression or default.
@@ -322,19 +310,7 @@ namespace Autodesk.Gis.Map.Platform.SyncService
             Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             foreach (MappingProperty property in mapping.MappingProperties)
             {
-                object value = property.DefaultValue;
-                if (!string.IsNullOrEmpty(property.SourcePropertyName))
-                {
-                    if (!row.TryGetValue(property.SourcePropertyName, out value))
-                    {
-                        throw new InvalidOperationException(string.Format("The class {0} has no property {1}.", mapping.SourceClassName, property.SourcePropertyName));
-                    }
-                }
-                else if (property.Expression != null)
-                {
-                    value = ExpressionEngine.Evaluate(property.Expression, row);
-                }
-                values[property.TargetPropertyName] = value is ValueExpression ? ExpressionEngine.FromValue((ValueExpression)value) : value;
+                values[property.TargetPropertyName] = DataExchangeService.ValueOf(property, row, mapping.SourceClassName);
             }
             return values;
         }

@@ -1,7 +1,6 @@
 // Stand-in for the outside namespace Autodesk.Gis.Map.Platform.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using OSGeo.FDO.ClientServices;
 using OSGeo.MapGuide;
 
@@ -54,6 +53,15 @@ namespace Autodesk.Gis.Map.Platform
             }
         }
 
+        // The registration under the resource id, or null.
+        internal static FeatureSourceRegistration FindRegistration(string resourceId)
+        {
+            lock (Registrations)
+            {
+                return Registrations.Find(r => r.ResourceId == resourceId);
+            }
+        }
+
         // Opens the source's connection on first use and hands out that same connection after.
         public OSGeo.FDO.Connections.IConnection GetFdoConnection(MgResourceIdentifier featureSourceId)
         {
@@ -66,7 +74,7 @@ namespace Autodesk.Gis.Map.Platform
                     return connection;
                 }
 
-                FeatureSourceRegistration registration = Registrations.FirstOrDefault(r => r.ResourceId == resourceId);
+                FeatureSourceRegistration registration = FindRegistration(resourceId);
                 if (registration == null)
                 {
                     throw new MgUnclassifiedException(string.Format("The feature source {0} is not in the map.", resourceId));

@@ -30,6 +30,12 @@ namespace Autodesk.Gis.Map.SpatialReferenceMgd
             this.transform = transform;
         }
 
+        // Null when both systems are the same.
+        internal MathTransform MathTransform
+        {
+            get { return this.transform; }
+        }
+
         public void Dispose()
         {
         }
@@ -57,19 +63,15 @@ namespace Autodesk.Gis.Map.SpatialReferenceMgd
 
     public static class CoordinateSystemUtility
     {
-        // Reprojects a WKB geometry; each system is given as a code or as WKT. The exchange engine
-        // calls it when the source's and the target's systems differ. A side without a system
-        // (null or empty) leaves the geometry as it is; a system that cannot be loaded raises
-        // AcMapCoordinateSystemLoadFailedException, a point that cannot be transformed
+        // Reprojects a WKB geometry with a loaded transformation. The exchange engine calls it
+        // when the source's and the target's systems differ, with the transformation it loaded
+        // once for the class. A transformation between equal systems leaves the geometry as it
+        // is; a point that cannot be transformed raises
         // AcMapCoordinateSystemTransformationFailedException.
-        internal static byte[] TransformGeometry(byte[] wkb, string fromCs, string toCs)
+        internal static byte[] TransformGeometry(byte[] wkb, AcMapCoordinateSystemTransformation transformation)
         {
-            if (wkb == null || string.IsNullOrEmpty(fromCs) || string.IsNullOrEmpty(toCs))
-            {
-                return wkb;
-            }
-            MathTransform transform = CoordinateSystemDictionary.CreateTransform(fromCs, toCs);
-            if (transform == null)
+            MathTransform transform = transformation.MathTransform;
+            if (wkb == null || transform == null)
             {
                 return wkb;
             }

@@ -127,11 +127,7 @@ namespace OSGeo.MapGuide
 
         internal FeatureSourceRegistration FindFeatureSource(MgResourceIdentifier resource)
         {
-            string id = resource.ToString();
-            lock (AcMapFeatureService.Registrations)
-            {
-                return AcMapFeatureService.Registrations.Find(registration => registration.ResourceId == id);
-            }
+            return AcMapFeatureService.FindRegistration(resource.ToString());
         }
 
         private static MgByteReader ToReader(XElement root)
