@@ -46,15 +46,20 @@ namespace Autodesk.Map.IM.Forms
                 active = new Application();
             }
 
+            var document = new Document(OpenDatabase(filePath));
+            document.PlugIns.Add(new Autodesk.Map.IM.TopologyExplorer.Logical.DocumentPlugIn());
+            active.documents.Add(document);
+            return document;
+        }
+
+        // The host opens an industry-model SQLite file as a database connection.
+        internal static TBConnection OpenDatabase(string filePath)
+        {
             var identifier = ConnectionIdentifier.Create("SQLite");
             identifier.FullConnectionString = string.Format("Data Source={0};Version=3", filePath);
             var connection = new TBConnection(identifier, false, LocalSysConnectionManager.Instance.LocalSysConnection);
             connection.Open();
-
-            var document = new Document(connection);
-            document.PlugIns.Add(new Autodesk.Map.IM.TopologyExplorer.Logical.DocumentPlugIn());
-            active.documents.Add(document);
-            return document;
+            return connection;
         }
     }
 

@@ -7,7 +7,6 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
     using Autodesk.Map.IM.Forms;
     using BoundingCube = Autodesk.Map.IM.Graphic.BoundingCube;
     using NetTopologySuite.Geometries;
-    using NetTopologySuite.IO;
     using OSGeo.FDO.Expression;
     using OSGeo.FDO.Filter;
     using Xunit;
@@ -87,7 +86,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Assert.Equal(known ? 1 : 0, geometries.Length);
             if (known)
             {
-                var point = (Point)new WKBReader().Read((byte[])geometries[0]);
+                var point = (Point)OSGeo.FDO.Geometry.Wkb.Read((byte[])geometries[0]);
                 Assert.Equal(500000.0, point.X, 3);
                 Assert.Equal(0.0, point.Y, 3);
             }
@@ -140,7 +139,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             string result = CoordSysUtil.TransformExpression("NAME = 'x' AND " + Square, CoordSysUtil.ConvertCoordinateSystemCodeToWkt("LL84"), "UTM84-32N");
 
             var condition = (SpatialCondition)((BinaryLogicalOperator)Filter.Parse(result)).RightOperand;
-            var polygon = (Polygon)new WKBReader().Read(((GeometryValue)condition.Geometry).Geometry);
+            var polygon = (Polygon)OSGeo.FDO.Geometry.Wkb.Read(((GeometryValue)condition.Geometry).Geometry);
             Assert.Equal(5, polygon.NumPoints);
             Assert.Equal(500000.0, polygon.Coordinates[0].X, 3);
             Assert.Equal(0.0, polygon.Coordinates[0].Y, 3);

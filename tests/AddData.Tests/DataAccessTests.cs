@@ -243,9 +243,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
 
         private GisFileSource Source()
         {
-            var source = new GisFileSource();
-            Assert.True(source.ValidateAndInitialize(this.host.CreateFile(RoadsSql)));
-            return source;
+            return this.host.GisFile(RoadsSql);
         }
     }
 }

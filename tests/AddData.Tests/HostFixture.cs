@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Resources;
 using Autodesk.Gis.Map.Platform.DataExchange;
+using Autodesk.Gis.Map.Platform.SyncService;
 using Autodesk.Map.IM.Data;
-using Autodesk.Map.IM.Data.Provider;
 using Autodesk.Map.IM.Exchange.AddData.Utils;
 using Autodesk.Map.IM.Forms;
-using Autodesk.Map.IM.Sys;
 using Microsoft.Data.Sqlite;
-using NetTopologySuite.IO;
 using OSGeo.FDO.Expression;
 using OSGeo.FDO.Filter;
 using Xunit;
@@ -23,6 +21,8 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
     /// </summary>
     public sealed class HostFixture : IDisposable
     {
+        private static readonly ResourceManager Messages = new ResourceManager("Autodesk.Map.IM.Exchange.AddData.Properties.Resources", typeof(AddDataManager).Assembly);
+
         private readonly string folder = Path.Combine(Path.GetTempPath(), "AddDataTests-" + Guid.NewGuid().ToString("N"));
 
         private int fileCount;
@@ -54,11 +54,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         /// <summary>Another industry-model file made from the script, opened as the host opens a database.</summary>
         public TBConnection OpenDatabase(string sql)
         {
-            ConnectionIdentifier identifier = ConnectionIdentifier.Create("SQLite");
-            identifier.FullConnectionString = "Data Source=" + this.CreateFile(sql) + ";Version=3";
-            var connection = new TBConnection(identifier, false, LocalSysConnectionManager.Instance.LocalSysConnection);
-            connection.Open();
-            return connection;
+            return Application.OpenDatabase(this.CreateFile(sql));
         }
 
         /// <summary>A GIS file source over a new file made from the script, with the class mappings.</summary>
@@ -110,7 +106,25 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         /// <summary>The first column of each row the query gives on the document's file.</summary>
         public static object[] Rows(Document document, string sql)
         {
-            return Rows(document.Connection.Identifier.SafeConnectionString, sql);
+            return Rows(FilePath(document.Connection), sql);
+        }
+
+        /// <summary>The path of the industry-model file the connection is open on.</summary>
+        public static string FilePath(TBConnection connection)
+        {
+            return connection.Identifier.SafeConnectionString;
+        }
+
+        /// <summary>The number of features the reader gives.</summary>
+        public static int Count(ISyncFeatureReader reader)
+        {
+            int count = 0;
+            while (reader.ReadNext())
+            {
+                count++;
+            }
+
+            return count;
         }
 
         /// <summary>A manager that imports the sources into the active document.</summary>
@@ -129,7 +143,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         /// <summary>A geometry as an SQL blob literal of its WKB, for scripts.</summary>
         public static string Wkb(string wkt)
         {
-            return "X'" + Convert.ToHexString(new WKBWriter().Write(new WKTReader().Read(wkt))) + "'";
+            return "X'" + Convert.ToHexString(OSGeo.FDO.Geometry.Wkb.FromText(wkt)) + "'";
         }
 
         /// <summary>A spatial_ref_sys table holding the EPSG system, for scripts.</summary>
@@ -142,7 +156,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         /// <summary>The plug-in's message of that name, as its log writes it.</summary>
         public static string Text(string name)
         {
-            return new ResourceManager("Autodesk.Map.IM.Exchange.AddData.Properties.Resources", typeof(AddDataManager).Assembly).GetString(name);
+            return Messages.GetString(name);
         }
 
         /// <summary>A mapping from the source schema to the industry model, with the classes.</summary>

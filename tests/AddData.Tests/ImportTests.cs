@@ -248,7 +248,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
 
             Assert.True(manager.Exchange());
 
-            var point = (NetTopologySuite.Geometries.Point)new NetTopologySuite.IO.WKBReader().Read((byte[])Rows(document, "SELECT GEOM FROM WA_VALVE")[0]);
+            var point = (NetTopologySuite.Geometries.Point)OSGeo.FDO.Geometry.Wkb.Read((byte[])Rows(document, "SELECT GEOM FROM WA_VALVE")[0]);
             Assert.Equal(500000.0, point.X, 3);
             Assert.Equal(0.0, point.Y, 3);
         }

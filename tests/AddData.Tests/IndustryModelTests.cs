@@ -19,9 +19,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
     public class IndustryModelTests
     {
         // A model file: a class per prefix, a domain, a model class, and the classes that stay hidden.
-        private const string ModelSql =
-            "CREATE TABLE spatial_ref_sys (srid INTEGER PRIMARY KEY, srtext TEXT);" +
-            "INSERT INTO spatial_ref_sys VALUES (4326, 'GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433],AUTHORITY[\"EPSG\",\"4326\"]]');" +
+        private static readonly string ModelSql = SystemSql(4326) +
             "CREATE TABLE WA_MATERIAL_TBL (ID INTEGER PRIMARY KEY, VALUE VARCHAR(40), ACTIVE INTEGER);" +
             "CREATE TABLE WA_PIPE (FID INTEGER PRIMARY KEY, NAME VARCHAR(40), MATERIAL INTEGER REFERENCES WA_MATERIAL_TBL (ID), FID_VALVE INTEGER, GEOM LINESTRING);" +
             "CREATE TABLE WA_PIPE_MODEL (ID INTEGER PRIMARY KEY, MODEL_NAME VARCHAR(40));" +
@@ -35,7 +33,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             "CREATE VIEW WA_PIPE_VIEW AS SELECT FID, NAME FROM WA_PIPE;";
 
         // The target's materials, matched by name (without case) against the source's.
-        private const string TargetSql = ModelSql +
+        private static readonly string TargetSql = ModelSql +
             "INSERT INTO WA_MATERIAL_TBL VALUES (10, 'pvc', 1), (20, 'STEEL', 1), (30, 'Cast iron', NULL), (40, 'Lead', 0);";
 
         // The source's materials: Cast iron is inactive, Copper has no match.

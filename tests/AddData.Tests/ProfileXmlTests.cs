@@ -5,9 +5,9 @@ using System.Linq;
 using Autodesk.Gis.Map.Platform.DataExchange;
 using Autodesk.Map.IM.Collections.Generic;
 using Autodesk.Map.IM.Exchange.AddData.Framework;
-using OSGeo.FDO.Expression;
 using OSGeo.FDO.Filter;
 using Xunit;
+using static Autodesk.Map.IM.Exchange.AddData.Tests.HostFixture;
 
 namespace Autodesk.Map.IM.Exchange.AddData.Tests
 {
@@ -75,17 +75,12 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         {
             var profile = new AddDataProfile { Validate = true, ClosedSetForFdoFeatureSource = true, KeepSchematicGeometry = true };
 
-            var mapping = new MappingSchema { SourceSchemaName = "Default", TargetSchemaName = "IndustryModelSchema" };
-            var roads = new MappingClass { SourceClassName = "ROADS", TargetClassName = "WA_ROAD", Filter = Filter.Parse(ClassFilter) };
-            roads.MappingProperties.Add(new MappingProperty { SourcePropertyName = "NAME", TargetPropertyName = "NAME" });
-            roads.MappingProperties.Add(new MappingProperty { TargetPropertyName = "DOUBLE_WIDTH", Expression = Expression.Parse("WIDTH * 2") });
-            mapping.MappingClasses.Add(roads);
-            mapping.MappingClasses.Add(new MappingClass { SourceClassName = "OWNERS" });
+            var mapping = MapSchema("Default",
+                MapClass("ROADS", "WA_ROAD", ClassFilter, P("NAME", "NAME"), E("DOUBLE_WIDTH", "WIDTH * 2")),
+                MapClass("OWNERS", null, null));
 
             var reverse = new MappingSchema { SourceSchemaName = "IndustryModelSchema", TargetSchemaName = "Default" };
-            var back = new MappingClass { SourceClassName = "WA_ROAD", TargetClassName = "ROADS" };
-            back.MappingProperties.Add(new MappingProperty { SourcePropertyName = "NAME", TargetPropertyName = "NAME" });
-            reverse.MappingClasses.Add(back);
+            reverse.MappingClasses.Add(MapClass("WA_ROAD", "ROADS", null, P("NAME", "NAME")));
 
             var overrides = new HashMap<string, string> { { "32632", "UTM84-33N" }, { "4326", "" } };
             var roadsSchema = new AddDataProfileSchema("p", "id", mapping, overrides, "File=roads.sqlite;UseFdoMetadata=TRUE")
@@ -100,8 +95,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             roadsSchema.ConnectionDictionary.Add("Blank", "");
             profile.Add(roadsSchema);
 
-            var sdf = new MappingSchema { SourceSchemaName = "Default", TargetSchemaName = "IndustryModelSchema" };
-            profile.Add(new AddDataProfileSchema("p", "id", sdf, null, "File=b.sdf") { ProviderName = "OSGeo.SDF" });
+            profile.Add(new AddDataProfileSchema("p", "id", MapSchema("Default"), null, "File=b.sdf") { ProviderName = "OSGeo.SDF" });
             return profile;
         }
 

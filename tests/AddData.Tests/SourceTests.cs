@@ -140,11 +140,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Assert.True(manager.Extract());
 
             Assert.Equal(new object[] { "P1", "P2" }, Rows(this.document, "SELECT NAME FROM WA_PIPE ORDER BY NAME"));
-            int count = 0;
-            for (var extracted = manager.ExtractedFeatures; extracted.ReadNext(); count++)
-            {
-            }
-            Assert.Equal(2, count);
+            Assert.Equal(2, Count(manager.ExtractedFeatures));
         }
 
         [Theory]
@@ -221,8 +217,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         public void LoadProfile_CreatesEverySourceTypeFromOneSavedProfile()
         {
             string gone = this.host.CreateFile(PipesSql);
-            var gisFile = new GisFileSource();
-            Assert.True(gisFile.ValidateAndInitialize(this.host.CreateFile(PipesSql)));
+            var gisFile = this.host.GisFile(PipesSql);
             var drawing = new DwgFileSource();
             Assert.True(drawing.ValidateAndInitialize(this.host.CreateFile(DrawingSql, ".dwg"), "Autodesk.DesignService"));
             var map = new FdoFeatureSource { Identifier = this.MapSource() };

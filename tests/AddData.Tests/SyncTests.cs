@@ -51,7 +51,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             TopobaseSource source = this.Topobase();
             AddDataManager manager = Manager(source, this.GisFile());
             Assert.True(manager.Extract());
-            Execute(Path(document), "UPDATE WA_PIPE SET NAME = 'P1b', DIAMETER = 30, MATERIAL = 'PVC' WHERE NAME = 'P1';" +
+            Execute(FilePath(document.Connection), "UPDATE WA_PIPE SET NAME = 'P1b', DIAMETER = 30, MATERIAL = 'PVC' WHERE NAME = 'P1';" +
                 "INSERT INTO WA_PIPE (NAME, DIAMETER, MATERIAL) VALUES ('P3', 8, 'PE');");
             var operations = new List<SynchronizationType>();
             manager.FeatureToBeSynchronized += args => operations.Add(args.Operation);
@@ -60,7 +60,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             Assert.True(manager.Synchronize());
 
             Assert.Equal(new[] { SynchronizationType.Update, SynchronizationType.Insert }, operations);
-            Assert.Equal(new object[] { "P1b|15.0|2", "P2|20.0|2", "P3|4.0|1" }, Rows(Path(source), "SELECT NAME || '|' || DIAM || '|' || MAT FROM PIPE ORDER BY NAME"));
+            Assert.Equal(new object[] { "P1b|15.0|2", "P2|20.0|2", "P3|4.0|1" }, Rows(FilePath(source.TBConnection), "SELECT NAME || '|' || DIAM || '|' || MAT FROM PIPE ORDER BY NAME"));
             Assert.Contains(Text("SkippedMergeBack"), manager.Logger.Messages);
             Assert.Equal(0, Count(manager.ModifiedFeatures));
         }
@@ -72,8 +72,8 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
             TopobaseSource source = this.Topobase();
             AddDataManager manager = Manager(source);
             Assert.True(manager.Extract());
-            Execute(Path(document), "UPDATE WA_PIPE SET DIAMETER = 50 WHERE NAME IN ('P1', 'P2');");
-            Execute(Path(source), "UPDATE PIPE SET DIAM = 11 WHERE NAME = 'P1';");
+            Execute(FilePath(document.Connection), "UPDATE WA_PIPE SET DIAMETER = 50 WHERE NAME IN ('P1', 'P2');");
+            Execute(FilePath(source.TBConnection), "UPDATE PIPE SET DIAM = 11 WHERE NAME = 'P1';");
 
             ISyncFeatureReader modified = manager.ModifiedFeatures;
             var conflicts = new List<bool>();
@@ -84,7 +84,7 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
 
             Assert.Equal(new[] { true, false }, conflicts);
             manager.Synchronize();
-            Assert.Equal(new object[] { 11.0, 20.0 }, Rows(Path(source), "SELECT DIAM FROM PIPE ORDER BY NAME"));
+            Assert.Equal(new object[] { 11.0, 20.0 }, Rows(FilePath(source.TBConnection), "SELECT DIAM FROM PIPE ORDER BY NAME"));
         }
 
         // The reverse mapping leaves out a class the source does not have, the range-table pairs
@@ -143,27 +143,6 @@ namespace Autodesk.Map.IM.Exchange.AddData.Tests
         {
             return this.host.GisFile("CREATE TABLE VALVES (ID INTEGER PRIMARY KEY, LABEL TEXT); INSERT INTO VALVES (LABEL) VALUES ('V1');",
                 MapClass("VALVES", "WA_VALVE", null, P("NAME", "LABEL")));
-        }
-
-        private static int Count(ISyncFeatureReader reader)
-        {
-            int count = 0;
-            while (reader.ReadNext())
-            {
-                count++;
-            }
-
-            return count;
-        }
-
-        private static string Path(Document document)
-        {
-            return document.Connection.Identifier.SafeConnectionString;
-        }
-
-        private static string Path(TopobaseSource source)
-        {
-            return source.TBConnection.Identifier.SafeConnectionString;
         }
     }
 }
